@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using Book;
+using FieldListReaders;
+using Zallara.GalsaRen.Provider.Content.File;
+
+namespace EmbeddedData
+{
+    internal class RecordList : List<DictionaryWriter>
+    {
+        public void ReadRecords(System.IO.BinaryReader bi, int count, int sixteenBlockSize)
+        {
+            Capacity = count;
+
+            for (int i = 0; i < count; i++)
+            {
+                Add(new DictionaryWriter(bi, sixteenBlockSize));
+            }
+        }
+
+
+        public void ResolveStrings(CatalogIndex strings)
+        {
+            foreach (DictionaryWriter entry in this)
+            {
+                entry.WriteData(strings);
+            }
+        }
+
+
+
+        public IEnumerable<DictionaryWriter> Filter(GeneralStringClassType fieldType, string name, bool expandMatches)
+        {
+            foreach (DictionaryWriter item in this)
+            {
+                if (item.FieldName == fieldType && string.Equals(item.FieldValue, name, StringComparison.OrdinalIgnoreCase))
+                {
+                    if (expandMatches)
+                    {
+                        item.ReadData();
+                    }
+
+                    yield return item;
+                }
+            }
+        }
+    }
+
+
+}

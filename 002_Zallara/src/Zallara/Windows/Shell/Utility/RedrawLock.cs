@@ -1,0 +1,96 @@
+using System;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+
+namespace Zallara.Windows.Shell.Utility
+{
+    /// <summary>
+    /// Provides a class for managing re-entrant redraw lock
+    /// </summary>
+    public sealed class RedrawLock : IDisposable
+    {
+        #region Private
+        /// <summary>
+        /// Message that turns a window's repainting off (wParam 0) and back on (wParam 1).
+        /// </summary>
+        private const int WM_SETREDRAW = 0x000B;
+        private Control control;
+        #endregion // Private
+
+        #region Public
+
+        /// <summary>
+        /// Initializes a new instance of the RedrawLock class
+        /// </summary>
+        /// <param name="control">The control</param>
+        public RedrawLock(Control control)
+        {
+            this.control = control;
+            // Reading Handle creates the window if it does not exist yet. Repainting stays off
+            // until Unlock or Dispose runs.
+            SendMessage(control.Handle, WM_SETREDRAW, 0, 0);
+        }
+
+        /// <summary>
+        /// Finalizes an instance of the RedrawLock class
+        /// </summary>
+        ~RedrawLock()
+        {
+            // The finalizer thread calls Unlock and may touch the control off its UI thread.
+            Dispose();
+        }
+
+        /// <summary>
+        /// Unlocks the redraw during re-entrant
+        /// </summary>
+        public void Unlock()
+        {
+            // Clearing control makes repeated Unlock or Dispose calls do nothing, so only the
+            // first call re-enables painting.
+            if (control != null)
+            {
+                // A disposed control has no handle to message, so only the reference is dropped.
+                if (!control.IsDisposed)
+                    SendMessage(control.Handle, WM_SETREDRAW, 1, 0);
+                control = null;
+            }
+        }
+
+        #endregion // Public
+
+        #region Windows API
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int SendMessage(
+            IntPtr hWnd,
+            int uMsg,
+            int wParam,
+            int lParam);
+
+        #endregion
+
+        #region IDisposable Members
+
+        /// <summary>
+        /// Gets the associated control.
+        /// </summary>
+        public Control Control
+        {
+            // Becomes null once unlocked.
+            get { return control; }
+        }
+
+        /// <summary>
+        /// Performs application-defined tasks associated with freeing,
+        /// releasing, or resetting unmanaged resources.
+        /// </summary>
+        public void Dispose()
+        {
+            Unlock();
+            // Unlock already ran, so the finalizer is no longer needed.
+            GC.SuppressFinalize(this);
+        }
+
+        #endregion // IDisposable Members
+    }
+}
