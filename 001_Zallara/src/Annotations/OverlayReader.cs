@@ -17,10 +17,10 @@ namespace Annotations
         /// Looks up options under the key pictureNumber * 255 + overlayIndex, so picture 2, overlay
         /// 3 gives 513.
         /// </summary>
-        public OverlayReader(int overlayIndex, int pictureNumber, string pictureUnaliasedFileName, NameMapList graphicAliases, F options)
+        public OverlayReader(int overlayIndex, int pictureNumber, string pictureUnaliasedFileName, NameMapList graphicAliases, RecordList options)
         {
             this.number = overlayIndex;
-            this.options = new List<Option>(options.A(OptionReader.ReferenceKind.Overlay, pictureNumber * 255 + this.number));
+            this.options = new List<Option>(options.OptionsFor(OptionReader.ReferenceKind.Overlay, pictureNumber * 255 + this.number));
             // Overlays 1 to 26 append a letter, with 1 giving "a" and 26 giving "z"; higher
             // numbers append "_" plus the number, and 0 keeps the bare file name.
             string text = pictureUnaliasedFileName;

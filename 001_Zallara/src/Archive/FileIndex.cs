@@ -29,7 +29,7 @@ namespace Archive
             public FileObject(BinaryReader content, CatalogIndex strings)
             {
                 Index = content.ReadInt32();
-                Name = strings.GetStringAt(Index);
+                Name = strings.GetString(Index);
                 Length = content.ReadInt32();
                 Position = content.ReadInt32();
 

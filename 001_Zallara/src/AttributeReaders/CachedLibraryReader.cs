@@ -12,7 +12,7 @@ namespace AttributeReaders
 	/// Reads publishers across every available library, merging those that share a code
 	/// (case-insensitive) into one PublisherReader.
 	/// </summary>
-	internal class CachedLibraryReader : CachedReader, ILibraryReader, IDomReader
+	internal class CachedLibraryReader : ResourceBase, ILibraryReader, IDomReader
 	{
 		#region Instance Fields
 
@@ -103,9 +103,9 @@ namespace AttributeReaders
 						{
 							_publisherReaders[publisherInfo.Key]=new PublisherReader(publisherInfo.Key, publisherInfo.Value);
 						}
-						// This replaces the dependency set with the one built from every library,
-						// covering all publishers.
-						_cacheDependency.SetDependencies(directoryInfo, dependencyFiles);
+						// This adds the directories and files of every library to the dependency
+						// set, covering all publishers.
+						_cacheDependency.CollectKeys(directoryInfo, dependencyFiles);
 						_publishersLoaded=true;
 					}
 				}
@@ -157,9 +157,9 @@ namespace AttributeReaders
 						{
 							publisherReader=new PublisherReader(publisherCode, publishers);
 							_publisherReaders[publisherCode]=publisherReader;
-							// Each newly found publisher resets the dependencies to only this
-							// publisher's directories and files.
-							_cacheDependency.SetDependencies(directoryInfo, dependencyFiles);
+							// Each newly found publisher adds its directories and files to the
+							// dependencies.
+							_cacheDependency.CollectKeys(directoryInfo, dependencyFiles);
 						}
 					}
 				}
@@ -298,7 +298,7 @@ namespace AttributeReaders
 
 		#region PublisherReader class
 
-		public class PublisherReader : IPublisherReader, IDomReader
+		public class PublisherReader : IPublisherDetailReader, IDomReader
 		{
 			private string _publisherCode;
 			private string _publisherDescription;

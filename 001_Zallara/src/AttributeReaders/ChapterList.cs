@@ -30,7 +30,7 @@ namespace AttributeReaders
             // Strings are resolved in a second pass after all records have been read.
             foreach (Archive.Chapter r in this)
             {
-                r.A(heap);
+                r.Resolve(heap);
             }
         }
     }

@@ -4,7 +4,7 @@ using Archive;
 using Catalogue.Publishing;
 using Zallara.GalsaRen.Exceptions;
 using Zallara.GalsaRen.Provider;
-using Resources;
+using Localization;
 
 namespace AttributeReaders
 {
@@ -28,7 +28,7 @@ namespace AttributeReaders
 					// can be unloaded after the XML is fetched.
 					ad=AppDomain.CreateDomain(GetType().FullName, null, System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), null, false);
 					BookLoader derivingBookReaderLoader=ad.CreateInstanceAndUnwrap(GetType().Assembly.FullName, typeof(BookLoader).FullName) as BookLoader;
-					loadStatus=derivingBookReaderLoader.Load(derivingBookAssembly, args);
+					loadStatus=derivingBookReaderLoader.PrepareBook(derivingBookAssembly, args);
 					if (loadStatus==LoadResult.LoadSuccessful)
 					{
 						// get the xml

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 namespace AttributeReaders
 {
-    internal class PictureList : List<FilterReaders.B>
+    internal class PictureList : List<FilterReaders.PictureRecord>
     {
         public const int MaxPictures = 256;
         /// <summary>
@@ -13,18 +13,18 @@ namespace AttributeReaders
             this.Capacity = count;
             for (int index = 0; index < count; index++)
             {
-                this.Add(new FilterReaders.B(reader, offset, version, index));
+                this.Add(new FilterReaders.PictureRecord(reader, offset, version, index));
             }
         }
         /// <summary>
         /// Resolves each picture against the catalogue, options and aliases; this should run after
         /// ReadPictures has filled the list.
         /// </summary>
-        public void ResolveAll(FieldListReaders.CatalogIndex catalog, Annotations.F options, EmbeddedData.RecordList records, FieldListReaders.B fields, App.Installer.NameMapList aliases, string name)
+        public void ResolveAll(FieldListReaders.CatalogIndex catalog, Annotations.RecordList options, EmbeddedData.RecordList records, FieldListReaders.ZoneList fields, App.Installer.NameMapList aliases, string name)
         {
-            foreach (FilterReaders.B current in this)
+            foreach (FilterReaders.PictureRecord current in this)
             {
-                current.A(catalog, options, records, fields, aliases, name);
+                current.Initialize(catalog, options, records, fields, aliases, name);
             }
         }
     }

@@ -4,10 +4,10 @@ using System.IO;
 namespace Blocks
 {
     /// <summary>
-    /// A list of <see cref="BookFiles.e">Xfool heading records</see> in the contents
+    /// A list of <see cref="BookFiles.LayoutRecord">Xfool heading records</see> in the contents
     /// file.
     /// </summary>
-    internal class BlockList : List<BookFiles.e>
+    internal class BlockList : List<BookFiles.LayoutRecord>
     {
         /// <summary>
         /// Turns the raw bytes of the contents file into managable records.
@@ -23,7 +23,7 @@ namespace Blocks
             // Each record reads itself and is given recordLength, so the stream stays aligned with
             // the next record.
             for (int i = numRecords; i > 0; i--)
-                Add(new BookFiles.e(r, recordLength));
+                Add(new BookFiles.LayoutRecord(r, recordLength));
         }
 
         /// <summary>
@@ -34,9 +34,9 @@ namespace Blocks
         {
             // String offsets read earlier are only turned into text here, so the heap must already
             // be loaded.
-            foreach (BookFiles.e r in this)
+            foreach (BookFiles.LayoutRecord r in this)
             {
-                r.A(heap);
+                r.Resolve(heap);
             }
         }
     }

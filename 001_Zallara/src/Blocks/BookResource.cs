@@ -17,7 +17,7 @@ namespace Blocks
     /// <summary>
     /// Represents a Microsoft Compress Resource.
     /// </summary>
-    class BookResource : RetrievedContent, IResourceReader, IDomReader
+    class BookResource : ResourceBase, IResourceReader, IDomReader
     {
         private string cprBookFilepath;
 
@@ -48,11 +48,11 @@ namespace Blocks
                 {
                     Zallara.GalsaRen.Provider.Persist.Book book_object = bookReader.BookDetail;
 
-                    using ( Stream resourceStream = book_object.A( resourceFileName ) )
+                    using ( Stream resourceStream = book_object.OpenFile( resourceFileName ) )
                     {
                         if ( resourceStream != null )
                         {
-                            cprBookFilepath = book_object.aql( resourceFileName );
+                            cprBookFilepath = book_object.ReadEntryText( resourceFileName );
                             Initialize( new BinaryReader( resourceStream ) );
                         }
                     }
@@ -101,7 +101,7 @@ namespace Blocks
         private void ReadManifestObject( BinaryReader reader )
         {
             // Read MSCompressedFile into a Resource Manifest.
-            resourceManifest.A( reader, cprBookFilepath );
+            resourceManifest.ReadHeader( reader, cprBookFilepath );
         }
 
         /// <summary>
@@ -126,13 +126,13 @@ namespace Blocks
             using ( BookPayload compressedStreamManager = new BookPayload() )
             {
                 // Check if the resource is compressed or not
-                compressedStreamManager.A( reader, true );
+                compressedStreamManager.ReadHeader( reader, true );
 
                 // Skip the next 8 bytes.
                 reader.BaseStream.Seek( 8, SeekOrigin.Current );
 
                 //Get Binary Reader of original/uncompress document
-                resourceDetailReader = compressedStreamManager.asn( reader );
+                resourceDetailReader = compressedStreamManager.OpenReader( reader );
             }
 
             return resourceDetailReader;

@@ -11,7 +11,7 @@ namespace Blocks
 	/// References to embedded objects, either read from the file or, if none were read, taken from
 	/// the first plain guide file.
 	/// </summary>
-	internal class GtiEntryList : List<EmbeddedObjectEntryReader>
+	internal class GtiEntryList : List<EmbeddedObjectReader>
 	{
 		public void LoadEntries( BinaryReader reader, int count )
 		{
@@ -20,7 +20,7 @@ namespace Blocks
 			this.Capacity = (int)Math.Max( (long)this.Count, Math.Min( (long)count, reader.BaseStream.Length - reader.BaseStream.Position ) );
 			for( int i = count; i > 0; i-- )
 			{
-				this.Add( new EmbeddedObjectEntryReader( reader ) );
+				this.Add( new EmbeddedObjectReader( reader ) );
 			}
 		}
 
@@ -39,16 +39,16 @@ namespace Blocks
 					{
 						if( string.Equals( Path.GetExtension( o.Name ), ".gti", StringComparison.OrdinalIgnoreCase ) )
 						{
-							this.Add( new EmbeddedObjectEntryReader( i ) );
+							this.Add( new EmbeddedObjectReader( i ) );
 							break;
 						}
 					}
 				}
 			}
 
-			foreach( EmbeddedObjectEntryReader reader in this )
+			foreach( EmbeddedObjectReader reader in this )
 			{
-				reader.Apply( catalogue );
+				reader.AddEmbeddedObjects( catalogue );
 			}
 		}
 	}

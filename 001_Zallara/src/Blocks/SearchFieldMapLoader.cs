@@ -131,7 +131,7 @@ namespace Blocks
         /// <param name="entryFields">The registered entry fields.</param>
         /// <param name="listFields">The registered list fields.</param>
         /// <param name="pageDescriptions">page description definitions for CPS pages</param> 
-        public SearchFieldMapLoader(string bookDirectory, Encoding encoding, string fieldName, SearchFieldType fieldType, RecordList entryFields, ChapterList listFields, PageReferenceIndex pageDescriptions)
+        public SearchFieldMapLoader(string bookDirectory, Encoding encoding, string fieldName, SearchFieldType fieldType, AttributeReaders.RecordList entryFields, ChapterList listFields, PageReferenceIndex pageDescriptions)
         {
             // bookDirectory is taken as ...\publisher\book. For example, "C:\Books\PUB1\BK7" gives
             // book BK7 and publisher PUB1. A trailing separator would make GetFileName return an
@@ -549,7 +549,7 @@ namespace Blocks
         /// <summary>
         /// The registered fields of this book
         /// </summary>
-        private readonly RecordList _entryFields = null;
+        private readonly AttributeReaders.RecordList _entryFields = null;
 
         /// <summary>
         /// The registered fields of this book

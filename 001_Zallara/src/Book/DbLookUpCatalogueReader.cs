@@ -9,7 +9,7 @@ using Headers;
 
 namespace Book
 {
-	internal class EmptyLookupTable : TableBase
+	internal class EmptyLookupTable : FieldIndex
 	{
 		public override List<string> Keys
 		{
@@ -26,7 +26,7 @@ namespace Book
 			get { return valueStrings; }
 		}
 
-		public override void Read( BinaryReader reader, PageReferenceIndex index )
+		public override void Load( BinaryReader reader, PageReferenceIndex index )
 		{
 		}
 
@@ -42,7 +42,7 @@ namespace EmbeddedData
 	/// Table whose keys come from a shared string store and whose values are 16-bit numbers read
 	/// per entry.
 	/// </summary>
-	internal class EncodedLookup : TableBase
+	internal class EncodedLookup : FieldIndex
 	{
 		public EncodedLookup( Encoding encoding )
 		{
@@ -64,7 +64,7 @@ namespace EmbeddedData
 			get { return valueInts; }
 		}
 
-		public override void Read( BinaryReader reader, PageReferenceIndex index )
+		public override void Load( BinaryReader reader, PageReferenceIndex index )
 		{
 			// An optional string-store block tagged 2 comes first; the tag is consumed even when
 			// it does not match, so a following table tag must directly follow.
@@ -72,7 +72,7 @@ namespace EmbeddedData
 			{
 				int size = reader.ReadUInt16( );
 				int stringStreamByteSize = reader.ReadInt32( );
-				stringMap.LoadStream( reader, stringStreamByteSize, size );
+				stringMap.ReadBlock( reader, stringStreamByteSize, size );
 			}
 
 			// Only a block tagged 1 fills the lists; otherwise the lists are empty rather than
@@ -95,7 +95,7 @@ namespace EmbeddedData
 				{
 					valueInts.Add( reader.ReadUInt16( ) );
 					valueStrings.Add( null );
-					keys.Add( stringMap.ReadString( reader.ReadUInt16( ) ) );
+					keys.Add( stringMap.GetString( reader.ReadUInt16( ) ) );
 				}
 			}
 			else
@@ -120,7 +120,7 @@ namespace BookFiles
 	/// Table whose keys are 32-bit offsets into the shared string store and whose value is the
 	/// entry's position.
 	/// </summary>
-	internal class IndexedLookup : TableBase
+	internal class IndexedLookup : FieldIndex
 	{
 		public IndexedLookup( Encoding encoding )
 		{
@@ -142,13 +142,13 @@ namespace BookFiles
 			get { return valueInts; }
 		}
 
-		public override void Read( BinaryReader reader, PageReferenceIndex index )
+		public override void Load( BinaryReader reader, PageReferenceIndex index )
 		{
 			if( reader.BaseStream.Position < reader.BaseStream.Length && reader.ReadInt16( ) == 2 )
 			{
 				int size = reader.ReadUInt16( );
 				int stringStreamByteSize = reader.ReadInt32( );
-				stringMap.LoadStream( reader, stringStreamByteSize, size );
+				stringMap.ReadBlock( reader, stringStreamByteSize, size );
 			}
 
 			if( reader.BaseStream.Position < reader.BaseStream.Length && reader.ReadInt16( ) == 1 )
@@ -165,7 +165,7 @@ namespace BookFiles
 				for( int i = 0; i < count; i++ ) // data entries
 				{
 					int pos = reader.ReadInt32( );
-					keys.Add( stringMap.ReadString( pos ) );
+					keys.Add( stringMap.GetString( pos ) );
 					valueStrings.Add( null );
 					valueInts.Add( i );
 				}

@@ -9,7 +9,7 @@ using Headers;
 namespace Book
 {
 
-    internal class FieldTable : TableBase
+    internal class FieldTable : FieldIndex
     {
 
         private int mEntries;
@@ -56,7 +56,7 @@ namespace Book
         }
 
 
-        public override void ReadData(BinaryReader bi, PageReferenceIndex references)
+        public override void Load(BinaryReader bi, PageReferenceIndex references)
         {
             if (bi.BaseStream.Position < bi.BaseStream.Length && bi.ReadInt16() == 2)
             {
@@ -68,7 +68,9 @@ namespace Book
                 ReadHierarchy(bi);
             }
 
-
+            // Without a table section the lists are empty, as in the other field indexes.
+            if (mHierarchyEntries == null)
+                mHierarchyEntries = new TableEntry[0];
 
             Array.Sort(mHierarchyEntries, new EntryComparer());
 
@@ -79,8 +81,8 @@ namespace Book
                 case "PART NUMBER":
                     foreach (TableEntry entry in mHierarchyEntries)
                     {
-                        mKeys.Add(mStringBlock.GetStringAt((int)entry.NameOffset));
-                        mValueStrings.Add(mStringBlock.GetStringAt((int)entry.NameOffset));
+                        mKeys.Add(mStringBlock.GetString((int)entry.NameOffset));
+                        mValueStrings.Add(mStringBlock.GetString((int)entry.NameOffset));
                         mValueInts.Add(0);
                     }
                     break;
@@ -88,8 +90,8 @@ namespace Book
                 case "DESCRIPTION":
                     foreach (TableEntry entry in mHierarchyEntries)
                     {
-                        mKeys.Add(mStringBlock.GetStringAt((int)entry.DescriptionOffset));
-                        mValueStrings.Add(mStringBlock.GetStringAt((int)entry.DescriptionOffset));
+                        mKeys.Add(mStringBlock.GetString((int)entry.DescriptionOffset));
+                        mValueStrings.Add(mStringBlock.GetString((int)entry.DescriptionOffset));
                         mValueInts.Add(0);
                     }
                     break;
@@ -119,7 +121,7 @@ namespace Book
             int uintChunkHeaderLength = r.ReadUInt16();
             int chunkSize = r.ReadInt32();
 
-            mStringBlock.ReadStringPool(r, chunkSize, uintChunkHeaderLength);
+            mStringBlock.ReadBlock(r, chunkSize, uintChunkHeaderLength);
         }
 
 
@@ -147,7 +149,7 @@ namespace Book
                 mHierarchyEntries[i].NameOffset = h.ReadUInt32();
                 mHierarchyEntries[i].DescriptionOffset = h.ReadUInt32();
                 mHierarchyEntries[i].Rank = h.ReadUInt16();
-                mHierarchyEntries[i].Text = mStringBlock.GetStringAt(h.ReadInt32());
+                mHierarchyEntries[i].Text = mStringBlock.GetString(h.ReadInt32());
             }
         }
 

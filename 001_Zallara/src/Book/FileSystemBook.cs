@@ -7,7 +7,7 @@ using Zallara.GalsaRen.Dom.Reader;
 using Zallara.GalsaRen.Common;
 using Zallara.GalsaRen.Content;
 using Zallara.GalsaRen.Exceptions;
-using a;
+using Localization;
 using Archive;
 using AttributeReaders;
 using Blocks;
@@ -19,7 +19,7 @@ namespace Book
     /// <summary>
     /// Represents all contents of a GalsaRen book.
     /// </summary>
-    class FileSystemBook : RetrievedContent
+    class FileSystemBook : ResourceBase
     {
         private const int BOOK_MANIFEST_HEADER_LENGTH = 38; // bytes.
 
@@ -237,7 +237,7 @@ namespace Book
         private void Initialize( BinaryReader reader )
         {
             // Check if the Book.cat file is a valid Book.cat file
-            bookManifest.A( reader, book_catFilePath );
+            bookManifest.ReadHeader( reader, book_catFilePath );
 
             using ( BinaryReader catReader = ReadBookManifestHeader( reader ) )
             {
@@ -258,15 +258,15 @@ namespace Book
             using ( BookPayload compressedStreamManager = new BookPayload() )
             {
                 // Check if the Book.cat file is compressed or not
-                ContentFormat contentType = compressedStreamManager.A( reader );
+                ContentFormat contentType = compressedStreamManager.ReadHeader( reader );
 
                 // Skip the version, reserved and number of primary objects
                 reader.BaseStream.Seek( 6, SeekOrigin.Current );
 
-                if ( contentType != ContentFormat.TEXT )
+                if ( contentType != ContentFormat.None )
                 {
                     //Get Binary Reader of original/uncompress document
-                    bookDetailReader = compressedStreamManager.asn( reader );
+                    bookDetailReader = compressedStreamManager.OpenReader( reader );
                 }
             }
             return bookDetailReader;
@@ -290,7 +290,7 @@ namespace Book
                 throw new BookReadException( InstallerStrings.Exception_ManifestReader_InvalidCatalog );
             }
 
-            bookReader.A( reader, bytes, objectIDCount );
+            bookReader.ReadBlock( reader, bytes, objectIDCount );
         }
 
         /// <summary>

@@ -6,21 +6,21 @@ namespace BookFiles
     /// <summary>
     /// Annotation records, resolved against both the string heap and the topic list.
     /// </summary>
-    internal class AnnotationList : List<Annotations.A>
+    internal class AnnotationList : List<Annotations.OptionDefinitionRecord>
     {
         /// <summary>
         /// Turns the raw bytes of the contents file into managable records.
         /// </summary>
         /// <param name="r">The stream to read from</param>
         /// <param name="numRecords">The number of records to read</param>
-        /// <param name="recordLength">The length of the records in the stream</param>
-        public void ReadItems(BinaryReader r, int numRecords, int recordLength)
+        /// <param name="version">The version of the book file (the record layout follows it)</param>
+        public void ReadItems(BinaryReader r, int numRecords, int version)
         {
             // Presize to the record count; a negative count throws and zero reads nothing.
             Capacity = numRecords;
-            // Each record is given recordLength so it consumes its whole slot in the stream.
+            // Each record is given the version, which selects its 10- or 14-byte layout.
             for (int i = numRecords; i > 0; i--)
-                Add(new Annotations.A(r, recordLength));
+                Add(new Annotations.OptionDefinitionRecord(r, version));
         }
 
         /// <summary>
@@ -32,9 +32,9 @@ namespace BookFiles
         {
             // The topic list must already have its strings resolved before annotations are
             // resolved against it.
-            foreach (Annotations.A r in this)
+            foreach (Annotations.OptionDefinitionRecord r in this)
             {
-                r.ut(heap, terms);
+                r.Load(heap, terms);
             }
         }
     }

@@ -49,7 +49,7 @@ namespace BookFiles
 		private static void WriteHeader(BinaryWriter binaryWriter, int version)
 		{
 			BookHeader persistHeader=new BookHeader("BBI", version);
-			persistHeader.Write(binaryWriter);
+			persistHeader.WriteHeader(binaryWriter);
 		}
 		private static void WriteADaptedBookDefinition(Encoding encoding, string bookDirectory, string bookContents)
 		{
@@ -70,7 +70,7 @@ namespace BookFiles
 			// A zero uint is written ahead of the payload bytes; readers of version 3 files depend
 			// on this exact layout.
 			binaryWriter.Write((uint)0);
-			payload.Write(binaryWriter, null);
+			payload.WriteBlock(binaryWriter, null);
 		}
 		private static void WriteBookStrings(BinaryWriter compressor, CatalogIndex index, string bookFileName, string bookContents, string bookCode, string publisherCode, string publisherDescription, 
 																							System.Collections.Generic.IDictionary<string, string> properties)
@@ -83,10 +83,10 @@ namespace BookFiles
 						// object count; the reader walks chunks by these three fields, so sizes
 						// must match what the record writer emits.
 						binaryWriter.Write((ushort)5);
-						binaryWriter.Write((ushort)BookCoreRecord.Size);
+						binaryWriter.Write((ushort)TextPairRecord.PairSize);
 						binaryWriter.Write((uint)1); //number of objects in this chunk
 
-						BookCoreRecord.Write(index, binaryWriter, publisherCode, publisherDescription);
+						TextPairRecord.Write(index, binaryWriter, publisherCode, publisherDescription);
 
 						binaryWriter.Write((ushort)6);
 						binaryWriter.Write((ushort)NameRecord.GetSize(bookFileName, bookContents, string.Empty));
@@ -102,9 +102,9 @@ namespace BookFiles
 						// The properties chunk is written even when the dictionary is empty, as
 						// WriteBook always passes an empty one.
 						binaryWriter.Write((ushort)1);
-						binaryWriter.Write((ushort)global::Book.DictionaryWriter.GetSize(properties));
+						binaryWriter.Write((ushort)global::Book.DictionaryWriter.GetAttributesSize(properties));
 						binaryWriter.Write((uint)1); //number of objects in this chunk
-						global::Book.DictionaryWriter.Write(index, binaryWriter, properties);
+						global::Book.DictionaryWriter.WriteAttributes(index, binaryWriter, properties);
 
 						binaryWriter.Write((ushort)16);
 						binaryWriter.Write((ushort)NameRecord.GetSize(bookCode, string.Empty, string.Empty));
@@ -117,7 +117,7 @@ namespace BookFiles
 
 						// The stream length goes to the compressor before the buffered bytes, so
 						// the whole string block must be complete in memory first.
-						index.WriteStreamLength(compressor, BookHandle.BookStringNames.BookStrings);
+						index.WriteTable(compressor, BookHandle.BookStringNames.BookStrings);
 						compressor.Write(((MemoryStream)binaryWriter.BaseStream).ToArray());
 						}
 				}

@@ -96,14 +96,14 @@ namespace FilterReaders
 
 	internal class OptionList : System.Collections.Generic.List<SearchRecord>
 	{
-		public void ReadOptions(BinaryReader content, int count, int Version)
+		public void ReadOptions(BinaryReader content, int count, int recordLength)
 		{
 			// A negative count makes the Capacity setter throw.
 			Capacity = count;
 
 			for (int i = count; i > 0; i--)
 			{
-				Add(new SearchRecord(content, Version) );
+				Add(new SearchRecord(content, recordLength) );
 			}
 		}
 

@@ -13,9 +13,8 @@ namespace BookFiles
         /// </summary>
         /// <param name="r">The stream to read from</param>
         /// <param name="numRecords">The number of records to read</param>
-        /// <param name="recordLength">The length of the records to read from the
-        /// stream.</param>
-        public void ReadItems(BinaryReader r, int numRecords, int recordLength)
+        /// <param name="version">The volume version of this book.</param>
+        public void ReadItems(BinaryReader r, int numRecords, int version)
         {
             // Presize to the record count; a negative count throws before reading.
             Capacity = numRecords;
@@ -23,7 +22,7 @@ namespace BookFiles
             // Each header advances the stream by 4 or 8 bytes, depending on the value passed as
             // its second argument.
             for (int i = numRecords; i > 0; i--)
-                Add(new FilterReaders.SectionHeader(r, recordLength));
+                Add(new FilterReaders.SectionHeader(r, version));
         }
     }
 }

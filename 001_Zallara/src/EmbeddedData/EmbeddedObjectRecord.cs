@@ -61,7 +61,7 @@ namespace EmbeddedData
 
 		public void ReadFromTable( CatalogIndex stringTable )
 		{
-			string fileType = stringTable.ReadString( fileTypeOffset );
+			string fileType = stringTable.GetString( fileTypeOffset );
 			// A file-type string such as "WEBSITE,home.htm" splits into type "WEBSITE" and file
 			// name "home.htm", with the name offset giving CName.
 			int firstComma = fileType.IndexOf( ',' );
@@ -69,15 +69,15 @@ namespace EmbeddedData
 			{
 			    type = fileType.Substring( 0, firstComma );
 				filename = fileType.Substring( firstComma + 1 );
-				cName = stringTable.ReadString( nameOffset );
+				cName = stringTable.GetString( nameOffset );
 			}
 			else
 			{
 				// Without a comma the type is empty and both the file name and CName come from the
 				// name offset.
 				type = string.Empty;
-				filename = stringTable.ReadString( nameOffset );
-				cName = stringTable.ReadString( nameOffset );
+				filename = stringTable.GetString( nameOffset );
+				cName = stringTable.GetString( nameOffset );
 			}
 		}
 

@@ -32,7 +32,7 @@ namespace EmbeddedData
         /// Needs the string, option, page, field-record and field-name tables already loaded. Pages
         /// supply the extra-field count for every entry.
         /// </summary>
-        public void ResolveAll(CatalogIndex strings, RecordList options, PageList pages, IndexedEntryList fieldRecords, AttributeReaders.RecordList fieldNames)
+        public void ResolveAll(CatalogIndex strings, Annotations.RecordList options, PageList pages, IndexedEntryList fieldRecords, AttributeReaders.RecordList fieldNames)
         {
             foreach (EntryRecord entry in this)
             {

@@ -9,7 +9,7 @@ namespace EmbeddedData
 	/// <summary>
 	/// Integer entries read one after another, each constructor consuming its own bytes.
 	/// </summary>
-	internal class IndexedEntryList : List<LookUpCatalogIntEntry>
+	internal class IndexedEntryList : List<FieldRecord>
 	{
 		public void Load( BinaryReader reader, int count )
 		{
@@ -18,7 +18,7 @@ namespace EmbeddedData
 			this.Capacity = (int)Math.Max( (long)this.Count, Math.Min( (long)count, reader.BaseStream.Length - reader.BaseStream.Position ) );
 			for( int i = count; i > 0; i-- )
 			{
-				this.Add( new LookUpCatalogIntEntry( reader ) );
+				this.Add( new FieldRecord( reader ) );
 			}
 		}
 	}

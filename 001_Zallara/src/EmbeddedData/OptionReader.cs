@@ -68,15 +68,15 @@ namespace EmbeddedData
         /// </summary>
         public void ResolveStrings(FieldListReaders.CatalogIndex index)
         {
-            this.name = index.A(this.nameIndex);
-            this.lowerValue = index.A(this.lowerValueIndex);
-            this.upperValue = index.A(this.upperValueIndex);
+            this.name = index.GetString(this.nameIndex);
+            this.lowerValue = index.GetString(this.lowerValueIndex);
+            this.upperValue = index.GetString(this.upperValueIndex);
             // For a switch, Value is "off" when the lower index is zero and "on" for any other
             // index, and the catalogue is not consulted; other types take the lower string.
             this.value = this.type == OptionType.Switch ?
                 this.lowerValueIndex == 0 ? "off" :
                 "on" :
-                index.A(this.lowerValueIndex);
+                index.GetString(this.lowerValueIndex);
         }
         public string Name { get { return this.name; } }
         public OptionType Type { get { return this.type; } }

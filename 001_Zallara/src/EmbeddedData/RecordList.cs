@@ -23,7 +23,7 @@ namespace EmbeddedData
         {
             foreach (DictionaryWriter entry in this)
             {
-                entry.WriteData(strings);
+                entry.ResolveStrings(strings);
             }
         }
 
@@ -33,11 +33,11 @@ namespace EmbeddedData
         {
             foreach (DictionaryWriter item in this)
             {
-                if (item.FieldName == fieldType && string.Equals(item.FieldValue, name, StringComparison.OrdinalIgnoreCase))
+                if (item.classType == fieldType && string.Equals(item.extraText, name, StringComparison.OrdinalIgnoreCase))
                 {
                     if (expandMatches)
                     {
-                        item.ReadData();
+                        item.LowercaseName();
                     }
 
                     yield return item;

@@ -6,7 +6,7 @@ namespace EmbeddedData
     /// <summary>
     /// Search records, read in stream order and resolved afterwards.
     /// </summary>
-    internal class SearchList : List<FieldListReaders.F>
+    internal class SearchList : List<FieldListReaders.OptionRecord>
     {
         /// <summary>
         /// Turns the raw bytes of the contents file into managable records.
@@ -18,7 +18,7 @@ namespace EmbeddedData
             // Presize to the record count; a negative count throws and zero gives an empty list.
             Capacity = numRecords;
             for (int i = numRecords; i > 0; i--)
-                Add(new FieldListReaders.F(r));
+                Add(new FieldListReaders.OptionRecord(r));
         }
 
         /// <summary>
@@ -29,9 +29,9 @@ namespace EmbeddedData
         {
             // The heap must be loaded before this runs, because records hold only string offsets
             // until now.
-            foreach (FieldListReaders.F r in this)
+            foreach (FieldListReaders.OptionRecord r in this)
             {
-                r.A(heap);
+                r.Resolve(heap);
             }
         }
     }

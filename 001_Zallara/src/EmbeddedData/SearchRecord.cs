@@ -43,7 +43,7 @@ namespace EmbeddedData
             {
                 // A new search set is built on every access; before ResolveStrings the three items
                 // are null.
-                return new App.Installer.C(_item1, _item2, _item3).SearchSet;
+                return new App.Installer.SearchSetReader(_item1, _item2, _item3).SearchSet;
             }
         }
 
@@ -54,9 +54,9 @@ namespace EmbeddedData
         /// <param name="heap">heap reader</param>
         public void ResolveStrings(FieldListReaders.CatalogIndex heap)
         {
-            _item1 = heap.A(_item1Name);
-            _item2 = heap.A(_item2Name);
-            _item3 = heap.A(_item3Name);
+            _item1 = heap.GetString(_item1Name);
+            _item2 = heap.GetString(_item2Name);
+            _item3 = heap.GetString(_item3Name);
         }
     }
 }

@@ -11,6 +11,10 @@ using Zallara.GalsaRen.Provider.Persist;
 
 namespace FieldListReaders
 {
+    using Book = Zallara.GalsaRen.Provider.Persist.Book;
+    using Library = Zallara.GalsaRen.Provider.Persist.Library;
+    using Publisher = Zallara.GalsaRen.Provider.Persist.Publisher;
+
     /// <summary>
     /// An installer for downloading books, which are needed by an application.
     /// </summary>

@@ -79,7 +79,7 @@ namespace FieldListReaders
             _sReference = pageReference;
             _entryFields = bookReader.EntryFields;
             _graphicAliases = bookReader.GraphicAliases;
-            _locks = new List<string>(bookReader.PageLocks.A(bookReader.apb(pageReference)));
+            _locks = new List<string>(bookReader.PageLocks.GetTextsForPage(bookReader.GetPageIndex(pageReference)));
             // The string index must exist before the page dependency is created, because reading
             // the page file fills it.
             _fileLocaleListRows = new CatalogIndex(bookDetail.Encoding);
@@ -94,7 +94,7 @@ namespace FieldListReaders
         {
             // The page file name is the book's location for this reference plus the ".bli"
             // extension.
-            _xmlPath = _reader.apc(_sReference) + ".bli";
+            _xmlPath = _reader.GetMetaContentPath(_sReference) + ".bli";
 
             using(Stream fileStream = book.OpenFile(_xmlPath))
             {
@@ -387,8 +387,8 @@ namespace FieldListReaders
             {
                 // Fields and attributes come from the same general strings and differ by class
                 // type and the last filter flag.
-                foreach (DictionaryWriter field in _fileLocaleStringRows.Filter(GeneralStringClassType.ListField, string.Empty, true))
-                    yield return field.DomField;
+                foreach (DictionaryWriter listField in _fileLocaleStringRows.Filter(GeneralStringClassType.ListField, string.Empty, true))
+                    yield return listField.DomField;
             }
         }
 

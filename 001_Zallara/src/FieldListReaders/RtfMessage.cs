@@ -42,8 +42,8 @@ namespace FieldListReaders
         /// </summary>
         public void Resolve(CatalogIndex strings)
         {
-            Name = strings.GetStringField(m_nameId);
-            Value = strings.GetStringField(m_valueId);
+            Name = strings.GetString(m_nameId);
+            Value = strings.GetString(m_valueId);
         }
 
         /// <summary>
@@ -55,15 +55,15 @@ namespace FieldListReaders
         {
             if (!string.IsNullOrEmpty(m_family))
             {
-                writer.Write(strings.Add(m_family));
+                writer.Write(strings.AddString(m_family));
             }
             if (!string.IsNullOrEmpty(m_name))
             {
-                writer.Write(strings.Add(m_name));
+                writer.Write(strings.AddString(m_name));
             }
             if (!string.IsNullOrEmpty(m_style))
             {
-                writer.Write(strings.Add(m_style));
+                writer.Write(strings.AddString(m_style));
             }
         }
 
@@ -121,7 +121,7 @@ namespace FilterReaders
 
 namespace AttributeReaders
 {
-    internal class RecordList : List<RtfColorEntry>
+    internal class RecordList : List<StringRef>
     {
         /// <summary>
         /// Capacity is set from the count before reading, so a negative count throws here.
@@ -131,15 +131,15 @@ namespace AttributeReaders
             Capacity = tableNumber;
             for (int i = tableNumber; i > 0; i--)
             {
-                Add(new RtfColorEntry(content));
+                Add(new StringRef(content));
             }
         }
 
         public void Resolve(CatalogIndex strings)
         {
-            foreach (RtfColorEntry entry in this)
+            foreach (StringRef entry in this)
             {
-                entry.Convert(strings);
+                entry.Resolve(strings);
             }
         }
     }

@@ -5,7 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using Zallara.GalsaRen.Dom.Reader;
 using Zallara.GalsaRen.Dom.Searching;
 using Zallara.GalsaRen.Exceptions;
-using Res = a.InstallerStrings;
+using Res = Localization.InstallerStrings;
 
 using Zallara.GalsaRen.Common.Collections;
 using Zallara.GalsaRen.Content.File;
@@ -24,9 +24,9 @@ namespace FieldListReaders
         private string menuText = String.Empty;
         private bool isDisabled;
         private bool isPairedSearch;
-        private global::FilterReaders.DisplayFieldType displayFieldType;
+        private global::FilterReaders.ResultKind displayFieldType;
         private Search.SearchSaveMode saveMode;
-        private List<CsvSearchKeyReader> searchKeys = new List<CsvSearchKeyReader>();
+        private List<SearchDefinitionReader> searchKeys = new List<SearchDefinitionReader>();
 
         /// <summary>Returns true if the record contains a <c>Search</c></summary>
         public static bool IsSearchRecord( Csv csv )
@@ -107,10 +107,10 @@ namespace FieldListReaders
                 switch( csv.Record.Field( 2 ).ToUpperInvariant() )
                 {
                     case "LIST":
-                        this.displayFieldType = global::FilterReaders.DisplayFieldType.List;
+                        this.displayFieldType = global::FilterReaders.ResultKind.List;
                         break;
                     default:
-                        this.displayFieldType = global::FilterReaders.DisplayFieldType.Entry;
+                        this.displayFieldType = global::FilterReaders.ResultKind.Entry;
                         break;
                 }
 
@@ -157,10 +157,10 @@ namespace FieldListReaders
         {
             // Each ReadSearchKey call must advance the Csv, otherwise this loop never ends on a
             // key record.
-            while( CsvSearchKeyReader.IsSearchKey( csv ) )
+            while( SearchDefinitionReader.IsKeyRecord( csv ) )
             {
-                CsvSearchKeyReader key = new CsvSearchKeyReader();
-                key.ReadSearchKey( csv );
+                SearchDefinitionReader key = new SearchDefinitionReader();
+                key.ReadDefinition( csv );
                 searchKeys.Add( key );
             }
         }
@@ -218,7 +218,7 @@ namespace FieldListReaders
             {
                 // Builds a new SearchKey each time the sequence is enumerated, so repeated
                 // enumeration gives distinct objects.
-                foreach( CsvSearchKeyReader searchKey in searchKeys )
+                foreach( SearchDefinitionReader searchKey in searchKeys )
                     yield return new SearchKey( searchKey );
             }
         }
@@ -231,7 +231,7 @@ namespace FieldListReaders
                 // Maps the reader's own enum onto the public one; any value other than List,
                 // including the default when no DISPLAY_FIELD record appeared, reports Entry.
                 SearchFieldType result = SearchFieldType.Entry;
-                if( this.displayFieldType == global::FilterReaders.DisplayFieldType.List )
+                if( this.displayFieldType == global::FilterReaders.ResultKind.List )
                     result = SearchFieldType.List;
                 return result;
             }

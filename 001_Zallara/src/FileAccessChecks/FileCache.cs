@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using System.Diagnostics;
+using TraceLevel = System.Diagnostics.TraceLevel;
 using Zallara.GalsaRen.Common;
 using Zallara.GalsaRen.Common.Collections;
 using Zallara.GalsaRen.Content;
 using Zallara.GalsaRen.Exceptions;
 using IOException = Zallara.GalsaRen.Exceptions.IOException;
-using Zallara.GalsaRen.Provider.Tracing;
-using TraceSwitch = Zallara.GalsaRen.Provider.Tracing.TraceSwitch;
+using static Zallara.GalsaRen.Provider.Tracing;
 
 namespace FileAccessChecks
 {

@@ -45,7 +45,7 @@ namespace FileAccessChecks
 				item = LoadLibrary(provider, identity);
 			else if (identity.Type == typeof(Publisher))
 				item = LoadPublisher(provider, identity);
-			else if (identity.Type == typeof(Book))
+			else if (identity.Type == typeof(Zallara.GalsaRen.Dom.Book))
 			{
 				// This only looks in the cache: a null factory makes GetCached return whatever is
 				// cached without loading anything. A cached book that reports IsDynamicDerivedBook
@@ -91,7 +91,7 @@ namespace FileAccessChecks
 		{
 			return GetCached<PublisherReader>(PublisherReader.GetPublisherIdentity(identity.PublisherCode), identity.BookCode, delegate()
 			{
-				PublisherReader publisher = LoadLibrary(provider, identity).FindPublisher(identity.PublisherCode);
+				PublisherReader publisher = LoadLibrary(provider, identity).GetReader(identity.PublisherCode);
 				if (publisher == null)
 					throw new BookNotFoundException(identity.PublisherCode, identity.BookCode, Common.Translator.TranslateProperty("Exception_Provider_BookNotFound", InstallerStrings.Exception_Provider_BookNotFound), identity.BookCode == null ? string.Empty : identity.BookCode.ToUpperInvariant());
 				return publisher;

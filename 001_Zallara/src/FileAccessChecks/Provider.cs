@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web;
 using System.Web.Caching;
 using AttributeReaders;
-using Zallara.GalsaRen.Api;
 
 namespace FileAccessChecks
 {

@@ -34,7 +34,7 @@ namespace FilterReaders
             // Call this only after ReadItems, since each record keeps heap offsets until resolved.
             foreach (Book.Section zoomRecord in this)
             {
-                zoomRecord.A(heap);
+                zoomRecord.Resolve(heap);
             }
         }
     }

@@ -24,6 +24,9 @@ using FileAccessChecks;
 
 namespace Headers
 {
+	using Book = Zallara.GalsaRen.Provider.Persist.Book;
+	using Publisher = Zallara.GalsaRen.Provider.Persist.Publisher;
+
 	/// <summary>
 	/// Holds the notes of one scope, read from a single notes file, or the merge of several such
 	/// entries. Scope order is Global &lt; Publisher &lt; Book &lt; Page, as the &gt;= tests below

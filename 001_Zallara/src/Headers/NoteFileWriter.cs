@@ -13,7 +13,6 @@ namespace Headers
     using Zallara.GalsaRen.Dom.Notes;
     using Zallara.GalsaRen.Exceptions;
     using Zallara.GalsaRen.Provider;
-    using Zallara.GalsaRen.Provider.Tracing;
     using IOException = System.IO.IOException;
 
     /// <summary>

@@ -47,8 +47,8 @@ namespace Headers
         public void Resolve(FieldListReaders.CatalogIndex heap)
         {
             // Offsets are kept after resolving, so calling Resolve again reads the same strings.
-            _optionName = heap.A(_optionNameOffset);
-            _optionValue = heap.A(_optionValueOffset);
+            _optionName = heap.GetString(_optionNameOffset);
+            _optionValue = heap.GetString(_optionValueOffset);
         }
 
         public string Name

@@ -12,6 +12,7 @@ namespace Headers {
     using Zallara.GalsaRen.Dom.Reader;
     using Zallara.GalsaRen.Exceptions;
     using Zallara.GalsaRen.Provider.Persist;
+    using Book = Zallara.GalsaRen.Provider.Persist.Book;
 
     /// <summary>
     /// An object to read an graphic image resource, which could be either an ILG or PCX file.

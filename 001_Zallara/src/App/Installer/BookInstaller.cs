@@ -27,19 +27,19 @@ namespace App.Installer
     /// <summary>
     /// Installs the contents of a source publisher to a destination <see cref="Publisher"/>.
     /// </summary>
-    protected override void CopyPublisher(Publisher publisher, Publisher targetPublisher)
+    protected override void SyncPublisher(Publisher publisher, Publisher targetPublisher)
     {
       // Empty book code and description mark this as a publisher-level install.
-      RegisterInstall(publisher.PublisherCode, publisher.PublisherDescription, string.Empty, string.Empty, publisher.Location, targetPublisher.Location, false);
+      LibraryInitBySearch(publisher.PublisherCode, publisher.PublisherDescription, string.Empty, string.Empty, publisher.Location, targetPublisher.Location, false);
       CopyPath(publisher.Location, targetPublisher.Location);
     }
 
     /// <summary>
     /// Installs the specified source contents to the destination.
     /// </summary>
-    protected override void CopyBook(Book book, Book targetBook)
+    protected override void SyncBook(Book book, Book targetBook)
     {
-      RegisterInstall(book.Publisher.PublisherCode, book.Publisher.PublisherDescription, book.BookCode, book.BookDescription, book.Location, targetBook.Location, false);
+      LibraryInitBySearch(book.Publisher.PublisherCode, book.Publisher.PublisherDescription, book.BookCode, book.BookDescription, book.Location, targetBook.Location, false);
       CopyPath(book.Location, targetBook.Location);
     }
 
@@ -52,7 +52,7 @@ namespace App.Installer
     {
       string[] files = SafeIO.GetFiles(sourcePath, "*", SearchOption.TopDirectoryOnly);
       // One step per top-level file; subfolders are neither copied nor counted.
-      SetStepCount(files.Length);
+      InitStageProgress(files.Length);
 
       while (true)
       {
@@ -67,7 +67,7 @@ namespace App.Installer
         {
           // If the retry is declined, the loop breaks and the file copies below run against a
           // folder that may not exist.
-          if (ShouldRetry(ex))
+          if (shouldDevolve(ex))
           {
             continue;
           }
@@ -79,7 +79,7 @@ namespace App.Installer
       {
         string fileName = Path.GetFileName(sourceFile);
         string destinationFile = Path.Combine(destinationPath, fileName);
-        string format = Translator.TranslateProperty("Description_BooksInstaller_Installing", global::a.InstallerStrings.Description_BooksInstaller_Installing);
+        string format = Translator.TranslateProperty("Description_BooksInstaller_Installing", global::Localization.InstallerStrings.Description_BooksInstaller_Installing);
         SetStatus(string.Format(CultureInfo.CurrentCulture, format, fileName));
 
         while (true)
@@ -97,7 +97,7 @@ namespace App.Installer
           {
             // When ShouldRetry declines, the file is skipped and still counted as a completed
             // step, so progress always reaches the step count.
-            if (ShouldRetry(ex))
+            if (shouldDevolve(ex))
             {
               continue;
             }
@@ -105,7 +105,7 @@ namespace App.Installer
           break;
         }
 
-        StepCompleted();
+        NextStageProgress();
       }
     }
 
@@ -151,7 +151,7 @@ namespace App.Installer
           }
           // Each pair yields one book, so a repeated pair yields duplicate books under one shared
           // publisher.
-          books.Add(new Book(publisher, manifest.Value, (BookCollection.B)null));
+          books.Add(new Book(publisher, manifest.Value, (BookCollection.BookEntry)null));
         }
       }
       // Null input gives an empty read-only list, never null.

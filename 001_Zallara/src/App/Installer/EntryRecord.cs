@@ -52,7 +52,7 @@ namespace App.Installer
         string format;
         string quantityString;
 
-        private RecordList options;
+        private Annotations.RecordList options;
         
         private List<Field> fieldsField = new List<Field>();
         #endregion
@@ -134,7 +134,7 @@ namespace App.Installer
 
         #region Methods
 
-        public void ResolveReferences(CatalogIndex strings, RecordList options, PageList pages, IndexedEntryList fieldRecords, AttributeReaders.RecordList fieldNames)
+        public void ResolveReferences(CatalogIndex strings, Annotations.RecordList options, PageList pages, IndexedEntryList fieldRecords, AttributeReaders.RecordList fieldNames)
         {
             this.itemId = strings.GetString(itemIdIndex);
             this.linkPublisherCode = strings.GetString(linkPublisherCodeIndex);

@@ -8,7 +8,7 @@ namespace App.Installer
     /// <summary>
     /// A lookup from page reference to file index
     /// </summary>
-    internal class PageReferenceIndex : List<D>
+    internal class PageReferenceIndex : List<PageRecord>
     {
         /// <summary>
         /// Read in the records from stream
@@ -23,7 +23,7 @@ namespace App.Installer
             // Count is the number of records added so far, so each record gets its own zero-based
             // position, 0, 1, 2 and so on.
             for (int i = numRecords; i > 0; i--)
-                Add(new D(r, recordLength, Count));
+                Add(new PageRecord(r, recordLength, Count));
         }
 
         /// <summary>
@@ -43,23 +43,23 @@ namespace App.Installer
         {
             // Every record is resolved, even a duplicate, but only the first one with a given
             // reference goes into the map.
-            foreach (D page in this)
+            foreach (PageRecord page in this)
             {
-                page.A(pageOffsets, referenceOffsets, fileIndexMap, 
+                page.Resolve(pageOffsets, referenceOffsets, fileIndexMap, 
                     contents, searches);
                 // Keys compare ordinal and ignore case, so "P1" and "p1" count as duplicates; a
                 // later duplicate is reported, not thrown.
                 if (!_map.ContainsKey(page.Reference))
                     _map.Add(page.Reference, page);
                 else
-                    exceptions.Add(new BookReadException(FileAccessChecks.InstallerStrings.Exception_BookReader_DuplicatePageReference, new object[] { page.Reference }));
+                    exceptions.Add(new BookReadException(Localization.InstallerStrings.Exception_BookReader_DuplicatePageReference, new object[] { page.Reference }));
             }
         }
 
         /// <summary>
         /// Case-insensitive ordinal keys, so lookups ignore case but not culture.
         /// </summary>
-        private Dictionary<string, D> _map = new Dictionary<string, D>(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, PageRecord> _map = new Dictionary<string, PageRecord>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Get the page index for the given reference
@@ -69,7 +69,7 @@ namespace App.Installer
         public int GetPageIndex(string reference)
         {
             // try to get it from the xfool map
-            D tocRecord;
+            PageRecord tocRecord;
             // A reference that is not in the map, including one never resolved, gives -1 rather
             // than throwing.
             if (!_map.TryGetValue(reference, out tocRecord))
@@ -87,7 +87,7 @@ namespace App.Installer
         public string GetLocation(string reference)
         {
             // try to get it from the xfool map
-            D tocRecord;
+            PageRecord tocRecord;
             // A missing reference gives an empty string rather than null or an exception.
             if (!_map.TryGetValue(reference, out tocRecord))
                 // give up and go home.

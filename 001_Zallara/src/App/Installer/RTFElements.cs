@@ -11,24 +11,24 @@ namespace App.Installer
     /// <summary>
     /// After Resolve, keeps a case-insensitive map from each entry name to its definition.
     /// </summary>
-    internal class NameMapList : List<LookupEntry>
+    internal class NameMapList : List<Archive.IndexedRef>
     {
         public void Read(BinaryReader content, int tableNumber)
         {
             Capacity = tableNumber;
             for (int i = tableNumber; i > 0; i--)
             {
-                Add(new LookupEntry(content));
+                Add(new Archive.IndexedRef(content));
             }
         }
 
         public void Resolve(CatalogIndex strings)
         {
-            foreach (LookupEntry entry in this)
+            foreach (Archive.IndexedRef entry in this)
             {
-                entry.Convert(strings);
+                entry.Resolve(strings);
                 // On a duplicate name the later entry overwrites the earlier one.
-                m_mapping[entry.m_entryName] = entry.m_defination;
+                m_mapping[entry.key] = entry.Second;
             }
         }
 
@@ -53,7 +53,7 @@ namespace App.Installer
 
 namespace Archive
 {
-    internal class IndexedRecordList : List<RtfStylesheetEntry>
+    internal class IndexedRecordList : List<PageLink>
     {
         /// <summary>
         /// The position i is passed to each entry as it is read.
@@ -63,15 +63,15 @@ namespace Archive
             Capacity = tableIndex;
             for (int i = 0; i < tableIndex; ++i)
             {
-                Add(new RtfStylesheetEntry(content, version, i));
+                Add(new PageLink(content, version, i));
             }
         }
 
         public void Resolve(CatalogIndex strings, PageReferenceIndex entryDecoder)
         {
-            foreach (RtfStylesheetEntry entry in this)
+            foreach (PageLink entry in this)
             {
-                entry.Convert(strings, entryDecoder);
+                entry.Resolve(strings, entryDecoder);
             }
         }
     }

@@ -10,16 +10,19 @@ using Zallara.GalsaRen.Provider.Persist;
 using AttributeReaders;
 using Blocks;
 using FileAccessChecks;
-using Book = Zallara.GalsaRen.Provider.Persist.Book;
 using Publisher = Zallara.GalsaRen.Provider.Persist.Publisher;
 
 namespace Catalogue.Publishing
 {
+  // Inside the namespace, so the alias is not hidden by the global namespace Book.
+  using Book = Zallara.GalsaRen.Provider.Persist.Book;
+  using Library = Zallara.GalsaRen.Provider.Persist.Library;
+
   /// <summary>
   /// Holds one publisher's merged view across every library that carries it, and lazily builds a
   /// cache of its books keyed case-insensitively by book code.
   /// </summary>
-  internal class PublisherReader : PersistObjectReader, IPublisherDetailReader, IPublisherReader
+  internal class PublisherReader : ResourceBase, IPublisherDetailReader, IPublisherReader
 
 {
 
@@ -174,7 +177,7 @@ namespace Catalogue.Publishing
               }
             }
 
-            _cacheDependency.AddSearchPaths(directoryDependenciesToAdd, null);
+            _cacheDependency.CollectKeys(directoryDependenciesToAdd, null);
             // The flag is set only after the search paths are registered, so another thread never
             // sees the books as loaded while the dependencies are incomplete.
             _booksLoaded = true;
@@ -239,7 +242,7 @@ namespace Catalogue.Publishing
               loader = new BookEntry(discoveredBook);
               // The dependency paths are recorded only when a book was found.
               _bookCache[bookCode] = loader;
-              _cacheDependency.AddSearchPaths(directoryDependenciesToAdd, null);
+              _cacheDependency.CollectKeys(directoryDependenciesToAdd, null);
             }
           }
         }

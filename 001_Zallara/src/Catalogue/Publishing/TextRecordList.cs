@@ -5,12 +5,12 @@ using System.Collections;
 namespace Catalogue.Publishing
 {
     /// <summary>
-    /// List of <seealso cref="BookFiles.C">Xfool Corpus Record</seealso>
+    /// List of <seealso cref="BookFiles.ReferenceRecord">Xfool Corpus Record</seealso>
     /// </summary>
-    internal class TextRecordList : List<BookFiles.C>
+    internal class TextRecordList : List<BookFiles.ReferenceRecord>
     {
         /// <summary>
-        /// Reads data from a file stream and adds [numRecords] <seealso cref="BookFiles.C">Xfool Corpus Record</seealso>
+        /// Reads data from a file stream and adds [numRecords] <seealso cref="BookFiles.ReferenceRecord">Xfool Corpus Record</seealso>
         /// </summary>
         /// <param name="r">binaryreader</param>
         /// <param name="numRecords">number of records</param>
@@ -21,7 +21,7 @@ namespace Catalogue.Publishing
 
             // Records keep stream order, so page texts come back in file order.
             for (int i = numRecords; i > 0; i--)
-                Add(new BookFiles.C(r));
+                Add(new BookFiles.ReferenceRecord(r));
         }
 
         /// <summary>
@@ -31,9 +31,9 @@ namespace Catalogue.Publishing
         public void ResolveStrings(FieldListReaders.CatalogIndex heap)
         {
             // Must run before GetTextsForPage, which returns the resolved text field.
-            foreach (BookFiles.C corpusRecord in this)
+            foreach (BookFiles.ReferenceRecord corpusRecord in this)
             {
-                corpusRecord.A(heap);
+                corpusRecord.Resolve(heap);
             }
         }
 
@@ -46,9 +46,9 @@ namespace Catalogue.Publishing
         {
             // Every record is scanned on each call, so the cost grows with the total number of
             // records; a page with no records yields nothing.
-            foreach (BookFiles.C corpusRecord in this)
-                if (corpusRecord.a == chopIndex)
-                    yield return corpusRecord.vr;
+            foreach (BookFiles.ReferenceRecord corpusRecord in this)
+                if (corpusRecord.count == chopIndex)
+                    yield return corpusRecord.referenceText;
         }
     }
 }

@@ -3,9 +3,9 @@ using System.IO;
 namespace Catalogue.Publishing
 {
     /// <summary>
-    /// A list of <see cref="b">Xfool Terms Records</see>.
+    /// A list of <see cref="ValueRecord">Xfool Terms Records</see>.
     /// </summary>
-    internal class TopicList : List<b>
+    internal class TopicList : List<ValueRecord>
     {
         /// <summary>
         /// Reads the given number of terms records from the given
@@ -21,7 +21,7 @@ namespace Catalogue.Publishing
 
             // Each record reads exactly one slot of recordLength bytes, in stream order.
             for (int i = numRecords; i > 0; i--)
-                Add(new b(r, recordLength));
+                Add(new ValueRecord(r, recordLength));
         }
 
         /// <summary>
@@ -31,9 +31,9 @@ namespace Catalogue.Publishing
         public void ResolveStrings(FieldListReaders.CatalogIndex heap)
         {
             // Must run before annotations are resolved, since they look up these topics.
-            foreach (b r in this)
+            foreach (ValueRecord r in this)
             {
-                r.A(heap);
+                r.Resolve(heap);
             }
         }
     }

@@ -791,7 +791,15 @@ namespace Zallara.Windows.Shell
                     // The buffer capacity of 255 characters is the size given to the shell call
                     // for the returned path.
                     StringBuilder path = new StringBuilder(255);
-                    ShellNative.SHGetSpecialFolderPath(new IntPtr(), path, (int)Environment.SpecialFolder.CommonDocuments, false);
+                    // shell32 exists on Windows only; elsewhere the framework's folder lookup is used.
+                    try
+                    {
+                        ShellNative.SHGetSpecialFolderPath(new IntPtr(), path, (int)Environment.SpecialFolder.CommonDocuments, false);
+                    }
+                    catch (DllNotFoundException)
+                    {
+                        path.Append(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments));
+                    }
                     m_publicDocumentsDirectory = Path.Combine(path.ToString(), Application.ProductName);
                 }
             }

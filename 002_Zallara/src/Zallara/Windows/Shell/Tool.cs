@@ -18,7 +18,7 @@ namespace Zallara.Windows.Shell
 		private Infragistics.Win.UltraWinToolbars.ToolBase ultraTool;
 		private ToolCollection owner;
 		private ToolStripItem toolStripItem;
-		private ClearBehavior clearAction;
+		private ToolClearAction clearAction;
 		private EventHandler eventClick;
 		private string handler;
 
@@ -28,7 +28,7 @@ namespace Zallara.Windows.Shell
 		/// lookup is the only way a ButtonTool becomes a ToolList rather than a ToolButton. Any
 		/// unlisted tool kind falls back to a plain Tool.
 		/// </summary>
-		internal static Tool FromUltraTool(ToolBase tool)
+		internal static Tool CreateInstance(ToolBase tool)
 		{
 			// Get back corresponding tool
 			if (!tool.IsRootTool && tool.ToolbarsManager != null)
@@ -78,7 +78,7 @@ namespace Zallara.Windows.Shell
 		/// Mirrors a strip item into a wrapper. ToolStripComboBox and ToolStripTextBox derive from
 		/// ToolStripControlHost, so they must be tested first or they would become ToolContainer.
 		/// </summary>
-		internal static Tool FromToolStripItem(ToolStripItem toolStripItem)
+		internal static Tool CreateInstance(ToolStripItem toolStripItem)
 		{
 			// Specific tool types
 			if (toolStripItem is ToolStripButton)
@@ -534,7 +534,7 @@ namespace Zallara.Windows.Shell
 			}
 		}
 
-		internal ClearBehavior ClearAction
+		internal ToolClearAction ClearAction
 		{
 			get
 			{
@@ -572,7 +572,7 @@ namespace Zallara.Windows.Shell
 		/// <summary>
 		/// The action to take when the tool is cleared.
 		/// </summary>
-		internal enum ClearBehavior
+		internal enum ToolClearAction
 		{
 			/// <summary>
 			/// Remove the reference from the ToolCollection, but leave the actual tool control.

@@ -1,5 +1,6 @@
 namespace Zallara.Windows.Shell
 {
+    using Infragistics.Win;
     using Infragistics.Win.UltraWinToolbars;
     using System;
     using System.Collections;

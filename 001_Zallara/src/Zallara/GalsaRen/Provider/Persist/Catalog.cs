@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 
-using Zallara.GalsaRen.Api;
 using Dom = Zallara.GalsaRen.Dom;
-using Zallara.GalsaRen.Provider.Tracing;
-using Zallara.GalsaRen.ProviderApi;
+using static Zallara.GalsaRen.Provider.Tracing;
 using Zallara.GalsaRen.Common.Collections;
 
 namespace Zallara.GalsaRen.Provider.Persist {
@@ -242,7 +240,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
                 isValid = this.ValidateAll();
             if (isValid) {
                 publisher.SaveBookList();
-                publisher.Library.CompleteSync();
+                publisher.Library.WritePublisherListing();
             }
             return isValid;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Dom = Zallara.GalsaRen.Dom;
-using ProviderApi = Zallara.GalsaRen.ProviderApi;
 
 using Zallara.GalsaRen.Common.Collections;
 

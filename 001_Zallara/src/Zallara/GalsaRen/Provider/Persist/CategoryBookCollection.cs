@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using Zallara.GalsaRen.Api;
-using Zallara.GalsaRen.ProviderApi;
 using Zallara.GalsaRen.Common.Collections;
 
 namespace Zallara.GalsaRen.Provider.Persist {

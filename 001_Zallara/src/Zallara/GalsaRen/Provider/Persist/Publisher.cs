@@ -10,7 +10,6 @@ using Zallara.GalsaRen.Exceptions;
 using Zallara.GalsaRen.Common;
 using Zallara.GalsaRen.Common.Collections;
 using Zallara.GalsaRen.Provider;
-using Zallara.GalsaRen.Provider.Api;
 using Zallara.GalsaRen.Provider.Persist;
 using Catalogue.Publishing;
 using FileAccessChecks;
@@ -754,7 +753,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			{
 				FileProvider fileProvider = this.Provider;
 
-				fileProvider.ReportLibraryProgress(new LibraryProgressEventArgs(InstallerStrings.Description_Provider_Preparing, location));
+				fileProvider.OnPrepareProgress(new LibraryProgressEventArgs(InstallerStrings.Description_Provider_Preparing, location));
 
 				if (this.Library.Manager.ReportingLevel >= ReportingLevel.Verbose)
 				{
@@ -773,7 +772,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 					System.Diagnostics.Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : Preparing publisher {1} error : {2}", System.DateTime.Now, logDescription, exception.Message));
 				}
 
-				return this.Provider.ReportLibraryProgress(new LibraryProgressEventArgs(exception));
+				return this.Provider.OnPrepareProgress(new LibraryProgressEventArgs(exception));
 			});
 
 			result = this.Library.Manager.RunWithRetry(actionTag, exceptionTag);
@@ -845,7 +844,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 							string publisherFilePath = SafeIO.Combine(location, DefinitionFileName);
 
-							this.Provider.FireLibraryProgress(new LibraryProgressEventArgs(InstallerStrings.Description_Provider_Synchronising, new object[] { publisherFilePath }));
+							this.Provider.OnProgress(new LibraryProgressEventArgs(InstallerStrings.Description_Provider_Synchronising, new object[] { publisherFilePath }));
 
 							bool isNew = !SafeIO.FileExists(publisherFilePath);
 							bool changed = false;
@@ -899,7 +898,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 								publisherFilePath = SafeIO.Combine(location, fileName);
 
-								this.Provider.FireLibraryProgress(new LibraryProgressEventArgs(InstallerStrings.Description_Provider_Synchronising, new object[] { publisherFilePath }));
+								this.Provider.OnProgress(new LibraryProgressEventArgs(InstallerStrings.Description_Provider_Synchronising, new object[] { publisherFilePath }));
 
 								result = result & this.Library.Manager.RunWithRetry(new Manager.RetryableStep(() =>
 								{
@@ -1112,7 +1111,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 				if (entireLocationMissingRemotely && CanPurge && this.Books.Count == 0)
 				{
-					this.Provider.FireLibraryProgress(new LibraryProgressEventArgs(InstallerStrings.Description_Provider_Purging, location));
+					this.Provider.OnProgress(new LibraryProgressEventArgs(InstallerStrings.Description_Provider_Purging, location));
 
 					if (this.Library.Manager.ReportingLevel >= ReportingLevel.Verbose)
 					{
@@ -1846,7 +1845,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				System.Diagnostics.Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", System.DateTime.Now, exception.Message));
 			}
 
-			return this.Provider.FireLibraryProgress(new LibraryProgressEventArgs(exception));
+			return this.Provider.OnProgress(new LibraryProgressEventArgs(exception));
 		}
 
 		/// <summary>
@@ -1861,7 +1860,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				System.Diagnostics.Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", System.DateTime.Now, exception.Message));
 			}
 
-			return this.Provider.FireLibraryProgress(new LibraryProgressEventArgs(exception));
+			return this.Provider.OnProgress(new LibraryProgressEventArgs(exception));
 		}
 
 		/// <summary>Removes the content and directory of this publisher.</summary>
@@ -1892,7 +1891,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				System.Diagnostics.Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", System.DateTime.Now, exception.Message));
 			}
 
-			return this.Provider.FireLibraryProgress(new LibraryProgressEventArgs(exception));
+			return this.Provider.OnProgress(new LibraryProgressEventArgs(exception));
 		}
 
 		/// <summary>

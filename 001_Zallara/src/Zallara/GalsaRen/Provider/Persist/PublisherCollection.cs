@@ -5,7 +5,7 @@ using System.Collections;
 using Zallara.GalsaRen.Common.Collections;
 using Zallara.GalsaRen.Content;
 using Zallara.GalsaRen.Content.File;
-using Zallara.GalsaRen.Provider.Tracing;
+using static Zallara.GalsaRen.Provider.Tracing;
 using System.IO;
 using Zallara.GalsaRen.Common;
 using Zallara.GalsaRen.Dom;

@@ -564,7 +564,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 			Manager.RetryableStep activityAction = delegate ()
 				{
-					this.Provider.OnLibraryPreparing(
+					this.Provider.OnPrepareProgress(
 						new LibraryProgressEventArgs (InstallerStrings.Description_Provider_Preparing, new object[] { this.resolvedLocation }));
 
 					#region Trace
@@ -599,7 +599,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 					#endregion
 
-					return this.Provider.OnLibraryPreparing(new LibraryProgressEventArgs(ex));
+					return this.Provider.OnPrepareProgress(new LibraryProgressEventArgs(ex));
 				};
 
 			bool result = this.Manager.RunWithRetry(activityAction, errorAction);
@@ -971,7 +971,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				// previous file in place.
 				if (!string.IsNullOrEmpty(list.Content))
 				{
-					SafeIO.WriteAllText(Path.Combine(this.resolvedLocation, this.ResolvedPublisherListFileName), list.Content, this.Provider.Encoding);
+					SafeIO.WriteAllText(Path.Combine(this.resolvedLocation, this.ResolvedPublisherListFileName), list.Content, this.Provider.UseUnicodeListings ? Encoding.UTF8 : this.Provider.Encoding);
 				}
 				else
 				{
@@ -1192,18 +1192,18 @@ namespace Zallara.GalsaRen.Provider.Persist
 		{
 			// Without a manager, the library is never disabled and the setter does nothing. The
 			// setter only acts when the state actually changes.
-			get { return this.manager != null ? this.manager.Libraries.IsInAnyExcludeList(this.location) : false; }
+			get { return this.manager != null ? this.manager.Libraries.IsDisabled(this.location) : false; }
 			set
 			{
-				if (this.manager != null && this.manager.Libraries.IsInAnyExcludeList(this.location) != value)
+				if (this.manager != null && this.manager.Libraries.IsDisabled(this.location) != value)
 				{
 					if (value)
 					{
-						this.manager.Libraries.ExcludePermanently(this.location);
+						this.manager.Libraries.Disable(this.location);
 					}
 					else
 					{
-						this.manager.Libraries.RemoveFromPermanentExcludeList(this.location);
+						this.manager.Libraries.Enable(this.location);
 					}
 				}
 			}
@@ -1242,12 +1242,12 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 		public void IncreasePriority()
 		{
-			this.manager.Libraries.IncreasePriority(this.location);
+			this.manager.Libraries.MoveUp(this.location);
 		}
 
 		public void DecreasePriority()
 		{
-			this.manager.Libraries.DecreasePriority(this.location);
+			this.manager.Libraries.MoveDown(this.location);
 		}
 
 		public void Remove()

@@ -27,8 +27,9 @@ namespace Zallara.Windows.Shell.Utility
         {
             this.control = control;
             // Reading Handle creates the window if it does not exist yet. Repainting stays off
-            // until Unlock or Dispose runs.
-            SendMessage(control.Handle, WM_SETREDRAW, 0, 0);
+            // until Unlock or Dispose runs. user32 exists on Windows only; elsewhere nothing is locked.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                SendMessage(control.Handle, WM_SETREDRAW, 0, 0);
         }
 
         /// <summary>
@@ -50,7 +51,7 @@ namespace Zallara.Windows.Shell.Utility
             if (control != null)
             {
                 // A disposed control has no handle to message, so only the reference is dropped.
-                if (!control.IsDisposed)
+                if (!control.IsDisposed && Environment.OSVersion.Platform == PlatformID.Win32NT)
                     SendMessage(control.Handle, WM_SETREDRAW, 1, 0);
                 control = null;
             }
