@@ -47,7 +47,8 @@ namespace ProviderExample
                 library.SetAttribute("value", Path.GetFullPath(folder));
                 libraries.AppendChild(library);
             }
-            string notes = Path.Combine(Path.GetTempPath(), "ProviderExample-notes");
+            // PROVIDER_NOTES names the folder holding private/ and public/ notes.
+            string notes = Environment.GetEnvironmentVariable("PROVIDER_NOTES") ?? Path.Combine(Path.GetTempPath(), "ProviderExample-notes");
             return new FileProvider(libraries, Encoding.GetEncoding(1252), "en",
                 Path.Combine(notes, "private"), Path.Combine(notes, "public"));
         }

@@ -159,16 +159,16 @@ namespace AttributeReaders {
                 info.DataSize = imageData.Length;
             }
 
+            // The bitmap is locked once and filled row by row: under Mono (libgdiplus) locking one
+            // row at a time of an indexed bitmap writes the rows to the wrong places.
+            BitmapData bits = bitmapData.LockBits(
+                new Rectangle(0, 0, info.Width, info.Height),
+                ImageLockMode.WriteOnly,
+                bitmapData.PixelFormat);
             for (int i = 0; i < info.Height; i++) {
-                BitmapData bits = bitmapData.LockBits(
-                    new Rectangle(0, i, info.Width, 1),
-                    ImageLockMode.WriteOnly,
-                    bitmapData.PixelFormat);
-
-                Marshal.Copy(imageData, (i * info.RasterBytesPerLine), bits.Scan0, Math.Min(info.RasterBytesPerLine, bits.Stride));
-
-                bitmapData.UnlockBits(bits);
+                Marshal.Copy(imageData, (i * info.RasterBytesPerLine), IntPtr.Add(bits.Scan0, i * bits.Stride), Math.Min(info.RasterBytesPerLine, bits.Stride));
             }
+            bitmapData.UnlockBits(bits);
 
             if (info.RasterDataFormat == ScanDirection.BottomToTop) {
                 bitmapData.RotateFlip(RotateFlipType.Rotate180FlipX);

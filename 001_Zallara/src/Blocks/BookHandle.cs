@@ -24,7 +24,7 @@ namespace Blocks
     /// book.cat index) once, in the constructor, and then opens its pages, pictures, search
     /// field maps and notes paths from it.
     /// </summary>
-    internal class BookHandle : ResourceBase, IBookReader, IDomReader
+    internal class BookHandle : ResourceBase, IBookDetailReader, IDomReader
     {
         /// <summary>
         /// Ids of the string tables; written as the chunk id in front of each table.

@@ -95,6 +95,9 @@ namespace EmbeddedData
 
             get
             {
+                // A blank stamp reads as zeros and has no date; it gives MinValue rather than throwing.
+                if (year == 0 || month == 0 || day == 0)
+                    return DateTime.MinValue;
                 // The header holds no time zone, so the value is taken as local time.
                 return new DateTime(year, month, day, hour, minute, second, DateTimeKind.Local);
             }

@@ -482,7 +482,8 @@ namespace FileAccessChecks
 					throw _exception;
 				}
 
-                if (Thread.CurrentThread.IsBackground == false)
+                // Only a UI thread has messages to pump (Mono's DoEvents needs a display; a console host has none).
+                if (Thread.CurrentThread.IsBackground == false && SynchronizationContext.Current is WindowsFormsSynchronizationContext)
 				{
 					// Yield the CPU to continue making progress
 					Application.DoEvents();

@@ -477,12 +477,13 @@ namespace Headers
                 while (index < content.Length)
                 {
                     int endOfLine = content.IndexOf(Environment.NewLine, index, StringComparison.OrdinalIgnoreCase);
-                    if (endOfLine > 0)
+                    if (endOfLine < 0)
                     {
-                        retVal++;
+                        break;
                     }
 
-                    index += endOfLine + Environment.NewLine.Length;
+                    retVal++;
+                    index = endOfLine + Environment.NewLine.Length;
                 }
             }
 

@@ -168,7 +168,10 @@ namespace ErrorDialogs
             {
                 // A zero size lifts the maximum size limit, so the expanded dialog can be resized
                 // freely.
+                // Mono lowers MinimumSize to the new maximum; the collapsed height needs it kept.
+                Size minimumSize = MinimumSize;
                 MaximumSize = new Size(0, 0);
+                MinimumSize = minimumSize;
                 // The arrow in the button text points toward the next action; the resource text
                 // must contain ">>" for the swap to work.
                 _details.Text = _details.Text.Replace(">>", "<<");
@@ -441,9 +444,13 @@ namespace ErrorDialogs
                 // The first Report argument is the text form of this assembly's strong-name public
                 // key.
                 StrongNamePublicKeyBlob assemblyKey = new StrongNamePublicKeyBlob(GetType().Assembly.GetName().GetPublicKey());
+                Exception failure = null;
                 worker = new Thread((ThreadStart)delegate
                 {
-                    Report(assemblyKey.ToString(), details, comments);
+                    // A failed call is handed back to the UI thread, which shows it; left on the
+                    // worker it would end the process.
+                    try { Report(assemblyKey.ToString(), details, comments); }
+                    catch (Exception error) { failure = error; }
                 });
                 worker.Start();
                 bool completed = false;
@@ -457,6 +464,10 @@ namespace ErrorDialogs
                     {
                         Application.DoEvents();
                     }
+                }
+                if (failure != null)
+                {
+                    throw failure;
                 }
                 return completed;
             }

@@ -77,6 +77,17 @@ namespace Zallara.GalsaRen.Dom
             BookDescriptionTranslations = reader.BookDescriptionTranslations;
             CategoryCodes = Copy.List(reader.CategoryCodes);
             ReaderVersion = reader.ReaderVersion;
+            IBookDetailReader detail = reader as IBookDetailReader;
+            if (detail != null)
+            {
+                Pages = Copy.List(detail.Pages);
+                Layouts = Copy.List(detail.Layouts);
+                OptionDefinitions = Copy.List(detail.OptionDefinitions);
+                Filters = Copy.List(detail.Filters);
+                SearchSets = Copy.List(detail.SearchSets);
+                Fields = Copy.List(detail.Fields);
+                Attributes = Copy.List(detail.Attributes);
+            }
         }
 
         public string PublisherCode { get; private set; }
@@ -86,6 +97,14 @@ namespace Zallara.GalsaRen.Dom
         public TranslationCollection BookDescriptionTranslations { get; private set; }
         public IList<string> CategoryCodes { get; private set; }
         public string ReaderVersion { get; private set; }
+        /// <summary>The catalogue, when the reader is an IBookDetailReader (else null).</summary>
+        public IList<Page> Pages { get; private set; }
+        public IList<Zallara.GalsaRen.Dom.Layouts.Layout> Layouts { get; private set; }
+        public IList<OptionDefinition> OptionDefinitions { get; private set; }
+        public IList<Filter> Filters { get; private set; }
+        public IList<SearchSet> SearchSets { get; private set; }
+        public IList<Field> Fields { get; private set; }
+        public IList<Zallara.GalsaRen.Dom.Attributes.Attribute> Attributes { get; private set; }
     }
 
     [Serializable]

@@ -53,6 +53,18 @@ namespace Zallara.GalsaRen.Dom.Reader
         string ReaderVersion { get; }
     }
 
+    /// <summary>A book reader that also offers the book's catalogue: pages, layouts, filters, search sets.</summary>
+    public interface IBookDetailReader : IBookReader
+    {
+        IEnumerable<Page> Pages { get; }
+        IEnumerable<Zallara.GalsaRen.Dom.Layouts.Layout> Layouts { get; }
+        IEnumerable<OptionDefinition> OptionDefinitions { get; }
+        IEnumerable<Filter> Filters { get; }
+        IEnumerable<SearchSet> SearchSets { get; }
+        IEnumerable<Field> Fields { get; }
+        IEnumerable<Zallara.GalsaRen.Dom.Attributes.Attribute> Attributes { get; }
+    }
+
     public interface IPageReader : IDomReader
     {
         string Reference { get; }

@@ -311,8 +311,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 			if (Library.SyncType == SyncType.None)
 				success = true;
-			
-			if (!Library.IsValidSyncLocation)
+			else if (!Library.IsValidSyncLocation)
 			{
 				success = false;
 				if (Library.Manager.ReportingLevel >= ReportingLevel.Summary)

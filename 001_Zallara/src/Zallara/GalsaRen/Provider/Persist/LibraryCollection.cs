@@ -433,6 +433,8 @@ namespace Zallara.GalsaRen.Provider.Persist
                     // The index is found case-insensitively, matching the dictionary key just
                     // removed.
                     orderedLocations.RemoveAt(orderedLocations.FindIndex(delegate(string loc) { return String.Equals(loc, location, StringComparison.OrdinalIgnoreCase); }));
+                    // As Clear does, so a location added again starts enabled.
+                    disabledLibraries.Remove(location);
                     return true;
                 }
                 return false;

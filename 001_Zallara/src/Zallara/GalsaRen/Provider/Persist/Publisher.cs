@@ -337,7 +337,10 @@ namespace Zallara.GalsaRen.Provider.Persist
 					{
 						string manFilePath = SafeIO.Combine(location, DefinitionFileName);
 
-						Csv file = new Csv(SafeIO.ReadAllText(manFilePath, this.Provider.Encoding), true);
+						// Decoded in the code page its CODEPAGE record names, as CreateManDef does.
+						byte[] manFileContent = SafeIO.ReadAllBytes(manFilePath);
+						this.DetermineCodePage(manFileContent);
+						Csv file = new Csv((this.codePage ?? this.Provider.Encoding).GetString(manFileContent), true);
 
 						while (file.More)
 						{
@@ -489,7 +492,8 @@ namespace Zallara.GalsaRen.Provider.Persist
 			if (result)
 			{
 				Csv manDefFile = this.GenerateManDef();
-				result = this.GeneratePublisherFile(manDefFile.Content, DefinitionFileName, "definition", this.Provider.Encoding);
+				// Written in the code page its CODEPAGE record names, which is how CreateManDef reads it back.
+				result = this.GeneratePublisherFile(manDefFile.Content, DefinitionFileName, "definition", this.codePage ?? this.Provider.Encoding);
 
 				if (result)
 				{
@@ -1145,7 +1149,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				foreach (string localBook in lostBooks)
 				{
 					string localBookName = Path.GetFileName(localBook);
-					DateTime lastChanged = library.GetBookVerifiedByCode(publisherCode, localBookName);
+					DateTime lastChanged = library.GetBookCodeTime(publisherCode, localBookName);
 
 					if (lastChanged == DateTime.MinValue)
 					{

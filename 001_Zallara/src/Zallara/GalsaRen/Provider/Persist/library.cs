@@ -468,6 +468,12 @@ namespace Zallara.GalsaRen.Provider.Persist
 			}
 		}
 
+		/// <summary>The book's time in the synced list, which SetBookVerifiedByCode stamps.</summary>
+		internal DateTime GetBookCodeTime(string publisher, string book)
+		{
+			return this.libraryCache.GetLastModifiedTimeUtc(publisher, book, DateTime.MinValue);
+		}
+
 		internal void ClearBookVerified(Book book)
 		{
 			this.libraryCache.RemoveEntries(book.PublisherCode, book.BookCode);
