@@ -830,15 +830,17 @@ namespace Zallara.Windows.Shell
                 }
                 else
                 {
-                    // Split layouts assume one tab group was created per panel node, in document
-                    // order. A hidden panel creates no group, so the group indexes can then fall
-                    // out of step with the nodes.
+                    // Split layouts create one tab group per visible panel node, in document
+                    // order; a hidden panel creates no group and is skipped.
+                    int groupIndex = 0;
                     for (int index = 0; index < nodes.Count; index++)
                     {
+                        if (!Parse.ToBoolean((nodes[index] as XmlElement).GetAttribute("visible"), true))
+                            continue;
                         // Only restore the size of the group
                         int size = Parse.ToInt(
                           (nodes[index] as XmlElement).GetAttribute("size"), 0);
-                        _mdiManager.TabGroups[index].Extent = size;
+                        _mdiManager.TabGroups[groupIndex++].Extent = size;
                     }
                 }
             }
@@ -1515,8 +1517,8 @@ namespace Zallara.Windows.Shell
                             XmlElement property = xml.OwnerDocument.ImportNode(node, true) as XmlElement;
                             // The stored layout decides which properties are saved. Each value is
                             // re-read from the control, and an unknown property is written with an
-                            // empty value.
-                            property.SetAttribute("value", (info == null) ? string.Empty : info.GetValue(control, null).ToString());
+                            // empty value, and so is a null value.
+                            property.SetAttribute("value", (info == null) ? string.Empty : Convert.ToString(info.GetValue(control, null)));
                             xml.AppendChild(property);
                         }
                     }

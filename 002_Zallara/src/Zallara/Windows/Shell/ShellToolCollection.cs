@@ -425,6 +425,7 @@ namespace Zallara.Windows.Shell
                             tool.Title = title;
                             tool.Tooltip = tooltip;
                             tool.Image = image;
+                            tool.Handler = handler;
                             Tool t = tool as Tool;
                             t.ClearAction = Tool.ToolClearAction.Destroy;
                         }

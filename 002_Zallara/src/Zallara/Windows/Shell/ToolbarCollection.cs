@@ -202,6 +202,8 @@ namespace Zallara.Windows.Shell
                 // The wrapper appears through SyncMap, triggered by the manager's change event.
                 theResult = this[name];
             }
+            // An existing (e.g. hidden) toolbar is shown too.
+            theResult.Show();
             //
             return theResult;
         }
@@ -450,7 +452,7 @@ namespace Zallara.Windows.Shell
                         }
                     }
                     //
-                    if (theTool is TextBoxTool)
+                    if (theTool is TextBoxTool || theTool is ComboBoxTool)
                     {
                         if (toolDesciption.HasAttribute("width"))
                         {

@@ -84,6 +84,7 @@ namespace Zallara.Windows.Shell.Utility
 								break;
 							}
 						}
+						catch (TargetInvocationException e) { exception = e; }
 						catch (ArgumentException e) { exception = e; }
 						catch (MissingMethodException e) { exception = e; }
 
@@ -98,10 +99,9 @@ namespace Zallara.Windows.Shell.Utility
 					// load a new assembly and create an instance
 					try
 					{
-						// This branch does not catch TargetInvocationException, so a throwing
-						// constructor escapes even when throwOnError is false.
 						instance = AppDomain.CurrentDomain.CreateInstanceAndUnwrap(assemblyName, fullName, false, BindingFlags.CreateInstance, null, constructorParameters, null, null, null);
 					}
+					catch (TargetInvocationException e) { exception = e; }
 					catch (ArgumentException e) { exception = e; }
 					catch (MissingMethodException e) { exception = e; }
 					catch (System.TypeLoadException e) { exception = e; }
