@@ -510,6 +510,9 @@ namespace Infragistics.Win.UltraWinToolbars
                     ReleaseItems(dropDown.DropDownItems);
                 items.Remove(item);
                 target.Remove(item);
+                // Own edit fields are disposed now: Mono's finalizer of one crashes at exit.
+                if (item is ToolStripComboBox || item is ToolStripTextBox)
+                    item.Dispose();
             }
         }
 
@@ -847,7 +850,7 @@ namespace Infragistics.Win.UltraWinToolbars
             {
                 if (!item.Available)
                     continue;
-                Size size = item.GetPreferredSize(Size.Empty);
+                Size size = item.AutoSize ? item.GetPreferredSize(Size.Empty) : item.Size;
                 length += (Horizontal ? size.Width : size.Height) + item.Margin.Horizontal;
                 depth = Math.Max(depth, (Horizontal ? size.Height : size.Width) + item.Margin.Vertical);
             }

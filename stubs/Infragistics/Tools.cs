@@ -770,7 +770,9 @@ namespace Infragistics.Win.UltraWinToolbars
 
         internal override ToolStripItem CreateItem(ItemPlace place)
         {
-            ToolStripTextBox item = new ToolStripTextBox();
+            // Mono sizes a text box to its text; a fixed width like a real toolbar's edit field.
+            ToolStripTextBox item = new ToolStripTextBox { AutoSize = false, Width = 100 };
+            item.TextBox.SizeChanged += delegate { item.TextBox.MinimumSize = new Size(item.Width, 0); };
             item.TextChanged += delegate { Text = item.Text; };
             return item;
         }

@@ -173,9 +173,12 @@ namespace Zallara.Tests.Shell.Layouts
         {
             using (TempFolder folder = new TempFolder())
             using (ShellForm form = NewShell(folder))
+            using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(8, 8))
+            using (System.IO.MemoryStream png = new System.IO.MemoryStream())
             {
+                bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
                 form.LayoutXml = Xml(
-                    "<layout uselargeimagesontoolbar='True'><tools><tool name='A' title='A'/><tool name='B' title='B'/></tools><toolbars>" +
+                    "<layout uselargeimagesontoolbar='True'><tools><tool name='A' title='A'/><tool name='B' title='B' image='" + Convert.ToBase64String(png.ToArray()) + "'/></tools><toolbars>" +
                     "<toolbar name='Side' title='Side' dockstyle='Left' line='0'><tools><tool name='A' customizedtitle='AA'/><tool name='B' break='True'/></tools></toolbar>" +
                     "<toolbar name='Off' title='Off' visible='False'><tools><tool name='A'/></tools></toolbar>" +
                     "</toolbars></layout>");
@@ -188,6 +191,7 @@ namespace Zallara.Tests.Shell.Layouts
                 Assert.Equal(new[] { "AA", "", "B" }, strip.Items.Cast<ToolStripItem>().Select(i => i is ToolStripSeparator ? "" : i.Text));
                 Assert.True(form.UseLargeToolbarToolImages);
                 Assert.True(strip.ImageScalingSize.Width > 16);
+                Assert.NotNull(strip.Items[2].Image);
 
                 Assert.False(form.Toolbars["Off"].Visible);
                 form.Toolbars.Show("Off");
@@ -282,11 +286,12 @@ namespace Zallara.Tests.Shell.Layouts
                 foreach (ShellForm shell in new[] { form, copy })
                 {
                     shell.Tools.AddToolComboBox("Pick", "Try", "Pick", false, "a", "b");
+                    shell.Tools.AddToolTextBox("Note", "Try", "Note", "");
                 }
                 form.LayoutXml = Xml(
                     "<layout><tools><tool type='tool' name='Go' title='Go' handler='" + Ns + "Handlers.Static'/>" +
                     "<tool type='toolcheck' name='Opt' title='Opt' group='g' checked='True'/><tool type='toolparent' name='More' title='More'/></tools>" +
-                    "<toolbars><toolbar name='Bar' title='Bar' dockstyle='Bottom' line='1'><tools><tool name='Go'/><tool name='Pick' width='140'/>" +
+                    "<toolbars><toolbar name='Bar' title='Bar' dockstyle='Bottom' line='1'><tools><tool name='Go'/><tool name='Pick' width='140'/><tool name='Note' width='130'/>" +
                     "<tool name='More'><tools><tool name='Opt'/></tools></tool></tools></toolbar></toolbars>" +
                     "<panels><panel control='" + Ns + "TryPanel, Zallara.Tests' dockstyle='Left' size='100' title='P'><property name='Caption' value='kept'/></panel>" +
                     "<panel control='" + Ns + "TryPanel, Zallara.Tests' dockstyle='Right' size='90' title='Q'><property name='Caption'/></panel></panels></layout>");
@@ -297,9 +302,10 @@ namespace Zallara.Tests.Shell.Layouts
                 Application.DoEvents();
 
                 Assert.Equal(Names(form.Toolbars["Bar"]), Names(copy.Toolbars["Bar"]));
-                Assert.Equal(new[] { "Go", "Pick", "More" }, Names(copy.Toolbars["Bar"]));
+                Assert.Equal(new[] { "Go", "Pick", "Note", "More" }, Names(copy.Toolbars["Bar"]));
                 Assert.Equal(DockStyle.Bottom, copy.Toolbars["Bar"].DockStyle);
                 Assert.Equal(140, Strip(copy, "Bar").Items.OfType<ToolStripComboBox>().Single().Width);
+                Assert.Equal(130, Strip(copy, "Bar").Items.OfType<ToolStripTextBox>().Single().Width);
                 Assert.True(((IToolCheck)copy.Tools["Opt"]).Checked);
                 Handlers.LastForm = null;
                 Item(Strip(copy, "Bar"), "Go").PerformClick();

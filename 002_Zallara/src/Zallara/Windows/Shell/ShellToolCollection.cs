@@ -427,6 +427,8 @@ namespace Zallara.Windows.Shell
                             tool.Image = image;
                             tool.Handler = handler;
                             Tool t = tool as Tool;
+                            // The wrapper made the image-less tool text-only; an image shows as for AddToolButton.
+                            if (image != null) t.UltraTool.SharedProps.DisplayStyle = ToolDisplayStyle.Default;
                             t.ClearAction = Tool.ToolClearAction.Destroy;
                         }
                     }
