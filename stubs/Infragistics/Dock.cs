@@ -1179,6 +1179,8 @@ namespace Infragistics.Win.UltraWinDock
                     DockableControlPane target = pane;
                     ToolStripButton button = new ToolStripButton(pane.Text);
                     button.TextDirection = vertical ? ToolStripTextDirection.Vertical90 : ToolStripTextDirection.Horizontal;
+                    if (vertical)
+                        SetTurnedCaption(button, area.Strip);
                     button.Click += delegate { ToggleFlyout(target, area); };
                     area.Strip.Items.Add(button);
                 }
@@ -1188,6 +1190,20 @@ namespace Infragistics.Win.UltraWinDock
                 else
                     area.Height = thickness;
             }
+        }
+
+        /// <summary>Mono's ToolStrip draws no vertical text, so a side tab shows its caption as a turned image.</summary>
+        private static void SetTurnedCaption(ToolStripButton button, ToolStrip strip)
+        {
+            Size size = TextRenderer.MeasureText(button.Text, strip.Font);
+            Bitmap image = new Bitmap(size.Width + 8, size.Height);
+            using (Graphics g = Graphics.FromImage(image))
+            using (Brush brush = new SolidBrush(strip.ForeColor))
+                g.DrawString(button.Text, strip.Font, brush, 4, 0);
+            image.RotateFlip(RotateFlipType.Rotate90FlipNone);
+            button.Image = image;
+            button.ImageScaling = ToolStripItemImageScaling.None;
+            button.DisplayStyle = ToolStripItemDisplayStyle.Image;
         }
 
         private void ToggleFlyout(DockableControlPane pane, UnpinnedTabArea area)

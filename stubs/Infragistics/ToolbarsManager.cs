@@ -570,7 +570,8 @@ namespace Infragistics.Win.UltraWinToolbars
                 strip = (ToolStrip)Activator.CreateInstance(kind);
                 strip.Tag = toolbar;
                 strip.AutoSize = false;
-                strip.ShowItemToolTips = true;
+                // No tips on the menu bar (as MenuStrip): under Mono a tip over an open menu takes the click.
+                strip.ShowItemToolTips = kind != typeof(MenuStrip);
                 strip.Text = toolbar.Text;
                 strip.MouseUp += StripMouseUp;
                 toolbar.strip = strip;

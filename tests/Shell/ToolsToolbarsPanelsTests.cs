@@ -232,6 +232,7 @@ namespace Zallara.Tests.Shell.Layouts
                     Control placeholder = form.Panels.Single(p => p.Control.GetType().Name == "MissingControlPanel" && Ui.All(p.Control).Any(c => c.Text.Contains(missing))).Control;
                     Assert.True(placeholder.Visible);
                 }
+                Assert.Equal("Gone", ((XmlElement)form.LayoutXml.SelectSingleNode("panels/panel[@control='Nowhere.Panel, Nowhere']")).GetAttribute("title"));
 
                 built.Float();
                 Assert.Equal(DockStyle.None, built.DockStyle);

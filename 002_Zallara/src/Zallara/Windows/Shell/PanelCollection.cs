@@ -1095,8 +1095,7 @@ namespace Zallara.Windows.Shell
                 {
                     panel.SetAttribute("visible", bool.FalseString);
                 }
-                if (!(controlPane.Control is MissingControlPanel) &&
-                  !(controlPane.Control is IPanelControl) &&
+                if (!(controlPane.Control is IPanelControl) &&
                   !(controlPane.Control is Form))
                 {
                     if (controlPane.Text.Length > 0)
@@ -1260,8 +1259,7 @@ namespace Zallara.Windows.Shell
                     DockableControlPane pane = (DockableControlPane)mdiChild.Pane;
 
                     xml.SetAttribute("control", FormatPath(pane.Control));
-                    if (!(pane.Control is MissingControlPanel) &&
-                      !(pane.Control is IPanelControl) &&
+                    if (!(pane.Control is IPanelControl) &&
                       !(pane.Control is Form))
                     {
                         if (pane.Text.Length > 0)
