@@ -29,8 +29,6 @@ namespace Zallara.GalsaRen.Exceptions
     [Serializable]
     public class IOException : BaseException
     {
-        public IOException() { }
-        public IOException(string message) : base(message) { }
         public IOException(string message, Exception innerException) : base(message, innerException) { }
         protected IOException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
@@ -38,7 +36,6 @@ namespace Zallara.GalsaRen.Exceptions
     [Serializable]
     public class BookReadException : BaseException
     {
-        public BookReadException() { }
         public BookReadException(string message) : base(message) { }
         public BookReadException(string message, Exception innerException) : base(message, innerException) { }
         public BookReadException(string message, params object[] args) : base(message, args) { }

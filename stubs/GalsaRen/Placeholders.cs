@@ -2,20 +2,20 @@
 // (Zallara.GalsaRen.Api, .ProviderApi, .DomPersist, .Provider.Api): each only has to exist.
 namespace Zallara.GalsaRen.Api
 {
-    internal static class Placeholder { }
+    public static class Placeholder { }
 }
 
 namespace Zallara.GalsaRen.ProviderApi
 {
-    internal static class Placeholder { }
+    public static class Placeholder { }
 }
 
 namespace Zallara.GalsaRen.DomPersist
 {
-    internal static class Placeholder { }
+    public static class Placeholder { }
 }
 
 namespace Zallara.GalsaRen.Provider.Api
 {
-    internal static class Placeholder { }
+    public static class Placeholder { }
 }

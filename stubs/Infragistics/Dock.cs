@@ -20,13 +20,13 @@ namespace Infragistics.Win.UltraWinDock
     public enum DockedSide { Top, Bottom, Left, Right }
     public enum ChildPaneStyle { VerticalSplit, HorizontalSplit, TabGroup }
     public enum DockAreaLayoutStyle { Docking, FillContainer }
-    public enum CloseButtonBehavior { Default, CloseActiveTab, HideActiveTab, CloseGroup }
-    [Flags] public enum DragWindowStyle { Default = 0, Standard = 1, Layered = 2, ControlCell = 4, Transparent = 8 }
-    public enum AnimationSpeed { Slow, Medium, Fast, Faster }
-    public enum WindowStyle { Default, VisualStudio, Office2003, Office2007, VisualStudio2005 }
-    public enum PaneDoubleClickAction { Default, None, ToggleDockedState }
+    public enum CloseButtonBehavior { Default, HideActiveTab }
+    [Flags] public enum DragWindowStyle { Default = 0, ControlCell = 4, Transparent = 8 }
+    public enum AnimationSpeed { Slow, Fast, Faster }
+    public enum WindowStyle { Default, Office2003, Office2007 }
+    public enum PaneDoubleClickAction { Default, None }
 
-    public enum PropertyIds { IsMdiChild, Pinned, DockedState, Parent, ChildPaneStyle, Panes, Location, Text, Size, Control, Closed }
+    public enum PropertyIds { IsMdiChild, Pinned, DockedState, Parent, ChildPaneStyle, Panes, Location, Text, Size, Control }
 
     /// <summary>Built-in strings of the dock manager (context menu and button tool tips).</summary>
     public static class Resources
@@ -568,9 +568,6 @@ namespace Infragistics.Win.UltraWinDock
         {
             this.manager = manager;
         }
-
-        public int Count { get { return areas.Count; } }
-        public DockAreaPane this[int index] { get { return areas[index]; } }
 
         public DockAreaPane Add(DockedLocation location)
         {

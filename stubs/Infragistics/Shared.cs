@@ -10,40 +10,28 @@ namespace Infragistics.Shared
     /// <summary>Handler for a change of a sub-object's property.</summary>
     public delegate void SubObjectPropChangeEventHandler(PropChangeInfo propChange);
 
-    /// <summary>Describes one property change; Trigger holds the change that caused it, if any.</summary>
+    /// <summary>Describes one property change.</summary>
     public class PropChangeInfo
     {
-        public PropChangeInfo(object source, object propId, PropChangeInfo trigger)
+        public PropChangeInfo(object propId)
         {
-            Source = source;
             PropId = propId;
-            Trigger = trigger;
         }
 
-        public object Source { get; private set; }
         public object PropId { get; private set; }
-        public PropChangeInfo Trigger { get; private set; }
 
-        /// <summary>Finds the change with the given id in this change or its triggers.</summary>
+        /// <summary>The change if it has the given id, else null.</summary>
         public PropChange FindPropId(object propId)
         {
-            for (PropChangeInfo info = this; info != null; info = info.Trigger)
-                if (Equals(info.PropId, propId))
-                    return new PropChange(info.Source, info.PropId);
-            return null;
+            return Equals(PropId, propId) ? new PropChange() : null;
         }
 
         /// <summary>One found change.</summary>
         public sealed class PropChange
         {
-            internal PropChange(object source, object propId)
+            internal PropChange()
             {
-                Source = source;
-                PropId = propId;
             }
-
-            public object Source { get; private set; }
-            public object PropId { get; private set; }
         }
     }
 
@@ -54,11 +42,11 @@ namespace Infragistics.Shared
 
         public object Tag { get; set; }
 
-        protected internal void NotifyPropChange(object propId, PropChangeInfo trigger = null)
+        protected internal void NotifyPropChange(object propId)
         {
             SubObjectPropChangeEventHandler handler = SubObjectPropChanged;
             if (handler != null)
-                handler(new PropChangeInfo(this, propId, trigger));
+                handler(new PropChangeInfo(propId));
         }
     }
 
@@ -96,11 +84,11 @@ namespace Infragistics.Win
 {
     public enum DefaultableBoolean { Default, True, False }
 
-    public enum HAlign { Default, Left, Center, Right }
+    public enum HAlign { Default, Left }
 
     public enum DropDownStyle { Default, DropDown, DropDownList }
 
-    public enum UIElementBorderStyle { Default, None, Solid, Inset, Raised, RaisedSoft }
+    public enum UIElementBorderStyle { Default, RaisedSoft }
 
     internal static class Defaultable
     {
@@ -171,7 +159,6 @@ namespace Infragistics.Win
         public string DisplayText
         {
             get { return displayText ?? (DataValue == null ? string.Empty : DataValue.ToString()); }
-            set { displayText = value; }
         }
 
         public override string ToString()
@@ -266,5 +253,5 @@ namespace Infragistics.Win
 
 namespace Infragistics.Win.UltraWinTabs
 {
-    public enum TabStyle { Default, Flat, PropertyPage, VisualStudio, VisualStudio2005, Office2007Ribbon }
+    public enum TabStyle { Default, VisualStudio2005 }
 }

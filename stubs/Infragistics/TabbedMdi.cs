@@ -14,9 +14,9 @@ using Infragistics.Win;
 namespace Infragistics.Win.UltraWinTabbedMdi
 {
     public enum RelativePosition { Before, After }
-    public enum MdiClientBorderStyle { Default, None, Single, Inset, Solid }
-    public enum ViewStyle { Standard, Excel, OutlookGroups, VisualStudio2005, Office2003, Office2007 }
-    public enum MdiTabDragStyle { Default, None, WithinGroup, WithinAndAcrossGroups }
+    public enum MdiClientBorderStyle { Default, Single }
+    public enum ViewStyle { Standard, Excel, OutlookGroups, VisualStudio2005 }
+    public enum MdiTabDragStyle { Default, None }
 
     public delegate void MdiTabGroupEventHandler(object sender, MdiTabGroupEventArgs e);
 

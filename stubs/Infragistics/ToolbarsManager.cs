@@ -37,21 +37,18 @@ namespace Infragistics.Win.UltraWinToolbars
 {
     public enum DockedPosition { Top, Left, Right, Bottom, Floating }
 
-    public enum ToolbarStyle { Default, Office2000, OfficeXP, WindowsXP, VisualStudio2005, Office2003, Office2007 }
+    public enum ToolbarStyle { Default, Office2000, WindowsXP, Office2003, Office2007 }
 
     public enum MenuAnimationStyle { None, Random, Unfold, Slide, Fade, SystemDefault }
 
-    public enum GrabHandleStyle { Default, None, Hidden, Standard, Office2000, VisualStudio2005 }
+    public enum GrabHandleStyle { Default, Hidden }
 
     [Flags]
     public enum RuntimeCustomizationOptions
     {
         None = 0,
         AllowCustomizeDialog = 1,
-        AllowToolbarHiding = 2,
-        AllowAltClickToolDragging = 4,
-        AllowLockToolbars = 8,
-        AllowImageEditing = 16
+        AllowLockToolbars = 8
     }
 
     /// <summary>Built-in strings of the toolbars (ids "LockToolbars", "Customize").</summary>
@@ -370,7 +367,7 @@ namespace Infragistics.Win.UltraWinToolbars
         private void OnPropertyChanged(PropertyIds id)
         {
             if (PropertyChanged != null)
-                PropertyChanged(this, new Infragistics.Win.PropertyChangedEventArgs(new PropChangeInfo(this, id, null)));
+                PropertyChanged(this, new Infragistics.Win.PropertyChangedEventArgs(new PropChangeInfo(id)));
         }
 
         public void BeginUpdate()

@@ -16,13 +16,13 @@ namespace Infragistics.Win.UltraWinToolbars
 
     public enum StateButtonMenuDisplayStyle { DisplayToolImage, Check }
 
-    public enum ToolbarEventIds { ToolClick, ToolValueChanged, BeforeToolDropdown }
+    public enum ToolbarEventIds { ToolClick }
 
     public enum PropertyIds
     {
         Text, IsFirstInGroup, Caption, Visible, Enabled, Image, Checked, Value, DisplayStyle, Tools, Toolbars,
         UseLargeImagesOnMenu, UseLargeImagesOnToolbar, LockToolbars, Style, ShowToolTips, ShowShortcutsInToolTips,
-        MenuAnimationStyle, FloatingToolbarFadeDelay, DockedPosition
+        MenuAnimationStyle, FloatingToolbarFadeDelay
     }
 
     public delegate void ToolClickEventHandler(object sender, ToolClickEventArgs e);
@@ -32,24 +32,15 @@ namespace Infragistics.Win.UltraWinToolbars
 
     public class ToolEventArgs : EventArgs
     {
-        public ToolEventArgs(ToolBase tool)
-        {
-            Tool = tool;
-        }
-
-        public ToolBase Tool { get; private set; }
     }
 
     public class ToolClickEventArgs : ToolEventArgs
     {
-        public ToolClickEventArgs(ToolBase tool) : base(tool)
-        {
-        }
     }
 
     public class BeforeToolDropdownEventArgs : ToolEventArgs
     {
-        public BeforeToolDropdownEventArgs(ToolBase tool, Control sourceControl) : base(tool)
+        public BeforeToolDropdownEventArgs(Control sourceControl)
         {
             SourceControl = sourceControl;
         }
@@ -318,11 +309,6 @@ namespace Infragistics.Win.UltraWinToolbars
             }
         }
 
-        internal void LinkRoot(ToolBase rootTool)
-        {
-            root = rootTool;
-        }
-
         internal ItemPlace PlaceOf()
         {
             UltraToolbar toolbar = OwningToolbar;
@@ -393,7 +379,7 @@ namespace Infragistics.Win.UltraWinToolbars
             UltraToolbarsManager manager = ToolbarsManager;
             if (manager != null && !manager.EventManager.IsEnabled(ToolbarEventIds.ToolClick))
                 return;
-            ToolClickEventArgs e = new ToolClickEventArgs(this);
+            ToolClickEventArgs e = new ToolClickEventArgs();
             ToolBase rootTool = RootResolved;
             if (rootTool != this)
                 OnToolClick(e);
@@ -592,7 +578,7 @@ namespace Infragistics.Win.UltraWinToolbars
         /// <summary>Raises BeforeToolDropdown on this tool and on its root tool.</summary>
         internal bool RaiseBeforeDropdown(Control source)
         {
-            BeforeToolDropdownEventArgs e = new BeforeToolDropdownEventArgs(this, source);
+            BeforeToolDropdownEventArgs e = new BeforeToolDropdownEventArgs(source);
             PopupMenuTool rootTool = RootResolved as PopupMenuTool;
             if (BeforeToolDropdown != null)
                 BeforeToolDropdown(this, e);
@@ -692,7 +678,7 @@ namespace Infragistics.Win.UltraWinToolbars
                 return;
             value = newValue;
             text = newText;
-            ToolEventArgs e = new ToolEventArgs(source);
+            ToolEventArgs e = new ToolEventArgs();
             if (source != this && ((ComboBoxTool)source).ToolValueChanged != null)
                 ((ComboBoxTool)source).ToolValueChanged(source, e);
             if (ToolValueChanged != null)
@@ -711,7 +697,7 @@ namespace Infragistics.Win.UltraWinToolbars
             item.TextUpdate += delegate { Text = item.Text; };
             item.DropDown += delegate
             {
-                BeforeToolDropdownEventArgs e = new BeforeToolDropdownEventArgs(this, null);
+                BeforeToolDropdownEventArgs e = new BeforeToolDropdownEventArgs(null);
                 if (BeforeToolDropdown != null)
                     BeforeToolDropdown(this, e);
                 if (Root != this && Root.BeforeToolDropdown != null)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Web;
 using System.Web.Caching;
 using AttributeReaders;
+using Zallara.GalsaRen.Api;
 
 namespace FileAccessChecks
 {

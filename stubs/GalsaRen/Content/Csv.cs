@@ -112,11 +112,6 @@ namespace Zallara.GalsaRen.Content.File
             set { Name = value; }
         }
 
-        public int Count
-        {
-            get { return _fields.Count; }
-        }
-
         /// <summary>The field after the name at index; null when absent.</summary>
         public string this[int index]
         {

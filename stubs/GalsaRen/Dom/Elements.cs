@@ -46,7 +46,6 @@ namespace Zallara.GalsaRen.Dom.EmbeddedObjects
     public interface IEmbeddedObject
     {
         string Name { get; }
-        string CName { get; }
     }
 
     [Serializable]

@@ -379,12 +379,6 @@ namespace Zallara.GalsaRen.Dom.Notes
             _canCreate[CreateKey(access, scope, bookCode)] = canCreate;
         }
 
-        public bool CanCreate(Access access, Scope scope, string bookCode)
-        {
-            bool result;
-            return _canCreate.TryGetValue(CreateKey(access, scope, bookCode), out result) && result;
-        }
-
         public IEnumerator<Note> GetEnumerator()
         {
             return _notes.GetEnumerator();

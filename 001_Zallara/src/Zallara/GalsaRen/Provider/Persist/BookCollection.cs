@@ -4,10 +4,12 @@ using System.IO;
 using System.Text.RegularExpressions;
 
 using FileAccessChecks;
+using Zallara.GalsaRen.Api;
 using Zallara.GalsaRen.Common.Collections;
 using Zallara.GalsaRen.Content;
 using Zallara.GalsaRen.Content.File;
 using Zallara.GalsaRen.Dom;
+using Zallara.GalsaRen.ProviderApi;
 using static Zallara.GalsaRen.Provider.Tracing;
 
 using Dom = Zallara.GalsaRen.Dom;

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 
+using Zallara.GalsaRen.Api;
 using Dom = Zallara.GalsaRen.Dom;
+using Zallara.GalsaRen.ProviderApi;
 using static Zallara.GalsaRen.Provider.Tracing;
 using Zallara.GalsaRen.Common.Collections;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Dom = Zallara.GalsaRen.Dom;
+using ProviderApi = Zallara.GalsaRen.ProviderApi;
 
 using Zallara.GalsaRen.Common.Collections;
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
+using Zallara.GalsaRen.Api;
+using Zallara.GalsaRen.ProviderApi;
 using Zallara.GalsaRen.Common.Collections;
 
 namespace Zallara.GalsaRen.Provider.Persist {

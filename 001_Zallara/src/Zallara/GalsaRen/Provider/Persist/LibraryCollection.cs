@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Zallara.GalsaRen.Api;
 using Zallara.GalsaRen.Dom;
+using Zallara.GalsaRen.DomPersist;
 using System.Xml;
 
 namespace Zallara.GalsaRen.Provider.Persist

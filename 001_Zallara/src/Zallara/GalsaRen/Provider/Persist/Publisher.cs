@@ -10,6 +10,7 @@ using Zallara.GalsaRen.Exceptions;
 using Zallara.GalsaRen.Common;
 using Zallara.GalsaRen.Common.Collections;
 using Zallara.GalsaRen.Provider;
+using Zallara.GalsaRen.Provider.Api;
 using Zallara.GalsaRen.Provider.Persist;
 using Catalogue.Publishing;
 using FileAccessChecks;
