@@ -21,7 +21,8 @@ namespace ProviderExample
             switch (verb)
             {
                 case "librarylist":
-                    // librarylist add|remove|enable|disable|up|down FOLDER ...: prints the list as the host saves it.
+                    // librarylist add|remove|enable|disable|up|down FOLDER ...: prints the list as the host saves it
+                    // (and writes it back to the list file the libraries were read from, if any).
                     for (int i = 0; i + 1 < arguments.Length; i += 2)
                     {
                         string location = Path.GetFullPath(arguments[i + 1]);
@@ -30,7 +31,7 @@ namespace ProviderExample
                             manager.Libraries.Add(location);
                             continue;
                         }
-                        IPersistLibrary library = manager.Libraries[location];
+                        IPersistLibrary library = Found(manager.Libraries[location], "library " + location);
                         switch (arguments[i])
                         {
                             case "remove": library.Remove(); break;
@@ -42,6 +43,8 @@ namespace ProviderExample
                     }
                     provider.SaveLibraries(manager);
                     Console.WriteLine(provider.Libraries.OuterXml);
+                    if (_listFile != null)
+                        File.WriteAllText(_listFile, provider.Libraries.OuterXml);
                     return true;
                 case "settings":
                     // settings [type=T] [sync=S] [location=L] [update=N] [purge=N]: saves, then reads back afresh.
@@ -84,7 +87,7 @@ namespace ProviderExample
                         else if (arguments[1] == "catalog")
                             result = Publisher(manager, arguments[0]).Catalog.Prepare();
                         else
-                            result = Publisher(manager, arguments[0]).Books[arguments[1]].Prepare();
+                            result = Book(manager, arguments[0], arguments[1]).Prepare();
                         Console.WriteLine("prepared: " + result);
                         PrintTree(manager.Libraries.First().ResolvedLocation);
                         return true;
@@ -101,7 +104,7 @@ namespace ProviderExample
                             result = compress ? Publisher(manager, arguments[0]).Compress() : Publisher(manager, arguments[0]).Expand();
                         else
                         {
-                            IPersistBook book = Publisher(manager, arguments[0]).Books[arguments[1]];
+                            IPersistBook book = Book(manager, arguments[0], arguments[1]);
                             result = compress ? book.Compress() : book.Expand();
                         }
                         Console.WriteLine(verb + "ed: " + result);
@@ -113,13 +116,13 @@ namespace ProviderExample
                     switch (arguments[0])
                     {
                         case "publisher": Publisher(manager, arguments[1]).Remove(); break;
-                        case "book": Publisher(manager, arguments[1]).Books[arguments[2]].Remove(); break;
+                        case "book": Book(manager, arguments[1], arguments[2]).Remove(); break;
                         case "catalog":
                             IPersistCatalog catalog = Publisher(manager, arguments[1]).Catalog;
-                            (arguments.Length > 2 ? catalog.Categories[arguments[2]] : catalog).Remove();
+                            (arguments.Length > 2 ? Found(catalog.Categories[arguments[2]], "category " + arguments[2]) : catalog).Remove();
                             break;
                         case "library":
-                            manager.Libraries[Path.GetFullPath(arguments[1])].Remove();
+                            Found(manager.Libraries[Path.GetFullPath(arguments[1])], "library " + Path.GetFullPath(arguments[1])).Remove();
                             provider.SaveLibraries(manager);
                             Console.WriteLine(provider.Libraries.OuterXml);
                             break;
@@ -129,7 +132,7 @@ namespace ProviderExample
                 case "alias":
                     // alias PUB BOOK NEWCODE DESCRIPTION LOCATION: then lists what a provider over LOCATION finds.
                     {
-                        IPersistBook book = Publisher(manager, arguments[0]).Books[arguments[1]];
+                        IPersistBook book = Book(manager, arguments[0], arguments[1]);
                         book.CreateAliasBook(arguments[2], arguments[3], arguments[4]);
                         PrintTree(arguments[4]);
                         using (FileProvider aliasProvider = CreateProvider(new[] { arguments[4] }))
@@ -145,7 +148,7 @@ namespace ProviderExample
                     {
                         NoteCollection notes = LoadNotes(provider, arguments[0], arguments[1]);
                         TextNote stored = arguments.Length > 3 && arguments[2] != "add"
-                            ? notes.OfType<TextNote>().First(n => n.Id == int.Parse(arguments[3]) && n.Access == Access.Private) : null;
+                            ? Found(notes.OfType<TextNote>().FirstOrDefault(n => n.Id == int.Parse(arguments[3]) && n.Access == Access.Private), "note " + arguments[3]) : null;
                         switch (arguments[2])
                         {
                             case "add":
@@ -183,7 +186,20 @@ namespace ProviderExample
 
         private static IPersistPublisher Publisher(IPersistManager manager, string code)
         {
-            return manager.Libraries.First().Publishers[code];
+            return Found(manager.Libraries.First().Publishers[code], "publisher " + code);
+        }
+
+        private static IPersistBook Book(IPersistManager manager, string publisher, string code)
+        {
+            return Found(Publisher(manager, publisher).Books[code], "book " + publisher + "/" + code);
+        }
+
+        /// <summary>What a lookup found; for nothing, a KeyNotFoundException that Main reports in one line.</summary>
+        private static T Found<T>(T value, string what) where T : class
+        {
+            if (value == null)
+                throw new KeyNotFoundException(what + " not found");
+            return value;
         }
 
         private static NoteCollection LoadNotes(FileProvider provider, string publisherCode, string bookCode)

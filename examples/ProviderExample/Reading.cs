@@ -6,7 +6,6 @@ using System.Reflection;
 using Zallara.GalsaRen.Dom;
 using Zallara.GalsaRen.Dom.Notes;
 using Zallara.GalsaRen.Dom.Searching;
-using Zallara.GalsaRen.Exceptions;
 using Zallara.GalsaRen.Provider;
 
 namespace ProviderExample
@@ -21,59 +20,50 @@ namespace ProviderExample
         /// </remarks>
         private static bool Read(FileProvider provider, string verb, string[] a)
         {
-            try
+            switch (verb)
             {
-                switch (verb)
-                {
-                    case "libraries":
-                        Dump(provider.Load(PersistIdentity.Library()));
-                        // The management view, sorted for the provider's language.
-                        foreach (IPersistLibrary library in provider.CreateManager().Libraries)
-                            foreach (IPersistPublisher publisher in library.Publishers.GetSortedForLanguage(provider.LanguageCode))
-                                Console.WriteLine("{0}: {1} {2}", library.Location, publisher.PublisherCode, publisher.PublisherDescription);
-                        return true;
-                    case "publisher":
-                        Dump(provider.Load(PersistIdentity.Publisher(a[0])));
-                        return true;
-                    case "book":
-                        Dump(provider.Load(PersistIdentity.Book(a[0], a[1])));
-                        return true;
-                    case "catalog":
-                        foreach (IPersistLibrary library in provider.CreateManager().Libraries)
-                        {
-                            IPersistPublisher publisher = library.Publishers[a[0]];
-                            if (publisher != null)
-                                PrintCategories(publisher.Catalog.Categories, library.Location + " " + publisher.PublisherCode + ":", provider.LanguageCode);
-                        }
-                        return true;
-                    case "page":
-                        Dump(provider.Load(PersistIdentity.Page(a[0], a[1], a[2])));
-                        return true;
-                    case "picture":
-                        Save((Resource)provider.Load(PersistIdentity.Resource(a[0], a[1], a[2])), a[3]);
-                        return true;
-                    case "resource":
-                        Save((Resource)provider.Load(PersistIdentity.Resource(a[0], a[1], a[2], a[3])), a[4]);
-                        return true;
-                    case "searchmap":
-                        SearchFieldType type = a.Length > 3 ? (SearchFieldType)Enum.Parse(typeof(SearchFieldType), a[3], true) : default(SearchFieldType);
-                        Dump(provider.Load(PersistIdentity.SearchFieldMap(a[0], a[1], a[2], type)));
-                        return true;
-                    case "notes":
-                        Dump(provider.Load(PersistIdentity.Notes(Arg(a, 0), Arg(a, 1), string.Empty, Arg(a, 2), string.Empty, 0, Access.Private)));
-                        return true;
-                    case "categories":
-                        Dump(provider.Load(PersistIdentity.Categories(Arg(a, 0), string.Empty, Access.Private)));
-                        return true;
-                    default:
-                        return false;
-                }
-            }
-            catch (BaseException e)
-            {
-                // BookNotFound, PageNotFound and the like are the provider's answer, not a crash.
-                Console.WriteLine("{0}: {1}", e.GetType().Name, e.Message);
-                return true;
+                case "libraries":
+                    Dump(provider.Load(PersistIdentity.Library()));
+                    // The management view, sorted for the provider's language.
+                    foreach (IPersistLibrary library in provider.CreateManager().Libraries)
+                        foreach (IPersistPublisher publisher in library.Publishers.GetSortedForLanguage(provider.LanguageCode))
+                            Console.WriteLine("{0}: {1} {2}", library.Location, publisher.PublisherCode, publisher.PublisherDescription);
+                    return true;
+                case "publisher":
+                    Dump(provider.Load(PersistIdentity.Publisher(a[0])));
+                    return true;
+                case "book":
+                    Dump(provider.Load(PersistIdentity.Book(a[0], a[1])));
+                    return true;
+                case "catalog":
+                    foreach (IPersistLibrary library in provider.CreateManager().Libraries)
+                    {
+                        IPersistPublisher publisher = library.Publishers[a[0]];
+                        if (publisher != null)
+                            PrintCategories(publisher.Catalog.Categories, library.Location + " " + publisher.PublisherCode + ":", provider.LanguageCode);
+                    }
+                    return true;
+                case "page":
+                    Dump(provider.Load(PersistIdentity.Page(a[0], a[1], a[2])));
+                    return true;
+                case "picture":
+                    Save((Resource)provider.Load(PersistIdentity.Resource(a[0], a[1], a[2])), a[3]);
+                    return true;
+                case "resource":
+                    Save((Resource)provider.Load(PersistIdentity.Resource(a[0], a[1], a[2], a[3])), a[4]);
+                    return true;
+                case "searchmap":
+                    SearchFieldType type = a.Length > 3 ? (SearchFieldType)Enum.Parse(typeof(SearchFieldType), a[3], true) : default(SearchFieldType);
+                    Dump(provider.Load(PersistIdentity.SearchFieldMap(a[0], a[1], a[2], type)));
+                    return true;
+                case "notes":
+                    Dump(provider.Load(PersistIdentity.Notes(Arg(a, 0), Arg(a, 1), string.Empty, Arg(a, 2), string.Empty, 0, Access.Private)));
+                    return true;
+                case "categories":
+                    Dump(provider.Load(PersistIdentity.Categories(Arg(a, 0), string.Empty, Access.Private)));
+                    return true;
+                default:
+                    return false;
             }
         }
 

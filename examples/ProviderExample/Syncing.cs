@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Zallara.GalsaRen.Dom;
-using Zallara.GalsaRen.Exceptions;
 using Zallara.GalsaRen.Provider;
 using Zallara.GalsaRen.Provider.Persist;
 
@@ -15,7 +14,7 @@ namespace ProviderExample
         /// <summary>Runs the verb if it is one of this file's; false if it is not.</summary>
         /// <remarks>
         /// The library's source is its setting (remote.config: see the settings verb), e.g. file:///srv/lib or http://127.0.0.1:8000/.
-        /// sync [cancel|offline|retry] | install SOURCEFOLDER PUB/BOOK... [full] | open PUB BOOK [RESOURCE...] | dynamic PUB BOOK
+        /// sync [cancel|offline|retry] | install SOURCEFOLDER PUB/BOOK... [full] | open PUB BOOK [RESOURCE...] | dynamic PUB BOOK [PAGE]
         /// </remarks>
         private static bool Sync(FileProvider provider, string verb, string[] a)
         {
@@ -44,7 +43,7 @@ namespace ProviderExample
                             .Select(b => new KeyValuePair<string, string>(b.Split('/')[0], b.Split('/')[1])).ToList();
                         // The source joins this run's list (not saved) so the chosen books can be asked about first.
                         IPersistLibrary sourceLibrary = manager.Libraries.Add(source);
-                        bool can = destination.CanInstallBooks(books.Select(b => sourceLibrary.Publishers[b.Key].Books[b.Value]).ToList());
+                        bool can = destination.CanInstallBooks(books.Select(b => Found(Found(sourceLibrary.Publishers[b.Key], "publisher " + b.Key).Books[b.Value], "book " + b.Key + "/" + b.Value)).ToList());
                         Console.WriteLine("can install: " + can);
                         if (can)
                             Console.WriteLine("installed: " + manager.InstallBooks(source, destination.ResolvedLocation, books, a.Contains("full")));
@@ -69,28 +68,21 @@ namespace ProviderExample
                     }
                 case "dynamic":
                     {
-                        // dynamic PUB BOOK: a book with book.net.dll; the host configures it, then reads it.
+                        // dynamic PUB BOOK [PAGE]: a book with book.net.dll; the host configures it (at PAGE), then reads it.
                         provider.ConfigureBook += (sender, e) =>
                         {
                             e.CurrentPublisherCode = e.PublisherCode;
                             e.CurrentBookCode = e.BookCode;
-                            e.PageReference = "P1";
+                            e.PageReference = Arg(a, 2);
                             Console.WriteLine("configure {0}/{1} ({2})", e.PublisherCode, e.BookCode, e.LanguageCode);
                         };
-                        try
-                        {
-                            Zallara.GalsaRen.Dom.Book book = (Zallara.GalsaRen.Dom.Book)provider.Load(PersistIdentity.Book(a[0], a[1]));
-                            foreach (Zallara.GalsaRen.Dom.Attributes.Attribute attribute in book.Attributes)
-                                Console.WriteLine("attribute {0} = {1}", attribute.Name, attribute.Value);
-                            foreach (Field field in book.Fields)
-                                Console.WriteLine("field {0} = {1}", field.Name, field.Value);
-                            foreach (Page page in book.Pages)
-                                Console.WriteLine("page {0}: {1}", page.Reference, page.Title);
-                        }
-                        catch (BaseException e)
-                        {
-                            Console.WriteLine("{0}: {1} {2}", e.GetType().Name, e.Message, e.InnerException);
-                        }
+                        Zallara.GalsaRen.Dom.Book book = (Zallara.GalsaRen.Dom.Book)provider.Load(PersistIdentity.Book(a[0], a[1]));
+                        foreach (Zallara.GalsaRen.Dom.Attributes.Attribute attribute in book.Attributes)
+                            Console.WriteLine("attribute {0} = {1}", attribute.Name, attribute.Value);
+                        foreach (Field field in book.Fields)
+                            Console.WriteLine("field {0} = {1}", field.Name, field.Value);
+                        foreach (Page page in book.Pages)
+                            Console.WriteLine("page {0}: {1}", page.Reference, page.Title);
                         return true;
                     }
                 default:

@@ -806,7 +806,8 @@ namespace Infragistics.Win.UltraWinToolbars
             try
             {
                 List<ToolStrip> strips = Controls.OfType<ToolStrip>().Where(s => s.Tag is UltraToolbar && ((UltraToolbar)s.Tag).Visible).ToList();
-                var rows = strips.GroupBy(s => Row(s)).OrderBy(g => g.Key);
+                // A toolbar that fills its row has that row to itself, after the others of its row.
+                var rows = strips.GroupBy(s => Tuple.Create(Row(s), ((UltraToolbar)s.Tag).Settings.FillEntireRow == DefaultableBoolean.True || ((UltraToolbar)s.Tag).IsMainMenuBar)).OrderBy(g => g.Key);
                 int offset = 0;
                 foreach (var row in rows)
                 {
@@ -818,7 +819,7 @@ namespace Infragistics.Win.UltraWinToolbars
                         strip.LayoutStyle = Horizontal ? (strip is StatusStrip ? ToolStripLayoutStyle.Table : ToolStripLayoutStyle.HorizontalStackWithOverflow)
                             : ToolStripLayoutStyle.VerticalStackWithOverflow;
                         Size preferred = PreferredSize(strip);
-                        bool fill = toolbar.Settings.FillEntireRow == DefaultableBoolean.True || toolbar.IsMainMenuBar;
+                        bool fill = row.Key.Item2;
                         along = Math.Max(along, Math.Max(0, toolbar.DockedColumn));
                         int extent = Horizontal ? ClientSize.Width : ClientSize.Height;
                         int length = fill ? Math.Max(extent - along, 0) : (Horizontal ? preferred.Width : preferred.Height);
@@ -848,7 +849,8 @@ namespace Infragistics.Win.UltraWinToolbars
             {
                 if (!item.Available)
                     continue;
-                Size size = item.AutoSize ? item.GetPreferredSize(Size.Empty) : item.Size;
+                // As the strip's own layout measures it (a hosted control is sized to its contents).
+                Size size = item.GetPreferredSize(Size.Empty);
                 length += (Horizontal ? size.Width : size.Height) + item.Margin.Horizontal;
                 depth = Math.Max(depth, (Horizontal ? size.Height : size.Width) + item.Margin.Vertical);
             }

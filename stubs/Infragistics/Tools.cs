@@ -458,6 +458,15 @@ namespace Infragistics.Win.UltraWinToolbars
         public ButtonTool(string key) : base(key)
         {
         }
+
+        /// <summary>A button whose root is hidden is a list's placeholder (the shell places the list's
+        /// tools after it): not drawn, even where its instance is set visible.</summary>
+        internal override void UpdateItem(ToolStripItem item, ItemPlace place)
+        {
+            base.UpdateItem(item, place);
+            if (!SharedProps.Visible)
+                item.Available = false;
+        }
     }
 
     public class LabelTool : ToolBase
@@ -795,6 +804,15 @@ namespace Infragistics.Win.UltraWinToolbars
             host.AutoSize = false;
             host.Size = hosted.Size;
             return host;
+        }
+
+        /// <summary>The hosted control shows while its item does.</summary>
+        internal override void UpdateItem(ToolStripItem item, ItemPlace place)
+        {
+            base.UpdateItem(item, place);
+            ToolStripControlHost host = item as ToolStripControlHost;
+            if (host != null)
+                host.Control.Visible = item.Available;
         }
     }
 

@@ -38,6 +38,18 @@ namespace Zallara.Tests.Shell.Services
         }
     }
 
+    /// <summary>A component whose setting is declared machine-wide.</summary>
+    public class PublicSetting : Component
+    {
+        [Property("Ui.Width", DefaultScope = PropertyScope.Public), DefaultValue(100)]
+        public int Width { get; set; }
+    }
+
+    /// <summary>An exception whose type name holds generic arguments.</summary>
+    public class GenericError<T> : Exception
+    {
+    }
+
     public class ServicesTests
     {
         private const string Root = "zallara.windows.shell";
@@ -155,6 +167,15 @@ namespace Zallara.Tests.Shell.Services
 
         // Job 2 -------------------------------------------------------------------------------
 
+        private static ToolStripItem[] OpenScopeMenu(Control control)
+        {
+            // Mono sets the source control only on a real right-click; .NET's Show(control, point) sets it.
+            typeof(ContextMenuStrip).GetMethod("SetSourceControl", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(control.ContextMenuStrip, new object[] { control });
+            control.ContextMenuStrip.Show(control, Point.Empty);
+            Application.DoEvents();
+            return control.ContextMenuStrip.Items.Cast<ToolStripItem>().ToArray();
+        }
+
         [Fact]
         public void ScopeContextMenuShowsThreeScopesAndApplyMovesTheValueToTheChosenScope()
         {
@@ -171,11 +192,7 @@ namespace Zallara.Tests.Shell.Services
                 extender.SetConfiguredPropertyName(width, "Ui.Width");
                 options.Show();
 
-                // Mono sets the source control only on a real right-click; .NET's Show(control, point) sets it.
-                typeof(ContextMenuStrip).GetMethod("SetSourceControl", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(width.ContextMenuStrip, new object[] { width });
-                width.ContextMenuStrip.Show(width, Point.Empty);
-                Application.DoEvents();
-                ToolStripItem[] items = width.ContextMenuStrip.Items.Cast<ToolStripItem>().ToArray();
+                ToolStripItem[] items = OpenScopeMenu(width);
                 Assert.Equal(new[] { "Private (this user)", "Public (all users)", "Application (fixed)" }, items.Select(i => i.Text));
                 Assert.All(items, i => Assert.NotNull(i.Image));
                 Assert.True(((ToolStripMenuItem)items[0]).Checked);
@@ -195,6 +212,36 @@ namespace Zallara.Tests.Shell.Services
                 settings.IsAdministrator = false;
                 extender.SetConfiguredPropertyName(width, "Ui.Width");
                 Assert.False(width.Enabled);
+            }
+        }
+
+        [Fact]
+        public void PrivateChosenForASettingDeclaredPublicIsStoredPerUserAndReadsBackPrivate()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (Form options = new Form())
+            using (ConfigurationServiceExtender extender = new ConfigurationServiceExtender())
+            using (Container container = new Container())
+            {
+                string user = folder.Combine("user.config"), machine = folder.Combine("machine.config");
+                File.WriteAllText(machine, "<" + Root + "><ui><width value=\"300\"/></ui></" + Root + ">");
+                ConfigurationService settings = new ConfigurationService(null, machine, user) { IsAdministrator = true };
+                container.Add(new PublicSetting());
+                container.Add(settings);
+                Label width = new Label { Text = "Width" };
+                options.Controls.Add(width);
+                extender.ConfigurationService = settings;
+                extender.SetConfiguredPropertyName(width, "Ui.Width");
+                options.Show();
+
+                OpenScopeMenu(width)[0].PerformClick();
+                width.ContextMenuStrip.Close();
+                extender.Apply();
+                Assert.Equal(PropertyScope.Private, settings.GetScope("Ui.Width"));
+                Assert.Equal(300, settings.GetValue("Ui.Width", 0));
+                Assert.True(settings.Save());
+                Assert.Contains("value=\"300\"", File.ReadAllText(user));
+                Assert.DoesNotContain("300", File.ReadAllText(machine));
             }
         }
 
@@ -250,6 +297,19 @@ namespace Zallara.Tests.Shell.Services
             }
         }
 
+        [Fact]
+        public void ProgressAboveTheTotalFillsTheBar()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder, null))
+            {
+                form.Show();
+                form.ReportProgress(25, 20);
+                Assert.Equal(100, form.Progress);
+                Assert.Equal(20, Ui.All(form).OfType<ProgressBar>().Single().Value);
+            }
+        }
+
         // Job 4 -------------------------------------------------------------------------------
 
         [Fact]
@@ -289,6 +349,31 @@ namespace Zallara.Tests.Shell.Services
             }
         }
 
+        [Fact]
+        public void DoNotShowAgainSilencesAGenericExceptionType()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder, new ConfigurationService(null, folder.Combine("m.config"), folder.Combine("u.config"))))
+            {
+                form.Show();
+                int shown = 0;
+                OnForm(f => f is MessageDialog, dialog =>
+                {
+                    shown++;
+                    Find<CheckBox>(dialog, "_dontShowAgain").Checked = true;
+                    Find<Button>(dialog, "_ok").PerformClick();
+                });
+                form.ShowError(new GenericError<int>());
+                // A second dialog, if shown, is closed by a timer that stops with the test.
+                using (Timer close = new Timer { Interval = 100, Enabled = true })
+                {
+                    close.Tick += delegate { foreach (Form dialog in Application.OpenForms.OfType<MessageDialog>().ToList()) { shown++; dialog.Close(); } };
+                    form.ShowError(new GenericError<int>());
+                }
+                Assert.Equal(1, shown);
+            }
+        }
+
         // Job 5 -------------------------------------------------------------------------------
 
         /// <summary>Answers discovery and Report on loopback like the report service; keeps each posted body.</summary>
@@ -296,7 +381,7 @@ namespace Zallara.Tests.Shell.Services
         {
             private readonly HttpListener _listener = new HttpListener();
             public readonly List<string> Posts = new List<string>();
-            public bool Fail;
+            public bool Fail, Html;
             public string Url { get; }
 
             public ReportListener()
@@ -319,7 +404,11 @@ namespace Zallara.Tests.Shell.Services
                     HttpListenerContext context;
                     try { context = _listener.GetContext(); } catch (Exception) { return; }
                     string reply;
-                    if (context.Request.HttpMethod == "GET")
+                    if (Html)
+                    {
+                        reply = "<html><body>An ordinary page</body></html>";
+                    }
+                    else if (context.Request.HttpMethod == "GET")
                     {
                         reply = "<discovery xmlns=\"http://schemas.xmlsoap.org/disco/\"><soap address=\"" + Url + "\" xmlns:q1=\"" + ns +
                             "\" binding=\"q1:ExceptionServiceSoap\" xmlns=\"http://schemas.xmlsoap.org/disco/soap/\" /></discovery>";
@@ -335,7 +424,7 @@ namespace Zallara.Tests.Shell.Services
                         context.Response.StatusCode = Fail ? 500 : 200;
                     }
                     byte[] data = Encoding.UTF8.GetBytes(reply);
-                    context.Response.ContentType = "text/xml; charset=utf-8";
+                    context.Response.ContentType = Html ? "text/html" : "text/xml; charset=utf-8";
                     context.Response.OutputStream.Write(data, 0, data.Length);
                     context.Response.Close();
                 }
@@ -424,6 +513,26 @@ namespace Zallara.Tests.Shell.Services
 
                 Assert.Single(service.Posts);
                 Assert.Contains("Refused", error);
+                Assert.True(sendEnabled);
+            }
+        }
+
+        [Fact]
+        public void SendToAnOrdinaryWebPageShowsTheFailureAndLeavesTheDialogOpen()
+        {
+            using (ReportListener service = new ReportListener { Html = true })
+            using (ExceptionService exceptions = new ExceptionService { ReportUrl = service.Url })
+            {
+                bool failureShown = false, sendEnabled = false;
+                OnForm(f => f.Name == "ExceptionDetail", dialog =>
+                {
+                    OnForm(f => f != dialog && f.Modal, box => { failureShown = true; box.Close(); });
+                    Find<Button>(dialog, "_send").PerformClick();
+                    sendEnabled = Find<Button>(dialog, "_send").Enabled;
+                    Find<Button>(dialog, "_ok").PerformClick();
+                });
+                Application.OnThreadException(new InvalidOperationException("Broken"));
+                Assert.True(failureShown);
                 Assert.True(sendEnabled);
             }
         }

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using Zallara.Windows.Shell;
@@ -25,6 +27,40 @@ namespace Zallara.Tests.Shell
                 Application.DoEvents();
 
                 Assert.False(form.Visible);
+            }
+        }
+
+        [Fact]
+        public void StartWithMdiOpensPanelsAsTabsAndTellsWhyAPluginFailed()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder.Combine("config"));
+                ShellForm shell = null;
+                bool tabbed = false;
+                EventHandler idle = null;
+                idle = delegate
+                {
+                    Application.Idle -= idle;
+                    shell = Application.OpenForms.OfType<ShellForm>().Last();
+                    Layouts.TryPanel panel = new Layouts.TryPanel();
+                    shell.Panels.Add(panel);
+                    tabbed = shell.MdiChildren.Contains(panel.FindForm());
+                    shell.Close();
+                };
+                Application.Idle += idle;
+                try
+                {
+                    typeof(ShellForm).Assembly.GetType("Zallara.Windows.Shell.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
+                        .Invoke(null, new object[] { new[] { "--mdi", typeof(Layouts.ThrowingPlugin).Assembly.Location } });
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+                }
+                Assert.True(tabbed);
+                Assert.Contains(shell.Errors, e => e.EndsWith("ThrowingPlugin: no"));
             }
         }
     }

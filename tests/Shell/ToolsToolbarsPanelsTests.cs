@@ -352,6 +352,60 @@ namespace Zallara.Tests.Shell.Layouts
                 Assert.Equal(1, clicks);
             }
         }
+
+        [Fact]
+        public void ContainerToolShowsItsControlAndProgressOnlyWhilePartlyDone()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder))
+            {
+                TextBox box = new TextBox();
+                form.Tools.AddToolContainer("TBox", "Try", "Box", box);
+                form.Toolbars.Add("Try").Tools.Add("TBox");
+                form.Toolbars.Show("Try");
+                Application.DoEvents();
+                Assert.True(box.Visible);
+
+                // The status bar's progress tool, a container too, shows only while work is partly done.
+                ProgressBar progress = Ui.All(form).OfType<ProgressBar>().Single();
+                Assert.False(progress.Visible);
+                form.ReportProgress(3, 10);
+                Assert.True(progress.Visible);
+                form.ReportProgress(10, 10);
+                Assert.False(progress.Visible);
+            }
+        }
+
+        [Fact]
+        public void ListToolPlacedByLayoutDrawsOnlyItsListItems()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder))
+            {
+                form.Tools.AddToolButton("LA", "Try", "A", null);
+                form.Tools.AddToolButton("LB", "Try", "B", null);
+                form.Tools.AddToolList("TList", "Try", "List", null, "LA", "LB");
+                form.LayoutXml = Xml("<layout><toolbars><toolbar name='L' title='L'><tools><tool name='TList'/></tools></toolbar></toolbars></layout>");
+                Application.DoEvents();
+                Assert.Equal(new[] { "A", "B" }, Strip(form, "L").Items.Cast<ToolStripItem>().Where(i => i.Available).Select(i => i.Text));
+            }
+        }
+
+        [Fact]
+        public void ToolbarOnTheStatusBarRowIsOnTheFormWithAllItsTools()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder))
+            {
+                form.Tools.AddToolContainer("TBox", "Try", "Box", new TextBox { Text = "hosted box" });
+                form.LayoutXml = Xml("<layout><tools><tool name='A' title='Alpha'/></tools><toolbars>" +
+                    "<toolbar name='Low' title='Low' dockstyle='Bottom' line='0'><tools><tool name='TBox'/><tool name='A'/></tools></toolbar></toolbars></layout>");
+                Application.DoEvents();
+                ToolStrip strip = Strip(form, "Low");
+                Assert.True(form.ClientRectangle.Contains(form.RectangleToClient(strip.RectangleToScreen(strip.ClientRectangle))));
+                Assert.All(strip.Items.Cast<ToolStripItem>(), i => Assert.Equal(ToolStripItemPlacement.Main, i.Placement));
+            }
+        }
     }
 
     [Plugin]

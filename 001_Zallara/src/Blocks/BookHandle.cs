@@ -67,6 +67,8 @@ namespace Blocks
         private const string DerivingBookAssemblyName = "book.net.dll";
 
         private readonly PersistBook _bookDetail;
+        /// <summary>The book whose files are read: this book, or the one an alias stands for.</summary>
+        private PersistBook _contentDetail;
         private readonly PublisherReader.BookEntry _entry;
         private readonly string _cacheKey;
         private readonly CacheExpiryDependency _cacheDependency;
@@ -92,10 +94,11 @@ namespace Blocks
         private FilterReaders.OptionList _searchSets = new FilterReaders.OptionList();
         private App.Installer.TextPairList _publisher = new App.Installer.TextPairList();
         private FilterReaders.NameRecordList _bookNames = new FilterReaders.NameRecordList();
+        private FilterReaders.NameRecordList _bookCodes = new FilterReaders.NameRecordList();
 
         public BookHandle(PublisherReader publisher, PersistBook bookDetail, PublisherReader.BookEntry entry)
         {
-            _bookDetail = bookDetail;
+            _bookDetail = _contentDetail = bookDetail;
             _entry = entry;
             _strings = new CatalogIndex(bookDetail.Encoding);
             _locationStrings = new CatalogIndex(bookDetail.Encoding);
@@ -109,6 +112,17 @@ namespace Blocks
                     indexPath = bookDetail.ReadEntryText(IndexFileName);
                     ReadCatalog(new BinaryReader(stream), indexPath);
                 }
+            }
+            // An alias (chunk 16 names another book) reads that book of its publisher, in any library of the list, for
+            // its pages, pictures, search data and page files; its code, description and notes stay its own.
+            BookHandle original = _bookCodes.Count > 0 && !string.Equals(_bookCodes[0].Name, bookDetail.BookCode, StringComparison.OrdinalIgnoreCase)
+                ? publisher.OpenBook(_bookCodes[0].Name) : null;
+            if (original != null)
+            {
+                _contentDetail = original._contentDetail;
+                _pages = original._pages; _pageLocks = original._pageLocks; _graphicAliases = original._graphicAliases; _layouts = original._layouts;
+                _entryFields = original._entryFields; _listFields = original._listFields; _searchSets = original._searchSets;
+                _optionDefinitions = original._optionDefinitions; _filters = original._filters;
             }
 
             _isDynamicDerivedBook = SafeIO.FileExists(Path.Combine(bookDetail.Location, DerivingBookAssemblyName));
@@ -182,8 +196,10 @@ namespace Blocks
                         _publisher.ReadRecords(content, count, version);
                         break;
                     case (ushort)ChunkType.BookName:
-                    case (ushort)ChunkType.BookCode:
                         _bookNames.Read(content, count, version);
+                        break;
+                    case (ushort)ChunkType.BookCode:
+                        _bookCodes.Read(content, count, version);
                         break;
                     case (ushort)ChunkType.PageOptionPositions:
                         _pageOptionPositions.ReadRecords(content, count);
@@ -238,6 +254,7 @@ namespace Blocks
             _searchSets.Resolve(_strings);
             _publisher.Resolve(_strings);
             _bookNames.Resolve(_strings);
+            _bookCodes.Resolve(_strings);
             _pages.ResolveReferences(_strings, _locationStrings, _pageLocks, _pageOptionPositions, _pageOptions, _errors);
         }
 
@@ -261,17 +278,17 @@ namespace Blocks
 
         public BookPage GetPage(string pageReference)
         {
-            return new BookPage(this, _bookDetail, pageReference);
+            return new BookPage(this, _contentDetail, pageReference);
         }
 
         public PictureResourceReader GetPicture(string pictureReference)
         {
-            return new PictureResourceReader(this, _bookDetail, pictureReference, _graphicAliases.Lookup(pictureReference));
+            return new PictureResourceReader(this, _contentDetail, pictureReference, _graphicAliases.Lookup(pictureReference));
         }
 
         public SearchFieldMapLoader GetSearchFieldMap(string fieldName, SearchFieldType fieldType)
         {
-            return new SearchFieldMapLoader(this, _bookDetail, fieldName, fieldType);
+            return new SearchFieldMapLoader(this, _contentDetail, fieldName, fieldType);
         }
 
         /// <summary>The page's file inside the book, without extension ("" for an unknown page).</summary>
@@ -290,7 +307,9 @@ namespace Blocks
 
         public PersistBook BookDetail { get { return _bookDetail; } }
 
-        public string Location { get { return _bookDetail.Location; } }
+        public PersistBook ContentDetail { get { return _contentDetail; } }
+
+        public string Location { get { return _contentDetail.Location; } }
 
         public AttributeReaders.RecordList EntryFields { get { return _entryFields; } }
 

@@ -46,7 +46,7 @@ namespace Blocks
             {
                 try
                 {
-                    Zallara.GalsaRen.Provider.Persist.Book book_object = bookReader.BookDetail;
+                    Zallara.GalsaRen.Provider.Persist.Book book_object = bookReader.ContentDetail;
 
                     using ( Stream resourceStream = book_object.OpenFile( resourceFileName ) )
                     {

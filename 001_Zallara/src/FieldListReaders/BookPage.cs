@@ -74,8 +74,8 @@ namespace FieldListReaders
         public BookPage(BookHandle bookReader, Zallara.GalsaRen.Provider.Persist.Book bookDetail, string pageReference)
         {
             _reader = bookReader;
-            _sPublisher = bookDetail.PublisherCode;
-            _sBookCode = bookDetail.BookCode;
+            _sPublisher = bookReader.PublisherCode;
+            _sBookCode = bookReader.BookCode;
             _sReference = pageReference;
             _entryFields = bookReader.EntryFields;
             _graphicAliases = bookReader.GraphicAliases;
@@ -103,8 +103,8 @@ namespace FieldListReaders
                 if(fileStream == null)
                     throw new 
                         PageNotFoundException(
-                            book.PublisherCode, 
-                            book.BookCode, 
+                            _sPublisher, 
+                            _sBookCode, 
                             _sReference,
                             Translator.TranslateProperty("Exception_Provider_PageNotFound",
                             InstallerStrings.Exception_Provider_PageNotFound),

@@ -221,6 +221,12 @@ namespace ErrorDialogs
             {
                 error = ex;
             }
+            // An address that answers with an ordinary web page fails discovery with this
+            // exception, whose type is not public, so it is matched by name.
+            catch (Exception ex) when (ex.GetType().Name == "InvalidContentTypeException")
+            {
+                error = ex;
+            }
 
             _sendProgress.Visible = false;
 
@@ -421,8 +427,8 @@ namespace ErrorDialogs
                 Proxy = WebRequest.DefaultWebProxy;
                 Proxy.Credentials = CredentialCache.DefaultCredentials;
               
-                // Discover runs here on the UI thread, so its URL, SOAP and web errors reach the
-                // catch blocks in SendReportHandler.
+                // Discover runs here on the UI thread, so its URL, SOAP, web and content type
+                // errors reach the catch blocks in SendReportHandler.
                 Discover();
             }
 

@@ -171,6 +171,24 @@ namespace Zallara.Tests.Provider.Managing
         }
 
         [Fact]
+        public void AliasBookReadsTheBookItStandsFor()
+        {
+            using (TempFolder t = new TempFolder())
+            {
+                Reading.SmallLibrary.Build(t.Path, false);
+                using (FileProvider provider = Reading.SmallLibrary.Provider(t.Path, "lib", "lib2"))
+                    provider.CreateManager().Libraries.First().Publishers["acme"].Books["PUMP01"].CreateAliasBook("PUMPALIAS", "Pump Alias", t.Combine("lib2"));
+
+                using (FileProvider provider = Reading.SmallLibrary.Provider(t.Path, "lib", "lib2"))
+                {
+                    DomBook book = (DomBook)provider.Load(PersistIdentity.Book("acme", "PUMPALIAS"));
+                    Assert.Equal(new[] { "PUMPALIAS", "Pump Alias", "P1" }, new[] { book.BookCode, book.BookDescription, book.Pages.Single().Reference });
+                    Assert.Equal("Pump overview", ((Page)provider.Load(PersistIdentity.Page("acme", "PUMPALIAS", "P1"))).Title);
+                }
+            }
+        }
+
+        [Fact]
         public void NotesAddedEditedDeletedAndCategoriesAreSavedAndLoadBack()
         {
             using (TempFolder t = new TempFolder())

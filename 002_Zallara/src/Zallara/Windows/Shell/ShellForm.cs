@@ -538,11 +538,10 @@ namespace Zallara.Windows.Shell
                     if (progressBar != null)
                     {
                         progressBar.Minimum = 0;
-                        // The bar is scaled in raw steps rather than percent, so Value must stay
-                        // within 0 to stepsTotal; a completed count outside that range makes the
-                        // ProgressBar setter throw.
+                        // The bar is scaled in raw steps rather than percent, with completed steps
+                        // capped at the total as above; a negative count makes the setter throw.
                         progressBar.Maximum = stepsTotal;
-                        progressBar.Value = stepsCompleted;
+                        progressBar.Value = stepsCompleted <= stepsTotal ? stepsCompleted : stepsTotal;
                         progressBar.Visible = showingProgress;
                         // Forces an immediate repaint so progress shows even while the UI thread
                         // is busy with the reported work.
@@ -586,11 +585,10 @@ namespace Zallara.Windows.Shell
             m_errors.Add(MsgFromEx(exception));
             // Services triggers initialization if it has not happened yet.
             IConfigurationService sourceConfiguration = Services.GetService(typeof(IConfigurationService)) as IConfigurationService;
-            // A per-exception-type setting, with dots in the type name replaced by dashes to form
-            // the key, lets the user silence the modal dialog for that type. A silenced error is
-            // only recorded and shown in the status bar.
+            // A per-exception-type setting (see SilentErrorName) lets the user silence the modal
+            // dialog for that type. A silenced error is only recorded and shown in the status bar.
             if (sourceConfiguration != null &&
-                sourceConfiguration.GetValue(this, "silenterrors/" + exception.GetType().FullName.Replace('.', '-'), false))
+                sourceConfiguration.GetValue(this, SilentErrorName(exception), false))
             {
                 this.ShowError();
                 OnErrorOccurred(EventArgs.Empty);
@@ -611,10 +609,20 @@ namespace Zallara.Windows.Shell
                     {
                         // The choice is written back after every dialog, so unchecking the box
                         // also clears an earlier silence.
-                        sourceConfiguration.SetValue(this, "silenterrors/" + exception.GetType().FullName.Replace('.', '-'), dialog.DoNotShowAgain);
+                        sourceConfiguration.SetValue(this, SilentErrorName(exception), dialog.DoNotShowAgain);
                     }
                 }
             }
+        }
+        // Method: SilentErrorName ------------------------------------------
+        /// <summary>
+        /// The setting name silencing an exception type: its full name with dots replaced by
+        /// dashes and other characters not allowed in an XML name (a generic type's "`", "[", ",",
+        /// "=" and spaces) encoded, so every type gives a valid settings name.
+        /// </summary>
+        private static string SilentErrorName(Exception exception)
+        {
+            return "silenterrors/" + XmlConvert.EncodeLocalName(exception.GetType().FullName.Replace('.', '-'));
         }
 
         // Method: ShowError ------------------------------------------------

@@ -1161,7 +1161,7 @@ namespace Zallara.Windows.Shell.Services
 
 		/// <summary>
 		/// Only administrators change scopes, only up to Public, and only when the effective scope
-		/// would differ. Scopes are always recorded in the machine-wide document.
+		/// would differ. Scopes, Private too, are always recorded in the machine-wide document.
 		/// </summary>
 		private void InternalSetScope(string xpath, PropertyScope scope)
 		{
@@ -1179,17 +1179,7 @@ namespace Zallara.Windows.Shell.Services
 					}
 					valueNode = childNode;
 				}
-				// Private is the absence of a scope attribute, so the attribute is removed and
-				// emptied elements are pruned instead of writing "Private".
-				if (scope == PropertyScope.Private)
-				{
-					valueNode.RemoveAttribute("scope");
-					RemoveNodes(valueNode);
-				}
-				else
-				{
-					valueNode.SetAttribute("scope", scope.ToString());
-				}
+				valueNode.SetAttribute("scope", scope.ToString());
 				_isPublicUpdated = true;
 			}
 		}
@@ -1560,12 +1550,12 @@ namespace Zallara.Windows.Shell.Services
 			{
 				xmlNode = xmlNode.SelectSingleNode(nodes[position]) as XmlElement;
 				if (xmlNode == null) break;
-				// An absent or unparsable scope attribute yields the current scope, which can
-				// never compare greater, so it never counts as found.
-				PropertyScope propertyScope = (PropertyScope)Utility.Parse.ToEnum(xmlNode.GetAttribute("scope"), scope);
+				// An absent or unparsable scope attribute yields -1 and never counts as found; a
+				// stored Private counts, so it overrides a declared default scope.
+				PropertyScope propertyScope = (PropertyScope)Utility.Parse.ToEnum(xmlNode.GetAttribute("scope"), (PropertyScope)(-1));
+				found |= propertyScope >= PropertyScope.Private;
 				if (propertyScope > scope)
 				{
-					found = true;
 					scope = propertyScope;
 					if (scope == PropertyScope.System)
 					{
