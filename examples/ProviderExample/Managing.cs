@@ -186,12 +186,22 @@ namespace ProviderExample
 
         private static IPersistPublisher Publisher(IPersistManager manager, string code)
         {
-            return Found(manager.Libraries.First().Publishers[code], "publisher " + code);
+            return Publisher(manager.Libraries.First(), code);
+        }
+
+        private static IPersistPublisher Publisher(IPersistLibrary library, string code)
+        {
+            return Found(library.Publishers[code], "publisher " + code);
         }
 
         private static IPersistBook Book(IPersistManager manager, string publisher, string code)
         {
-            return Found(Publisher(manager, publisher).Books[code], "book " + publisher + "/" + code);
+            return Book(manager.Libraries.First(), publisher, code);
+        }
+
+        private static IPersistBook Book(IPersistLibrary library, string publisher, string code)
+        {
+            return Found(Publisher(library, publisher).Books[code], "book " + publisher + "/" + code);
         }
 
         /// <summary>What a lookup found; for nothing, a KeyNotFoundException that Main reports in one line.</summary>

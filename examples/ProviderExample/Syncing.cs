@@ -43,7 +43,7 @@ namespace ProviderExample
                             .Select(b => new KeyValuePair<string, string>(b.Split('/')[0], b.Split('/')[1])).ToList();
                         // The source joins this run's list (not saved) so the chosen books can be asked about first.
                         IPersistLibrary sourceLibrary = manager.Libraries.Add(source);
-                        bool can = destination.CanInstallBooks(books.Select(b => Found(Found(sourceLibrary.Publishers[b.Key], "publisher " + b.Key).Books[b.Value], "book " + b.Key + "/" + b.Value)).ToList());
+                        bool can = destination.CanInstallBooks(books.Select(b => Book(sourceLibrary, b.Key, b.Value)).ToList());
                         Console.WriteLine("can install: " + can);
                         if (can)
                             Console.WriteLine("installed: " + manager.InstallBooks(source, destination.ResolvedLocation, books, a.Contains("full")));
