@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
 using Xunit;
 using Zallara.Windows.Shell;
 
@@ -45,7 +47,8 @@ namespace Zallara.Tests.Shell
                     Application.Idle -= idle;
                     shell = Application.OpenForms.OfType<ShellForm>().Last();
                     Layouts.TryPanel panel = new Layouts.TryPanel();
-                    shell.Panels.Add(panel);
+                    shell.Panels.Add(panel).Show();
+                    shell.Panels.Add(new Layouts.TryPanel()).Show();
                     tabbed = shell.MdiChildren.Contains(panel.FindForm());
                     shell.Close();
                 };
@@ -61,6 +64,10 @@ namespace Zallara.Tests.Shell
                 }
                 Assert.True(tabbed);
                 Assert.Contains(shell.Errors, e => e.EndsWith("ThrowingPlugin: no"));
+                // The layout saved on exit holds the documents, as the next --mdi start opens them.
+                XmlDocument saved = new XmlDocument();
+                saved.Load(Directory.GetFiles(folder.Combine("config"), "layout.xml", SearchOption.AllDirectories).Single());
+                Assert.Equal(2, saved.SelectNodes("//panel[@dockstyle='Fill']//panel[contains(@control,'TryPanel')]").Count);
             }
         }
     }
