@@ -738,6 +738,9 @@ namespace Infragistics.Win.UltraWinToolbars
             {
                 foreach (UltraToolbar toolbar in Toolbars)
                     DetachToolbar(toolbar);
+                foreach (ControlContainerTool tool in Tools.OfType<ControlContainerTool>())
+                    if (tool.Control != null)
+                        tool.Control.Dispose();
                 if (contextStrip != null)
                     contextStrip.Dispose();
                 if (toolbarListMenu != null)
