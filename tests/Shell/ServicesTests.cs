@@ -45,6 +45,22 @@ namespace Zallara.Tests.Shell.Services
         public int Width { get; set; }
     }
 
+    /// <summary>A component whose setting has no default value.</summary>
+    public class NoteSetting : Component
+    {
+        [Property("Ui.Note"), DefaultValue(null)]
+        public string Note { get; set; }
+    }
+
+    /// <summary>A type whose constructor fails.</summary>
+    public class FailingConstruction
+    {
+        public FailingConstruction()
+        {
+            throw new InvalidOperationException("Not now");
+        }
+    }
+
     /// <summary>An exception whose type name holds generic arguments.</summary>
     public class GenericError<T> : Exception
     {
@@ -165,6 +181,24 @@ namespace Zallara.Tests.Shell.Services
             }
         }
 
+        [Fact]
+        public void EachRollbackReturnsToTheValuesAtBeginTransaction()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                string user = folder.Combine("user.config");
+                File.WriteAllText(user, "<" + Root + "><ui><width value=\"300\"/></ui></" + Root + ">");
+                ConfigurationService settings = new ConfigurationService(null, folder.Combine("machine.config"), user);
+                settings.BeginTransaction();
+                settings.SetValue("Ui.Width", 400);
+                settings.Rollback();
+                Assert.Equal(300, settings.GetValue("Ui.Width", 0));
+                settings.SetValue("Ui.Width", 500);
+                settings.Rollback();
+                Assert.Equal(300, settings.GetValue("Ui.Width", 0));
+            }
+        }
+
         // Job 2 -------------------------------------------------------------------------------
 
         private static ToolStripItem[] OpenScopeMenu(Control control)
@@ -242,6 +276,30 @@ namespace Zallara.Tests.Shell.Services
                 Assert.True(settings.Save());
                 Assert.Contains("value=\"300\"", File.ReadAllText(user));
                 Assert.DoesNotContain("300", File.ReadAllText(machine));
+            }
+        }
+
+        [Fact]
+        public void ApplyMovesTheScopeOfASettingWithNoValueYet()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (Form options = new Form())
+            using (ConfigurationServiceExtender extender = new ConfigurationServiceExtender())
+            using (Container container = new Container())
+            {
+                ConfigurationService settings = new ConfigurationService(null, folder.Combine("machine.config"), folder.Combine("user.config")) { IsAdministrator = true };
+                container.Add(new NoteSetting());
+                container.Add(settings);
+                Label note = new Label { Text = "Note" };
+                options.Controls.Add(note);
+                extender.ConfigurationService = settings;
+                extender.SetConfiguredPropertyName(note, "Ui.Note");
+                options.Show();
+
+                OpenScopeMenu(note)[1].PerformClick();
+                note.ContextMenuStrip.Close();
+                extender.Apply();
+                Assert.Equal(PropertyScope.Public, settings.GetScope("Ui.Note"));
             }
         }
 
@@ -535,6 +593,12 @@ namespace Zallara.Tests.Shell.Services
                 Assert.True(failureShown);
                 Assert.True(sendEnabled);
             }
+        }
+
+        [Fact]
+        public void GenericConstructGivesNullWhenTheConstructorFails()
+        {
+            Assert.Null(Zallara.Windows.Shell.Utility.Construct.FromTypeInfo<FailingConstruction>(typeof(FailingConstruction).FullName + ", Zallara.Tests"));
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Zallara.Windows.Shell
         /// <param name="args">The format arguments.</param>
         public static void TraceCall(Diag::TraceLevel traceLevel, string format, params object[] args)
         {
-            // Builds "hh:mm:ss.fff : Type.Method(ParamTypes) : message" for the caller one frame
+            // Builds "HH:mm:ss.fff : Type.Method(ParamTypes) : message" for the caller one frame
             // up.
             StringBuilder b = new StringBuilder();
             // Frame 1 is the direct caller, so this must be called straight from the method being
@@ -38,9 +38,17 @@ namespace Zallara.Windows.Shell
             b.Insert(0, '(');
             b.Insert(0, sf.GetMethod().DeclaringType.FullName + "." + sf.GetMethod().Name);
             b.Append(") : ");
-            // hh is a 12-hour clock with no AM/PM mark, so 01:00 and 13:00 look the same.
-            b.Insert(0, DateTime.Now.ToString("hh:mm:ss.fff : ", CultureInfo.InvariantCulture));
-            b.AppendFormat(CultureInfo.InvariantCulture, format, args);
+            // HH is a 24-hour clock, so 01:00 and 13:00 tell apart.
+            b.Insert(0, DateTime.Now.ToString("HH:mm:ss.fff : ", CultureInfo.InvariantCulture));
+            // A message with no arguments is written as is, so braces in it need no escaping.
+            if (args.Length == 0)
+            {
+                b.Append(format);
+            }
+            else
+            {
+                b.AppendFormat(CultureInfo.InvariantCulture, format, args);
+            }
             // Any other level, including Off, writes nothing.
             switch (traceLevel)
             {

@@ -170,8 +170,8 @@ namespace Zallara.Windows.Shell.Forms
 					this._ignore.Location	= this._cancel.Location;
 
 					AcceptButton			= this._retry;
-					CancelButton			= this._cancel;
-					this._cancel.Focus();
+					CancelButton			= this._ignore;
+					this._ignore.Focus();
 					break;
 				case MessageBoxButtons.OK:
 					widthOffset				= _cancel.Left - this._ignore.Left;

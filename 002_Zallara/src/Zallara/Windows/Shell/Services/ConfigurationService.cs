@@ -673,19 +673,19 @@ namespace Zallara.Windows.Shell.Services
 		/// </summary>
 		public void Rollback()
 		{
-			// Rollback restores the snapshots without clearing them, so a later rollback returns
-			// to the same point until Commit. Updated flags are not reset.
+			// Rollback restores copies of the snapshots without clearing them, so a later rollback
+			// returns to the same point until Commit. Updated flags are not reset.
 			if (_publicXmlDocumentBackup != null)
 			{
-				this._publicXmlDocument = _publicXmlDocumentBackup;
+				this._publicXmlDocument = (XmlDocument)_publicXmlDocumentBackup.Clone();
 			}
 			if (_privateXmlDocumentBackup != null)
 			{
-				this._privateXmlDocument = _privateXmlDocumentBackup;
+				this._privateXmlDocument = (XmlDocument)_privateXmlDocumentBackup.Clone();
 			}
 			if (_applicationXmlDocumentBackup != null)
 			{
-				this._applicationXmlDocument = _applicationXmlDocumentBackup;
+				this._applicationXmlDocument = (XmlDocument)_applicationXmlDocumentBackup.Clone();
 			}
 			this.RefreshProperties();
 		}
@@ -1084,6 +1084,10 @@ namespace Zallara.Windows.Shell.Services
 				error = e;
 			}
 			catch (IOException e)
+			{
+				error = e;
+			}
+			catch (UnauthorizedAccessException e)
 			{
 				error = e;
 			}

@@ -101,6 +101,7 @@ namespace Zallara.Windows.Shell.Services {
             // below then re-enables it and clears its scope icon.
             if(control != null) {
                 if(string.IsNullOrEmpty(configuredPropertyName)) {
+                    control.VisibleChanged -= OnControlVisibleChanged;
                     _controlPropertyNames.Remove(control);
                 } else {
                     // Subscribe only on the first binding, so renaming a bound control does not
@@ -166,14 +167,15 @@ namespace Zallara.Windows.Shell.Services {
                         // scope has changed
                         XmlElement valueNode = _configurationService.GetValue(pair.Key, (XmlElement)null);
                         string valueString = null;
-                        // opposed to value in element is in attribute
-                        if (!valueNode.HasChildNodes) {
+                        // opposed to value in element is in attribute; with no stored value
+                        // only the scope changes
+                        if (valueNode != null && !valueNode.HasChildNodes) {
                             if (valueNode.HasAttribute("value")) {
                                 valueString = valueNode.GetAttribute("value");
                             }
                             valueNode = null;
                             _configurationService.SetValue(pair.Key, string.Empty);
-                        } else {
+                        } else if (valueNode != null) {
                             _configurationService.SetValue(pair.Key, (XmlElement)null);
                         }
                         // first change scope so that the correct value is returned on GetValue

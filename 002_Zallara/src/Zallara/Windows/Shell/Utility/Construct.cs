@@ -100,6 +100,8 @@ namespace Zallara.Windows.Shell.Utility
 					try
 					{
 						instance = AppDomain.CurrentDomain.CreateInstanceAndUnwrap(assemblyName, fullName, false, BindingFlags.CreateInstance, null, constructorParameters, null, null, null);
+						if (instance != null)
+							exception = null;
 					}
 					catch (TargetInvocationException e) { exception = e; }
 					catch (ArgumentException e) { exception = e; }
@@ -172,6 +174,7 @@ namespace Zallara.Windows.Shell.Utility
 						if (instance != null)
 							break;
 					}
+					catch (TargetInvocationException e) { exception = e; }
 					catch (ArgumentException e) { exception = e; }
 					catch (MissingMethodException e) { exception = e; }
 
@@ -191,6 +194,7 @@ namespace Zallara.Windows.Shell.Utility
 							if (instance != null)
 								break;
 						}
+						catch (TargetInvocationException e) { exception = e; }
 						catch (ArgumentException e) { exception = e; }
 						catch (MissingMethodException e) { exception = e; }
 
@@ -205,9 +209,11 @@ namespace Zallara.Windows.Shell.Utility
 					{
 						instance = AppDomain.CurrentDomain.CreateInstanceAndUnwrap(assemblyName, fullName, false, BindingFlags.CreateInstance, null, constructorParameters, null, null, null) as T;
 					}
+					catch (TargetInvocationException e) { exception = e; }
 					catch (ArgumentException e) { exception = e; }
 					catch (MissingMethodException e) { exception = e; }
 					catch (TypeLoadException e) { exception = e; }
+					catch (FileLoadException e) { exception = e; }
 					catch (FileNotFoundException e) { exception = e; }
 					catch (MethodAccessException e) { exception = e; }
 					catch (BadImageFormatException e) { exception = e; }

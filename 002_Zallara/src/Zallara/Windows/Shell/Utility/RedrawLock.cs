@@ -37,7 +37,7 @@ namespace Zallara.Windows.Shell.Utility
         /// </summary>
         ~RedrawLock()
         {
-            // The finalizer thread calls Unlock and may touch the control off its UI thread.
+            // Unlock leaves a control alone off its UI thread, so the finalizer thread only drops it.
             Dispose();
         }
 
@@ -50,8 +50,9 @@ namespace Zallara.Windows.Shell.Utility
             // first call re-enables painting.
             if (control != null)
             {
-                // A disposed control has no handle to message, so only the reference is dropped.
-                if (!control.IsDisposed && Environment.OSVersion.Platform == PlatformID.Win32NT)
+                // A disposed control, one with no window, or one owned by another thread (as on the
+                // finalizer thread) is not messaged, so only the reference is dropped.
+                if (!control.IsDisposed && control.IsHandleCreated && !control.InvokeRequired && Environment.OSVersion.Platform == PlatformID.Win32NT)
                     SendMessage(control.Handle, WM_SETREDRAW, 1, 0);
                 control = null;
             }
