@@ -69,10 +69,10 @@ namespace Archive
         /// </summary>
         public CategoryCache(IPersistIdentity identity, PublisherReader publisherReader, string directory, Encoding encoding)
         {
+            Stream csvStream = null;
             try
             {
                 var fileName = string.Empty;
-                Stream csvStream = null;
                 string categoryButtonsPath;
 
                 switch (identity.NoteAccess)
@@ -114,10 +114,12 @@ namespace Archive
                                             // as the image is high. For example, a 100x16 strip
                                             // has 100 % 16 = 4 columns left over, so it is clipped
                                             // to 96 pixels, which gives 6 icons.
-                                            image =
+                                            var clipped =
                                                 image.Clone(
                                                     new Rectangle(0, 0, image.Width - (image.Width % image.Height),
                                                                   image.Height), image.PixelFormat);
+                                            image.Dispose();
+                                            image = clipped;
                                         }
                                         _domObject.SuppliedImages = image;
                                     }
@@ -146,7 +148,9 @@ namespace Archive
                             // excess off the right hand side if necessary to ensure this.
                             if (image != null && image.Width % image.Height != 0)
                             {
-                                image = image.Clone(new Rectangle(0, 0, image.Width - (image.Width % image.Height), image.Height), image.PixelFormat);
+                                var clipped = image.Clone(new Rectangle(0, 0, image.Width - (image.Width % image.Height), image.Height), image.PixelFormat);
+                                image.Dispose();
+                                image = clipped;
                             }
 
                             _domObject.PrivateImages = image;
@@ -192,6 +196,11 @@ namespace Archive
                 {
                     Zallara.GalsaRen.Common.Tracing.TraceCall(TraceLevel.Error, ex.Message);
                 }
+            }
+            finally
+            {
+                // Disposing twice is harmless, so the stream is closed on every path.
+                if (csvStream != null) csvStream.Dispose();
             }
 
             // This is computed outside the try block, so the key is set even when reading failed.

@@ -57,8 +57,9 @@ namespace Blocks
                         }
                     }
                 }
-                catch ( Zallara.GalsaRen.Exceptions.IOException )
+                catch ( Zallara.GalsaRen.Exceptions.IOException e )
                 {
+                    Zallara.GalsaRen.Common.Tracing.TraceError( Zallara.GalsaRen.Provider.Tracing.TraceSwitch, e );
                 }
             }
 

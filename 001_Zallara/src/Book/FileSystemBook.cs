@@ -140,9 +140,11 @@ namespace Book
                         {
                             // Seek to the data start position in the .SFB file and read the data.
                             sfbStream.Position = BOOK_MANIFEST_HEADER_LENGTH + bookFile.Position;
-                            // A single Read may return fewer bytes than requested; any unread tail
-                            // stays zero in the buffer.
-                            sfbStream.Read( bytes, 0, bookFile.Length );
+                            // A single Read may return fewer bytes than requested, so reading goes
+                            // on until the entry is full or the file ends.
+                            int read = 0, count;
+                            while ( read < bookFile.Length && ( count = sfbStream.Read( bytes, read, bookFile.Length - read ) ) > 0 )
+                                read += count;
 
                             // Create a new memory stream and return it.
                             fileStream = new MemoryStream( bytes, false );

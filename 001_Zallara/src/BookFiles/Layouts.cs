@@ -327,6 +327,7 @@ namespace App.Installer
                 content.ReadInt16();
 
                 _groupIdInStrings = true;
+                _explicitNumberInStrings = true;
                 return;
             }
 
@@ -360,9 +361,8 @@ namespace App.Installer
             _reference = stringsMap.GetString(_pageNameOffset);
             _title = stringsMap.GetString(_titleOffset);
             _groupId = _groupIdInStrings ? stringsMap.GetString(_groupIdOffset) : _groupIdOffset == -1 ? string.Empty : _groupIdOffset.ToString(CultureInfo.InvariantCulture);
-            // Version 1 has no explicit number offset, so the inline location stands in for it.
-            // This reads _location before the next line can replace it. A null _location occurs
-            // only above version 2, where the explicit number comes from the strings instead.
+            // Every version stores an explicit number offset into the strings, so the explicit
+            // number is read from there.
             _explicitNumber = _explicitNumberInStrings ? stringsMap.GetString(_explicitNumberOffset) : _location;
             // The location comes from the character string map only when it was not read inline.
             _location = _location == null ? charStringsMap.GetString(_locationOffset) : _location;

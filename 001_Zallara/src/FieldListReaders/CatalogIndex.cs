@@ -200,10 +200,10 @@ namespace FieldListReaders
         /// <param name="encoding"></param>
         public void WriteTable(BinaryWriter binaryWriter, Blocks.BookHandle.BookStringNames encoding)
         {
-             // Strings are written back to back in key order. Readers resolve a string only if its
-             // position here equals the offset AddString returned for it.
+             // Strings are written back to back in offset order (the order they were read or
+             // added), repeats included, so each position here equals the offset handed out for it.
              _count = 0;
-            foreach (string s in _stringToOffset.Keys)
+            foreach (string s in _offsetToString.Values)
             {
                 _count += _encoding.GetBytes(s).Length + 1;
             }
@@ -214,7 +214,7 @@ namespace FieldListReaders
             binaryWriter.Write((ushort)1);
             binaryWriter.Write((uint)_count);
 
-            foreach (string s in _stringToOffset.Keys)
+            foreach (string s in _offsetToString.Values)
             {
                 binaryWriter.Write(_encoding.GetBytes(s));
                 binaryWriter.Write((byte)0);

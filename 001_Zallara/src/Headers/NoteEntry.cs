@@ -622,7 +622,7 @@ namespace Headers
 				if (annotation.Body.Count > 3 && records > 0)
 				{					
 					StringBuilder text = new StringBuilder();				
-					for (int record = 3; (record < annotation.Body.Count) && (record <= (records + 3)); record++)
+					for (int record = 3; (record < annotation.Body.Count) && (record < (records + 3)); record++)
 					{	
 						text.Append(annotation.Body[record]);
 						text.Append(Environment.NewLine);
@@ -687,7 +687,7 @@ namespace Headers
 				if (annotation.Body.Count > 3 && records > 0)
 				{					
 					StringBuilder text = new StringBuilder();				
-					for (int record = 3; (record < annotation.Body.Count) && (record <= (records + 3)); record++)
+					for (int record = 3; (record < annotation.Body.Count) && (record < (records + 3)); record++)
 					{	
 						text.Append(annotation.Body[record]);
 						text.Append(Environment.NewLine);
@@ -741,7 +741,7 @@ namespace Headers
 				if (annotation.Body.Count > 3 && records > 0)
 				{					
 					StringBuilder text = new StringBuilder();				
-					for (int record = 3; (record < annotation.Body.Count) && (record <= (records + 3)); record++)
+					for (int record = 3; (record < annotation.Body.Count) && (record < (records + 3)); record++)
 					{	
 						text.Append(annotation.Body[record]);
 						text.Append(Environment.NewLine);
@@ -754,7 +754,7 @@ namespace Headers
 		/// <summary>
 		/// The first character of Body[1] is a type letter A to G in either case, and any other
 		/// letter means InValue. The rest is the source, so "bPartNo" gives InReference from
-		/// "PartNo".
+		/// "PartNo". An empty Body[1] leaves both unset.
 		/// </summary>
 		private static void Parse(FieldMapping note, NoteParser annotation)
 		{
@@ -764,7 +764,7 @@ namespace Headers
 				{
 					note.Name = annotation.Body[0];
 				}			
-				if (annotation.Body.Count > 1)
+				if (annotation.Body.Count > 1 && annotation.Body[1].Length > 0)
 				{
 					char type = annotation.Body[1][0];
 

@@ -80,7 +80,10 @@ namespace Headers
                             {
                                 // An added note keeps its own id only if it is positive and not
                                 // already used. Otherwise it takes the next free id from the pool.
+                                // Either way the id is then used, for later notes and the pool.
                                 note.Id = ((note.Id > 0) && (!usedIds.Contains(note.Id))) ? note.Id : noteIdPool.NextId;
+                                usedIds.Add(note.Id);
+                                noteIdPool.MarkUsed(note.Id);
                                 note.TimeStamp = saveTime;
                                 // The collection receives the DeepClone result, not the queued
                                 // note object.
@@ -108,6 +111,7 @@ namespace Headers
                                 else
                                 {
                                     note.Id = noteIdPool.NextId;
+                                    usedIds.Add(note.Id);
                                 }
 
                                 note.TimeStamp = saveTime;
@@ -130,8 +134,7 @@ namespace Headers
                 {
                     using (Stream noteFile = OpenNoteFile())
                     {
-                        // Null when the entry cannot be written or the open failed. The save then
-                        // writes nothing and raises no error.
+                        // Null when the entry cannot be written. The save then writes nothing.
                         if (noteFile != null)
                         {
                             using (StreamWriter writer = SafeIO.CreateStreamWriter(noteFile, noteEntry.Encoding))
@@ -164,7 +167,7 @@ namespace Headers
 
         /// <summary>
         /// Creates the note directory if needed and opens the file for read/write. Returns null if
-        /// the entry is read-only or the library IOException is thrown.
+        /// the entry is read-only; the library IOException is traced and passed to the caller.
         /// </summary>
         private Stream OpenNoteFile()
         {
@@ -186,12 +189,14 @@ namespace Headers
             }
             catch (Zallara.GalsaRen.Exceptions.IOException e)
             {
-                // Only the library's IOException is absorbed here; any other exception propagates
-                // to the caller of Save.
+                // The library's IOException is traced, then passed to the caller of Save, so
+                // queued edits are not dropped silently.
                 if (Zallara.GalsaRen.Provider.Tracing.TraceSwitch.TraceError)
                 {
                     Zallara.GalsaRen.Common.Tracing.TraceCall(TraceLevel.Error, e.Message);
                 }
+
+                throw;
             }
 
             return obj;
@@ -713,7 +718,7 @@ namespace Headers
                 }
             }
 
-            private void MarkUsed(int used)
+            public void MarkUsed(int used)
             {
                 takenIds[used] = null;
             }

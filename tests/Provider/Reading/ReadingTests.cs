@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Xml;
 using Xunit;
@@ -269,6 +270,103 @@ namespace Zallara.Tests.Provider.Reading
 
             Assert.Equal("Nuts", loaded.Title);
             Assert.Equal(DateTime.MinValue, loaded.PublishedDate);
+        }
+
+        // A version 1 catalogue's page takes its explicit number from the strings, not its location.
+        [Fact]
+        public void VersionOnePageRecordReadsItsExplicitNumber()
+        {
+            SmallLibrary.Heap strings = new SmallLibrary.Heap();
+            int name = strings.Add("N1"), number = strings.Add("7-1"), title = strings.Add("Nuts");
+            File.WriteAllBytes(_library.Folder.Combine("lib", "bolt", "NUT01", "book.bbi"), SmallLibrary.Concat(
+                SmallLibrary.Fixed("ImageLink", 10), SmallLibrary.Fixed("BBI", 4), Encoding.ASCII.GetBytes("00.000"), new byte[2], SmallLibrary.Bin(w =>
+                {
+                    w.Write((short)101); w.Write((ushort)1); w.Write(strings.Bytes.Length); w.Write(strings.Bytes);
+                    w.Write((short)2); w.Write((ushort)24); w.Write(1);
+                    w.Write(SmallLibrary.Fixed("n1", 8)); w.Write((short)name); w.Write((short)0); w.Write((short)number); w.Write((short)title); w.Write(new byte[8]);
+                })));
+
+            Page page = Load<Book>(PersistIdentity.Book("bolt", "NUT01")).Pages.Single();
+
+            Assert.Equal("Nuts", page.Title);
+            Assert.Equal("7-1", page.ExplicitNumber);
+        }
+
+        /// <summary>Writes the notes as new private global notes, through a provider over a library folder of its own.</summary>
+        private static void WriteGlobalNotes(string root, params Note[] added)
+        {
+            NoteCollection notes = new NoteCollection("try", "", "", "", "");
+            foreach (Note note in added)
+                notes.Add(note);
+            using (FileProvider provider = SmallLibrary.Provider(root, "lib"))
+                provider.Write(notes);
+        }
+
+        private static NoteCollection LoadGlobalNotes(string root)
+        {
+            using (FileProvider provider = SmallLibrary.Provider(root, "lib"))
+                return (NoteCollection)((IPersistService)provider).Load(PersistIdentity.Notes("", "", "", "", "", 0, Access.Private));
+        }
+
+        // An added note that keeps its own id and one that takes an id from the pool get different ids.
+        [Fact]
+        public void AddedNotesGetDistinctIds()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                TextNote kept = SmallLibrary.Note(Access.Private, "", "", "", "kept");
+                kept.Id = 1;
+                WriteGlobalNotes(folder.Path, kept, SmallLibrary.Note(Access.Private, "", "", "", "pooled"));
+
+                Assert.Equal(new[] { 1, 2 }, LoadGlobalNotes(folder.Path).Select(n => n.Id).OrderBy(id => id));
+            }
+        }
+
+        // A notes file that cannot be opened for writing fails the write instead of dropping the notes.
+        [Fact]
+        public void NoteWriteThatCannotOpenItsFileFails()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                File.WriteAllText(folder.Combine("private"), "not a folder");
+
+                Assert.Throws<Zallara.GalsaRen.Exceptions.IOException>(() => WriteGlobalNotes(folder.Path, SmallLibrary.Note(Access.Private, "", "", "", "lost")));
+            }
+        }
+
+        // A field mapping note whose source line is empty still loads, and so do the notes after it.
+        [Fact]
+        public void FieldMappingWithEmptySourceLineLoads()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                FieldMapping map = new FieldMapping { Access = Access.Private, Name = "map", MappedFrom = "PartNo", Type = FieldMappingType.Xpath, Status = Status.Original };
+                WriteGlobalNotes(folder.Path, map, SmallLibrary.Note(Access.Private, "", "", "", "after"));
+                string file = folder.Combine("private", "global.not");
+                File.WriteAllText(file, File.ReadAllText(file, SmallLibrary.Code).Replace(">,BPartNo", ">,"), SmallLibrary.Code);
+
+                NoteCollection notes = LoadGlobalNotes(folder.Path);
+
+                Assert.Equal("map", notes.OfType<FieldMapping>().Single().Name);
+                Assert.Equal("after", notes.OfType<TextNote>().Single().Description);
+            }
+        }
+
+        // A string table read with a repeated string is written back with every string at its offset.
+        [Fact]
+        public void StringTableKeepsOffsetsWhenWrittenBack()
+        {
+            Type table = typeof(FileProvider).Assembly.GetType("FieldListReaders.CatalogIndex");
+            object index = Activator.CreateInstance(table, SmallLibrary.Code);
+            byte[] strings = Encoding.ASCII.GetBytes("A\0B\0A\0C\0");
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(strings)))
+                table.GetMethod("ReadBlock", new[] { typeof(BinaryReader), typeof(int), typeof(int) }).Invoke(index, new object[] { reader, strings.Length, 1 });
+
+            MethodInfo write = table.GetMethod("WriteTable");
+            byte[] written = SmallLibrary.Bin(w => write.Invoke(index, new[] { w, Enum.ToObject(write.GetParameters()[1].ParameterType, 101) }));
+
+            Assert.Equal("C", table.GetMethod("GetString").Invoke(index, new object[] { 6 }));
+            Assert.Equal(strings, written.Skip(8).ToArray());
         }
     }
 }
