@@ -65,7 +65,7 @@ namespace FieldListReaders
             {
                 try
                 {
-                    this.InitStageProgress(this.m_fullDownload ? pub.AdditionalFiles.Count : 1);
+                    this.InitStageProgress(this.m_fullDownload ? pub.AdditionalFiles.Count + 1 : 1);
                     // man.def is fetched for every library type; the additional files follow only
                     // in full-download mode.
                     editablePub.CheckPublisherFile(uri, "man.def");
@@ -82,7 +82,7 @@ namespace FieldListReaders
 
                         // Set only after every additional file has been checked, so an IOException
                         // part way through leaves the previous time in place.
-                        editablePub.LastVerifiedTime = DateTime.Now;
+                        editablePub.LastVerifiedTime = DateTime.UtcNow;
                     }
                 }
                 catch (IOException ioex)

@@ -39,6 +39,7 @@ namespace FileAccessChecks
 		public void Dispose()
 		{
 			_webclient.Dispose();
+			Delete();
 			_semaphore.SafeWaitHandle.Dispose();
 			_semaphore.Close();
 		}
@@ -100,7 +101,7 @@ namespace FileAccessChecks
 						if (_webclient.ResponseHeaders != null)
 						{
 							// Lastmodified header is expected to be UTC format
-							DateTime.TryParse(_webclient.ResponseHeaders[HttpResponseHeader.LastModified], out _lastModified);
+							DateTime.TryParse(_webclient.ResponseHeaders[HttpResponseHeader.LastModified], CultureInfo.InvariantCulture, DateTimeStyles.None, out _lastModified);
 						}
 					}
 				}

@@ -341,6 +341,22 @@ namespace Zallara.Tests.Provider.Managing
             }
         }
 
+        [Theory]
+        [InlineData(42)]
+        [InlineData(12345)]
+        public void DefinitionsNamingACodePageThePlatformLacksAreReadInTheDefault(int codePage)
+        {
+            using (TempFolder t = new TempFolder())
+            {
+                string lib = t.Combine("lib");
+                Write(lib, "acme/man.def", "Acme Corporation\r\nCODEPAGE," + codePage + "\r\n", Code);
+                Write(lib, "acme/pump01/book.def", "Pump Manual\r\nCODEPAGE," + codePage + "\r\n", Code);
+                IPersistPublisher acme = Provider(t, lib).CreateManager().Libraries.First().Publishers["acme"];
+                Assert.Equal("Acme Corporation", acme.PublisherDescription);
+                Assert.Equal("Pump Manual", acme.Books["pump01"].BookDescription);
+            }
+        }
+
         // ---- a small library made for the try ----
 
         /// <summary>Publisher acme (pump01 with a published note, valve02) and beta (b1); nothing prepared.</summary>

@@ -1,8 +1,11 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using Microsoft.CSharp;
 using Xunit;
 using Zallara.GalsaRen.Dom;
@@ -293,6 +296,88 @@ namespace Zallara.Tests.Provider.Syncing
             CompilerParameters options = new CompilerParameters { OutputAssembly = path, GenerateInMemory = false };
             CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(options, code);
             Assert.DoesNotContain(results.Errors.Cast<CompilerError>(), e => !e.IsWarning);
+        }
+
+        [Fact]
+        public void Sync_InACultureThatCannotReadEnglishDates_KeepsTheServersFileTimes()
+        {
+            using (TempFolder root = new TempFolder())
+            {
+                string source = root.Combine("source"), local = root.Combine("local");
+                Loopback.Source(source);
+                DateTime modified = new DateTime(2021, 3, 15, 0, 0, 0, DateTimeKind.Utc);
+                File.SetLastWriteTimeUtc(Path.Combine(source, "acme", "readme.txt"), modified);
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                using (PythonServer server = new PythonServer(source))
+                {
+                    Loopback.Local(local, server.Url);
+                    try
+                    {
+                        Thread.CurrentThread.CurrentCulture = new CultureInfo("ro-MD"); // its own names read no "Mon, 15 Mar 2021"
+                        Loopback.Sync(local);
+                    }
+                    finally
+                    {
+                        Thread.CurrentThread.CurrentCulture = culture;
+                    }
+                }
+                Assert.Equal(modified, File.GetLastWriteTimeUtc(Path.Combine(local, "acme", "readme.txt")));
+            }
+        }
+
+        [Fact]
+        public void Sync_FromAServerThatSendsNoModificationTimes_WritesTheFilesWithTheirOwnTimes()
+        {
+            using (TempFolder root = new TempFolder())
+            using (HttpListener listener = new HttpListener())
+            {
+                string source = root.Combine("source"), local = root.Combine("local");
+                Loopback.Source(source);
+                string url = "http://127.0.0.1:" + Loopback.FreePort() + "/";
+                listener.Prefixes.Add(url);
+                listener.Start();
+                new Thread(() =>
+                {
+                    for (HttpListenerContext context; (context = Next(listener)) != null; context.Response.Close())
+                    {
+                        string path = Path.Combine(source, context.Request.Url.AbsolutePath.TrimStart('/'));
+                        byte[] data = File.Exists(path) ? File.ReadAllBytes(path) : null;
+                        if (data == null)
+                            context.Response.StatusCode = 404;
+                        else
+                            context.Response.OutputStream.Write(data, 0, data.Length);
+                    }
+                }) { IsBackground = true }.Start();
+                Loopback.Local(local, url);
+
+                Loopback.Sync(local);
+
+                Assert.Equal("extra", File.ReadAllText(Path.Combine(local, "acme", "readme.txt")));
+                Assert.True(File.GetLastWriteTimeUtc(Path.Combine(local, "acme", "readme.txt")) > DateTime.UtcNow.AddDays(-1));
+            }
+        }
+
+        [Fact]
+        public void PublisherSync_WithNoSyncAddress_FailsWithoutThrowing()
+        {
+            using (TempFolder root = new TempFolder())
+            {
+                string local = root.Combine("local");
+                Loopback.Source(local);
+                Loopback.Local(local, string.Empty, sync: SyncType.Full);
+                using (FileProvider provider = Loopback.Provider(local))
+                {
+                    IPersistManager manager = provider.CreateManager();
+                    manager.ReportingLevel = ReportingLevel.Verbose;
+                    Assert.False(manager.Libraries.First().Publishers["acme"].Sync());
+                }
+            }
+        }
+
+        private static HttpListenerContext Next(HttpListener listener)
+        {
+            try { return listener.GetContext(); }
+            catch (Exception) { return null; }
         }
     }
 }

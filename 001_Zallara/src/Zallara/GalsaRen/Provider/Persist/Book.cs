@@ -119,7 +119,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		{
 			get
 			{
-				return m_CacheExpiry > DateTime.Now && m_fileCache.ValidateDirectory(string.Empty);
+				return m_CacheExpiry > DateTime.UtcNow && m_fileCache.ValidateDirectory(string.Empty);
 			}
 		}
 
@@ -456,7 +456,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 					foreach (string file in deleteFiles)
 					{
 						deleter.fileName = file;
-						success = Library.Manager.RunWithRetry(
+						success &= Library.Manager.RunWithRetry(
 							new Manager.RetryableStep(deleter.DeleteBookFile),
 							new Manager.ErrorHandler(HandleDeleteError));
 					}
@@ -638,10 +638,13 @@ namespace Zallara.GalsaRen.Provider.Persist
 								SafeIO.WriteAllBytes(SafeIO.Combine(m_location, fileResource),
 									Provider.FileDownload.Data);
 
-								SafeIO.SetLastWriteTime(
-									SafeIO.Combine(m_location, fileResource),
-									Provider.FileDownload.LastModified
-								);
+								if (Provider.FileDownload.LastModified != DateTime.MinValue)
+								{
+									SafeIO.SetLastWriteTime(
+										SafeIO.Combine(m_location, fileResource),
+										Provider.FileDownload.LastModified
+									);
+								}
 							}
 							catch (Zallara.GalsaRen.Exceptions.IOException ioe)
 							{
@@ -791,7 +794,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				// Make sure that first time populated
 				if (LastSyncedTime == DateTime.MinValue)
 				{
-					LastSyncedTime = DateTime.Now;
+					LastSyncedTime = DateTime.UtcNow;
 				}
 
 				if (CanPurge)
@@ -1203,7 +1206,10 @@ namespace Zallara.GalsaRen.Provider.Persist
 									break;
 								}
 							}
-							catch (ArgumentOutOfRangeException)
+							catch (ArgumentException)
+							{
+							}
+							catch (NotSupportedException)
 							{
 							}
 						}

@@ -255,6 +255,9 @@ namespace Zallara.GalsaRen.Provider.Persist
 				throw new ArgumentNullException("destinationLibraryLocation");
 			}
 			bool returnValue = true;
+			// A cancel left over from an earlier run is cleared before the source books are built,
+			// so a cancel raised while building them still stops the install.
+			this.provider.Cancelled = false;
 			try
 			{
 				Library sourceLibrary = new Library(sourceLibraryLocation, this);
@@ -277,9 +280,6 @@ namespace Zallara.GalsaRen.Provider.Persist
 						break;
 				}
 
-				// The cancel flag is reset only after the source books are built, so a cancel
-				// raised while building them is dropped here.
-				this.provider.Cancelled = false;
 				LibraryType destinationLibraryType = LibraryType.Client;
 				// With no books built, the destination type stays Client and the App installer is
 				// used.

@@ -118,7 +118,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		{
 			get
 			{
-				return (cacheExpiry > System.DateTime.Now && cachePlan.ValidateDirectory(string.Empty));
+				return (cacheExpiry > System.DateTime.UtcNow && cachePlan.ValidateDirectory(string.Empty));
 			}
 		}
 
@@ -141,7 +141,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				{
 					DateTime t = LastVerifiedTime;
 
-					if ((t.AddMinutes(library.UpdateIntervalMinutes)) > DateTime.Now)
+					if ((t.AddMinutes(library.UpdateIntervalMinutes)) > DateTime.UtcNow)
 					{
 						cacheExpiry = LastVerifiedTime.AddMinutes(library.UpdateIntervalMinutes);
 					}
@@ -826,7 +826,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 					{
 						if (this.Library.Manager.ReportingLevel >= ReportingLevel.Error)
 						{
-							System.Diagnostics.Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : Not Synchronizing invalid publisher location : {1} from {2}", System.DateTime.Now, Location, this.SyncUri.ToString()));
+							System.Diagnostics.Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : Not Synchronizing invalid publisher location : {1} from {2}", System.DateTime.Now, Location, (this.SyncUri == null ? string.Empty : this.SyncUri.ToString())));
 						}
 					}
 					else
@@ -1092,7 +1092,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			if (file != null && Provider.FileDownload.Download(file) == FileDownloader.DownloadResult.FileNotFound)
 			{
 				if (LastSyncedTime == System.DateTime.MinValue)
-					LastSyncedTime = System.DateTime.Now;
+					LastSyncedTime = System.DateTime.UtcNow;
 
 				entireLocationMissingRemotely = true;
 			}
@@ -1256,7 +1256,10 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 						SafeIO.WriteAllBytes(SafeIO.Combine(location, fileName), this.Provider.FileDownload.Data);
 
-						SafeIO.SetLastWriteTime(SafeIO.Combine(location, fileName), this.Provider.FileDownload.LastModified);
+						if (this.Provider.FileDownload.LastModified != DateTime.MinValue)
+						{
+							SafeIO.SetLastWriteTime(SafeIO.Combine(location, fileName), this.Provider.FileDownload.LastModified);
+						}
 						break;
 
 					case FileDownloader.DownloadResult.NotModified:
@@ -1713,9 +1716,13 @@ namespace Zallara.GalsaRen.Provider.Persist
 										break;
 									}
 								}
-								catch (ArgumentOutOfRangeException)
+								catch (ArgumentException)
 								{
 									// we got an invalid codepage so let's move on.
+								}
+								catch (NotSupportedException)
+								{
+									// the platform does not support this codepage, so let's move on.
 								}
 							}
 						}

@@ -107,7 +107,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		{
 			get
 			{
-				return this.cacheExpiry > DateTime.Now &&
+				return this.cacheExpiry > DateTime.UtcNow &&
 					this.monitor.ValidateDirectory (string.Empty);
 			}
 		}
