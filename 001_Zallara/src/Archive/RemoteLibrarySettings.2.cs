@@ -70,8 +70,8 @@ namespace Archive
     {
       // Same predicates as SetLastVerified and SetLastSynced write.
       if (string.IsNullOrEmpty(book))
-        return string.Format(CultureInfo.InvariantCulture, "[@{0}='{1}' and not(@{2})]", ELE_PUBLISHER, publisher, ELE_BOOK);
-      return string.Format(CultureInfo.InvariantCulture, "[@{0}='{1}' and @{2}='{3}']", ELE_PUBLISHER, publisher, ELE_BOOK, book);
+        return string.Format(CultureInfo.InvariantCulture, "[@{0}={1} and not(@{2})]", ELE_PUBLISHER, Literal(publisher), ELE_BOOK);
+      return string.Format(CultureInfo.InvariantCulture, "[@{0}={1} and @{2}={3}]", ELE_PUBLISHER, Literal(publisher), ELE_BOOK, Literal(book));
     }
 
     private DateTime ReadTime(string nodeSearch, DateTime defaultValue)

@@ -307,6 +307,19 @@ namespace Archive
       return returnValue;
     }
 
+    /// <summary>
+    /// The value as an XPath string literal. A name holding an apostrophe is quoted with double
+    /// quotes, and one holding both kinds of quote is joined with concat().
+    /// </summary>
+    private static string Literal(string value)
+    {
+      if (value.IndexOf('\'') < 0)
+        return "'" + value + "'";
+      if (value.IndexOf('"') < 0)
+        return "\"" + value + "\"";
+      return "concat('" + value.Replace("'", "', \"'\", '") + "')";
+    }
+
     private static string ToString(object value)
     {
       if (value.GetType() == typeof(DateTime))
@@ -546,15 +559,15 @@ namespace Archive
         {
           attributes.Add(new KeyValuePair<string, string>(ELE_BOOK, book.ToLowerInvariant()));
           nodeSearch +=
-            string.Format(CultureInfo.InvariantCulture, "[@{0}='{1}' and @{2}='{3}']",
-                          ELE_PUBLISHER, publisher,
-                          ELE_BOOK, book);
+            string.Format(CultureInfo.InvariantCulture, "[@{0}={1} and @{2}={3}]",
+                          ELE_PUBLISHER, Literal(publisher),
+                          ELE_BOOK, Literal(book));
         }
         else
         {
           // not(@book) keeps a publisher-level entry apart from that publisher's per-book entries.
-          nodeSearch += string.Format(CultureInfo.InvariantCulture, "[@{0}='{1}' and not(@{2})]", ELE_PUBLISHER,
-                                      publisher, ELE_BOOK);
+          nodeSearch += string.Format(CultureInfo.InvariantCulture, "[@{0}={1} and not(@{2})]", ELE_PUBLISHER,
+                                      Literal(publisher), ELE_BOOK);
         }
         // The whole search is lowercased so it matches the lowercased attribute values written
         // here. Element names are already lowercase.
@@ -576,14 +589,14 @@ namespace Archive
         {
           attributes.Add(new KeyValuePair<string, string>(ELE_BOOK, book.ToLowerInvariant()));
           nodeSearch +=
-            string.Format(CultureInfo.InvariantCulture, "[@{0}='{1}' and @{2}='{3}']",
-                          ELE_PUBLISHER, publisher,
-                          ELE_BOOK, book);
+            string.Format(CultureInfo.InvariantCulture, "[@{0}={1} and @{2}={3}]",
+                          ELE_PUBLISHER, Literal(publisher),
+                          ELE_BOOK, Literal(book));
         }
         else
         {
-          nodeSearch += string.Format(CultureInfo.InvariantCulture, "[@{0}='{1}' and not(@{2})]", ELE_PUBLISHER,
-                                      publisher, ELE_BOOK);
+          nodeSearch += string.Format(CultureInfo.InvariantCulture, "[@{0}={1} and not(@{2})]", ELE_PUBLISHER,
+                                      Literal(publisher), ELE_BOOK);
         }
       }
       else
@@ -601,12 +614,12 @@ namespace Archive
                       // With no book, the predicate has no not(@book), so the publisher entry and
                       // all of that publisher's book entries are removed.
                       if (string.IsNullOrEmpty(book))
-                        nodeSearch += String.Format(CultureInfo.InvariantCulture, "[@{0}='{1}']",
-                                                    ELE_PUBLISHER, publisher);
+                        nodeSearch += String.Format(CultureInfo.InvariantCulture, "[@{0}={1}]",
+                                                    ELE_PUBLISHER, Literal(publisher));
                       else
-                        nodeSearch += String.Format(CultureInfo.InvariantCulture, "[@{0}='{1}' and @{2}='{3}']",
-                                                    ELE_PUBLISHER, publisher,
-                                                    ELE_BOOK, book);
+                        nodeSearch += String.Format(CultureInfo.InvariantCulture, "[@{0}={1} and @{2}={3}]",
+                                                    ELE_PUBLISHER, Literal(publisher),
+                                                    ELE_BOOK, Literal(book));
 
                       DeleteSetting(false, nodeSearch.ToLowerInvariant());
 
@@ -614,12 +627,12 @@ namespace Archive
                       // save, so both lists change in one write.
                       nodeSearch = NODE_ROOT + '/' + NODE_TIMES_VERIFIED + '/' + ELE_LASTVERIFIEDTIME;
                       if (string.IsNullOrEmpty(book))
-                        nodeSearch += String.Format(CultureInfo.InvariantCulture, "[@{0}='{1}']",
-                                                    ELE_PUBLISHER, publisher);
+                        nodeSearch += String.Format(CultureInfo.InvariantCulture, "[@{0}={1}]",
+                                                    ELE_PUBLISHER, Literal(publisher));
                       else
-                        nodeSearch += String.Format(CultureInfo.InvariantCulture, "[@{0}='{1}' and @{2}='{3}']",
-                                                    ELE_PUBLISHER, publisher,
-                                                    ELE_BOOK, book);
+                        nodeSearch += String.Format(CultureInfo.InvariantCulture, "[@{0}={1} and @{2}={3}]",
+                                                    ELE_PUBLISHER, Literal(publisher),
+                                                    ELE_BOOK, Literal(book));
 
                       DeleteSetting(false, nodeSearch.ToLowerInvariant());
                     });

@@ -111,16 +111,26 @@ namespace AttributeReaders
 				}
 			}
 
-			return _publisherReaders.Values;
+			// A copy taken under the lock, so a publisher loaded singly meanwhile does not change
+			// the collection while it is enumerated.
+			lock (_publisherReaders)
+			{
+				return new List<PublisherReader>(_publisherReaders.Values);
+			}
 		}
 
 		private PublisherReader GetPublisher(string publisherCode)
 		{
 			PublisherReader publisherReader;
+			bool found;
 
 			// An unknown code is searched again on every call, because nothing is cached when no
-			// library holds it.
-			if (!_publisherReaders.TryGetValue(publisherCode, out publisherReader))
+			// library holds it. The lookup takes the lock too, as another thread may be adding.
+			lock (_publisherReaders)
+			{
+				found=_publisherReaders.TryGetValue(publisherCode, out publisherReader);
+			}
+			if (!found)
 			{
 				lock (_publisherReaders)
 				{

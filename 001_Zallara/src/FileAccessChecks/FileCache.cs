@@ -81,7 +81,16 @@ namespace FileAccessChecks
             ICollection<string> files
         )
         {
-            BuildFiles(files);
+            // The file times are changed under the writer lock too, as ValidateDirectory reads them.
+            readerWriterLock.AcquireWriterLock(-1);
+            try
+            {
+                BuildFiles(files);
+            }
+            finally
+            {
+                readerWriterLock.ReleaseLock();
+            }
             if (directories != null)
             {
                 readerWriterLock.AcquireWriterLock(-1);
@@ -141,15 +150,25 @@ namespace FileAccessChecks
                 {
                     if (cachedFiles != null)
                     {
-                        foreach (KeyValuePair<string, DateTime> entry in cachedFiles)
+                        // The reader lock keeps AddDirectories from adding files while they are
+                        // enumerated.
+                        readerWriterLock.AcquireReaderLock(-1);
+                        try
                         {
-                            if (SafeIO.GetLastWriteTimeUtc(entry.Key) != entry.Value)
+                            foreach (KeyValuePair<string, DateTime> entry in cachedFiles)
                             {
-                                // MinValue forces a recheck on every following call instead of
-                                // waiting another minute.
-                                this.cacheValidationTime = DateTime.MinValue;
-                                return false;
+                                if (SafeIO.GetLastWriteTimeUtc(entry.Key) != entry.Value)
+                                {
+                                    // MinValue forces a recheck on every following call instead of
+                                    // waiting another minute.
+                                    this.cacheValidationTime = DateTime.MinValue;
+                                    return false;
+                                }
                             }
+                        }
+                        finally
+                        {
+                            readerWriterLock.ReleaseLock();
                         }
                     }
                     if (this.cachedDirectories != null)

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Xml;
 using Microsoft.CSharp;
 using Xunit;
 using Zallara.GalsaRen.Dom;
@@ -272,6 +273,52 @@ namespace Zallara.Tests.Provider.Syncing
                 PlugIn(root.Combine("lib", "acme", "PUMP01", "book.net.dll"), 1);
                 using (FileProvider provider = Loopback.Provider(root.Combine("lib")))
                     Assert.ThrowsAny<BaseException>(() => provider.Load(PersistIdentity.Book("acme", "PUMP01")));
+            }
+        }
+
+        [Fact]
+        public void Sync_StampsALocalBookWhoseCodeHasAnApostrophe_AndPurgesItByThatTime()
+        {
+            using (TempFolder root = new TempFolder())
+            {
+                string source = root.Combine("source"), local = root.Combine("local"), times = Path.Combine(local, "remote.times");
+                Loopback.Source(source);
+                Loopback.Local(local, new Uri(source + "/").AbsoluteUri, purgeMinutes: 60);
+                Loopback.Sync(local);
+                Loopback.Text(Path.Combine(local, "acme", "o'neil01", "book.def"), "Local Manual\r\n");
+
+                Loopback.Sync(local);
+                Assert.True(Directory.Exists(Path.Combine(local, "acme", "o'neil01")));
+                XmlDocument document = new XmlDocument();
+                document.Load(times);
+                XmlElement entry = (XmlElement)document.SelectSingleNode("//lastsyncedtime[@book=\"o'neil01\"]");
+                // Missing from the source since two hours ago.
+                entry.SetAttribute("value", DateTime.UtcNow.AddHours(-2).ToString("yyyyMMddHHmmss"));
+                document.Save(times);
+
+                Loopback.Sync(local);
+                Assert.False(Directory.Exists(Path.Combine(local, "acme", "o'neil01")));
+            }
+        }
+
+        [Fact]
+        public void BookTimes_OfABookWhoseCodeHasAnApostrophe_AreKeptWhenReadAndRemovedWithTheBook()
+        {
+            using (TempFolder root = new TempFolder())
+            {
+                string source = root.Combine("source"), local = root.Combine("local"), times = Path.Combine(local, "remote.times");
+                Loopback.Source(source, "acme/o'neil01");
+                Loopback.Source(local, "acme/o'neil01");
+                Loopback.Local(local, new Uri(source + "/").AbsoluteUri, LibraryType.Cached);
+                using (FileProvider provider = Loopback.Provider(local))
+                {
+                    provider.Load(PersistIdentity.Book("acme", "o'neil01"));
+                    Assert.Contains("book=\"o'neil01\"", File.ReadAllText(times));
+
+                    provider.CreateManager().Libraries.First().Publishers["acme"].Books["o'neil01"].Remove();
+                }
+                Assert.DoesNotContain("o'neil01", File.ReadAllText(times));
+                Assert.DoesNotContain("o'neil01", File.ReadAllText(Path.Combine(local, "acme", "book.lst")));
             }
         }
 

@@ -184,7 +184,12 @@ namespace Catalogue.Publishing
           }
         }
       }
-      return _bookCache.Values;
+      // A copy taken under the lock, so a book opened meanwhile does not change the collection
+      // while it is enumerated.
+      lock (_bookCache)
+      {
+        return new List<BookEntry>(_bookCache.Values);
+      }
     }
 
     /// <summary>
@@ -194,7 +199,13 @@ namespace Catalogue.Publishing
     private BookEntry FindBookEntry(string bookCode)
     {
       BookEntry loader;
-      if (!_bookCache.TryGetValue(bookCode, out loader))
+      bool found;
+      // The lookup takes the lock too, as another thread may be adding.
+      lock (_bookCache)
+      {
+        found = _bookCache.TryGetValue(bookCode, out loader);
+      }
+      if (!found)
       {
         lock (_bookCache)
         {

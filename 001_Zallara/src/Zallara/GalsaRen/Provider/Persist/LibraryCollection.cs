@@ -67,16 +67,24 @@ namespace Zallara.GalsaRen.Provider.Persist
             get
             {
                 // Disabled locations are skipped before the indexer runs, so this never builds a
-                // Library for them.
-                foreach (string loc in orderedLocations)
+                // Library for them. The locations are copied under the lock, so the collection can
+                // change while this runs. An empty location, or one removed meanwhile, has no
+                // Library and is skipped.
+                List<string> locations;
+                lock (lockedLibraries)
                 {
-                    if (disabledLibraries.ContainsKey(loc))
+                    locations = new List<string>(orderedLocations);
+                }
+                foreach (string loc in locations)
+                {
+                    if (IsDisabled(loc))
                         continue;
 
-                    if (this[loc].Offline)
+                    Library library = this[loc];
+                    if (library == null || library.Offline)
                         continue;
 
-                    yield return this[loc];
+                    yield return library;
                 }
             }
         }
@@ -312,9 +320,12 @@ namespace Zallara.GalsaRen.Provider.Persist
             List<IPersistLibrary> libs = new List<IPersistLibrary>();
             // Copies in dictionary key order, which may differ from orderedLocations. The keys are
             // snapshotted because the indexer can write back into the dictionary.
-            foreach (string loc in new List<string>(lockedLibraries.Keys))
+            lock (lockedLibraries)
             {
-                libs.Add(this[loc]);
+                foreach (string loc in new List<string>(lockedLibraries.Keys))
+                {
+                    libs.Add(this[loc]);
+                }
             }
             libs.CopyTo(array, arrayIndex);
         }
