@@ -312,6 +312,9 @@ namespace Infragistics.Win.UltraWinDock
                 control = value;
                 if (control != null)
                 {
+                    // A form can only be hosted as a child once it is no longer top level.
+                    if (control is Form)
+                        ((Form)control).TopLevel = false;
                     frame.Controls.Add(control);
                     frame.Controls.SetChildIndex(control, 0);
                 }

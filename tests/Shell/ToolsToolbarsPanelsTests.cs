@@ -36,6 +36,8 @@ namespace Zallara.Tests.Shell.Layouts
     public class TryPanel : UserControl
     {
         public string Caption { get; set; }
+
+        public int Rows { get; set; }
     }
 
     /// <summary>A control whose constructor throws: the layout shows a placeholder for it.</summary>
@@ -406,10 +408,84 @@ namespace Zallara.Tests.Shell.Layouts
                 Assert.All(strip.Items.Cast<ToolStripItem>(), i => Assert.Equal(ToolStripItemPlacement.Main, i.Placement));
             }
         }
+
+        [Fact]
+        public void PanelPropertyTextTheTypeCannotParseIsSkipped()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder))
+            {
+                form.LayoutXml = Xml(
+                    "<layout><panels><panel control='" + Ns + "TryPanel, Zallara.Tests' dockstyle='Left' size='100' title='P'>" +
+                    "<property name='Rows' value='many'/><property name='Caption' value='kept'/></panel></panels></layout>");
+                TryPanel panel = (TryPanel)form.Panels.Single().Control;
+                Assert.Equal(0, panel.Rows);
+                Assert.Equal("kept", panel.Caption);
+            }
+        }
+
+        [Fact]
+        public void LargeImagesLoadedFromLayoutCanBeTurnedOffAgain()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder))
+            {
+                form.LayoutXml = Xml("<layout uselargeimagesonmenu='True' uselargeimagesontoolbar='True'/>");
+                Assert.True(form.UseLargeMenubarToolImages);
+                Assert.True(form.UseLargeToolbarToolImages);
+                form.UseLargeMenubarToolImages = false;
+                form.UseLargeToolbarToolImages = false;
+                Assert.False(form.UseLargeMenubarToolImages);
+                Assert.False(form.UseLargeToolbarToolImages);
+            }
+        }
+
+        [Fact]
+        public void NegativeProgressHidesTheBar()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder))
+            {
+                form.ReportProgress(-1, 10);
+                Assert.Equal(0, form.Progress);
+                Assert.False(Ui.All(form).OfType<ProgressBar>().Single().Visible);
+            }
+        }
+
+        [Fact]
+        public void CheckToolFromAMenuItemTakesAGroupBeforeItHasAManager()
+        {
+            ToolStripMenuItem item = new ToolStripMenuItem("Opt") { Name = "TOpt", CheckOnClick = true };
+            IToolCheck check = (IToolCheck)Activator.CreateInstance(typeof(ToolCheck), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { item }, null);
+            check.Group = "grp";
+            Assert.Equal("grp", check.Group);
+        }
+
+        [Fact]
+        public void ClosedPanelOfAPluginFormIgnoresTheFormsLaterText()
+        {
+            using (TempFolder folder = new TempFolder())
+            using (ShellForm form = NewShell(folder))
+            {
+                PluginForm plugin = new PluginForm { Text = "One" };
+                form.Plugins.Add(plugin);
+                IPanel panel = form.Panels.Add(plugin);
+                Assert.Equal("One", panel.Title);
+                panel.Close();
+                plugin.Text = "Two";
+                Assert.False(plugin.IsDisposed);
+                plugin.Dispose();
+            }
+        }
     }
 
     [Plugin]
     public class PluginPanel : UserControl
+    {
+    }
+
+    [Plugin]
+    public class PluginForm : Form
     {
     }
 

@@ -428,6 +428,13 @@ namespace Zallara.Windows.Shell
                 tab.Close();
             }
 
+            // A form's text no longer feeds the title once the pane is gone.
+            Form controlForm = this.controlPane.Control as Form;
+            if (controlForm != null)
+            {
+                controlForm.TextChanged -= this.Form_TextChanged;
+            }
+
             // A control that is also a registered plugin component is swapped for a placeholder.
             // The Dispose below then only disposes the placeholder, not the plugin.
             foreach (IComponent component in ((IContainer)form.Plugins).Components)
@@ -454,6 +461,13 @@ namespace Zallara.Windows.Shell
         /// <param name="dockStyle">The side to which the panel is to be docked.</param>
         public void Dock(DockStyle dockStyle)
         {
+            // Fill means becoming an MDI tab, which only works when the host form is an MDI
+            // container.
+            if (dockStyle == DockStyle.Fill && !(this.controlPane.Manager.HostControl as Form).IsMdiContainer)
+            {
+                throw new NotSupportedException();
+            }
+
             this.controlPane.Manager.SuspendLayout();
             this.controlPane.Manager.BeginUpdate();
 
@@ -469,13 +483,6 @@ namespace Zallara.Windows.Shell
             switch (dockStyle)
             {
                 case DockStyle.Fill:
-                    // Fill means becoming an MDI tab, which only works when the host form is an
-                    // MDI container.
-                    if (!(this.controlPane.Manager.HostControl as Form).IsMdiContainer)
-                    {
-                        throw new NotSupportedException();
-                    }
-
                     this.controlPane.IsMdiChild = true;
                     break;
 

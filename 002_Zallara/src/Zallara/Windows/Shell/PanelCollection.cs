@@ -831,9 +831,10 @@ namespace Zallara.Windows.Shell
                 else
                 {
                     // Split layouts create one tab group per visible panel node, in document
-                    // order; a hidden panel creates no group and is skipped.
+                    // order; a hidden panel creates no group and is skipped, and sizes stop when the
+                    // groups run out.
                     int groupIndex = 0;
-                    for (int index = 0; index < nodes.Count; index++)
+                    for (int index = 0; index < nodes.Count && groupIndex < _mdiManager.TabGroups.Count; index++)
                     {
                         if (!Parse.ToBoolean((nodes[index] as XmlElement).GetAttribute("visible"), true))
                             continue;
@@ -1322,8 +1323,8 @@ namespace Zallara.Windows.Shell
                 }
 
                 // A type listed in ExcludedPlugins is never constructed directly; the plug-in
-                // collection is the only source for it. An exclusion entry with no second part
-                // excludes every match on the first part.
+                // collection is the only source for it. An exclusion entry with no second part, or a
+                // path with none, excludes every match on the first part.
                 if (control == null)
                 {
                     bool found = true;
@@ -1332,7 +1333,7 @@ namespace Zallara.Windows.Shell
                         string[] tryValues = tryValue.Split(',');
                         if (tryValues[0].Length > 0 && String.Equals(tryValues[0], values[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            if (tryValues.Length == 1 ||
+                            if (tryValues.Length == 1 || values.Length == 1 ||
                                 String.Equals(tryValues[1], values[1], StringComparison.OrdinalIgnoreCase))
                             {
                                 found = false;
@@ -1399,20 +1400,21 @@ namespace Zallara.Windows.Shell
                                     null, new Type[] { typeof(string) }, null);
                                 if (parse != null)
                                 {
-                                    // Parse() of other types can cause an overflow and/or format exception
+                                    // Parse() of other types can cause an overflow and/or format exception,
+                                    // which Invoke wraps in a TargetInvocationException
                                     try
                                     {
                                         value = parse.Invoke(null, new object[] { value });
                                     }
-                                    catch (FormatException ex)
+                                    catch (TargetInvocationException ex) when (ex.InnerException is FormatException)
                                     {
                                         if (Tracing.TraceSwitch.TraceError)
-                                            Tracing.TraceCall(TraceLevel.Error, ex.Message);
+                                            Tracing.TraceCall(TraceLevel.Error, ex.InnerException.Message);
                                     }
-                                    catch (OverflowException ex)
+                                    catch (TargetInvocationException ex) when (ex.InnerException is OverflowException)
                                     {
                                         if (Tracing.TraceSwitch.TraceError)
-                                            Tracing.TraceCall(TraceLevel.Error, ex.Message);
+                                            Tracing.TraceCall(TraceLevel.Error, ex.InnerException.Message);
                                     }
                                 }
                             }

@@ -270,7 +270,7 @@ namespace Zallara.Windows.Shell
             get { return m_initialized ? ToolbarManager.UseLargeImagesOnMenu : m_useLargeMenubarToolImages; }
             set
             {
-                if (m_useLargeMenubarToolImages != value)
+                if (UseLargeMenubarToolImages != value)
                 {
                     m_useLargeMenubarToolImages = value;
                     if (m_initialized)
@@ -296,7 +296,7 @@ namespace Zallara.Windows.Shell
             get { return m_initialized ? ToolbarManager.UseLargeImagesOnToolbar : m_useLargeToolbarToolImages; }
             set
             {
-                if (m_useLargeToolbarToolImages != value)
+                if (UseLargeToolbarToolImages != value)
                 {
                     m_useLargeToolbarToolImages = value;
                     if (m_initialized)
@@ -539,9 +539,9 @@ namespace Zallara.Windows.Shell
                     {
                         progressBar.Minimum = 0;
                         // The bar is scaled in raw steps rather than percent, with completed steps
-                        // capped at the total as above; a negative count makes the setter throw.
+                        // capped at the total as above and a negative count raised to zero.
                         progressBar.Maximum = stepsTotal;
-                        progressBar.Value = stepsCompleted <= stepsTotal ? stepsCompleted : stepsTotal;
+                        progressBar.Value = stepsCompleted <= stepsTotal ? Math.Max(stepsCompleted, 0) : stepsTotal;
                         progressBar.Visible = showingProgress;
                         // Forces an immediate repaint so progress shows even while the UI thread
                         // is busy with the reported work.
@@ -711,8 +711,7 @@ namespace Zallara.Windows.Shell
         public void Deregister(IComponent component)
         {
             // Mirrors Register: every readable instance property, public or not, marked with
-            // ToolAttribute is examined, and the tool items it returns are removed. ToolStrip
-            // values are not handled here, although Register adds their items.
+            // ToolAttribute is examined, and the tool items it returns are removed.
             foreach (PropertyInfo property in component.GetType().GetProperties(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance))
             {
                 if (property.CanRead && property.GetCustomAttributes(typeof(ToolAttribute), false).Length > 0)
@@ -739,6 +738,14 @@ namespace Zallara.Windows.Shell
                             if (items != null)
                             {
                                 m_tools.RemoveToolStripItems(items);
+                            }
+                            else
+                            {
+                                ToolStrip strip = tool as ToolStrip;
+                                if (strip != null)
+                                {
+                                    m_tools.RemoveToolStripItems(strip.Items);
+                                }
                             }
                         }
                     }
@@ -1185,8 +1192,9 @@ namespace Zallara.Windows.Shell
         // Event handling: ToolbarManager property change ------------------
         private void ToolbarManagerPropertyChange(object sender, Infragistics.Win.PropertyChangedEventArgs e)
         {
-            // Only changes to the menubar large-image setting count as a layout change here.
-            if ((Infragistics.Win.UltraWinToolbars.PropertyIds)e.ChangeInfo.PropId == Infragistics.Win.UltraWinToolbars.PropertyIds.UseLargeImagesOnMenu)
+            // Only changes to the large-image settings count as a layout change here.
+            if ((Infragistics.Win.UltraWinToolbars.PropertyIds)e.ChangeInfo.PropId == Infragistics.Win.UltraWinToolbars.PropertyIds.UseLargeImagesOnMenu ||
+                (Infragistics.Win.UltraWinToolbars.PropertyIds)e.ChangeInfo.PropId == Infragistics.Win.UltraWinToolbars.PropertyIds.UseLargeImagesOnToolbar)
             {
                 OnLayoutChanged(EventArgs.Empty);
             }

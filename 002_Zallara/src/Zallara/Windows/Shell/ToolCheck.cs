@@ -92,8 +92,9 @@ namespace Zallara.Windows.Shell
 
         private void EnsureOptionSet()
         {
-            // An empty key means the button belongs to no group and nothing has to be registered.
-            if (this.stateButtonTool.OptionSetKey.Length > 0)
+            // An empty key means the button belongs to no group and nothing has to be registered;
+            // nor can anything be registered before the tool is on a toolbars manager.
+            if (this.stateButtonTool.OptionSetKey.Length > 0 && this.stateButtonTool.ToolbarsManager != null)
             {
                 if (!this.stateButtonTool.ToolbarsManager.OptionSets.Exists(this.stateButtonTool.OptionSetKey))
                 {

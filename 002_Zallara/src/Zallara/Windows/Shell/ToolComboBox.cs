@@ -56,6 +56,7 @@ namespace Zallara.Windows.Shell
         {
             get
             {
+                this.SyncItems();
                 List<string> items = new List<string>(this.comboBoxTool.ValueList.ValueListItems.Count);
                 foreach (ValueListItem item in this.comboBoxTool.ValueList.ValueListItems)
                 {
@@ -139,7 +140,7 @@ namespace Zallara.Windows.Shell
                     {
                         this.comboBoxTool.ValueList.ValueListItems.Add(item);
                     }
-                    else if (this.comboBoxTool.ValueList.ValueListItems[index] != item)
+                    else if (!Equals(this.comboBoxTool.ValueList.ValueListItems[index].DataValue, item))
                     {
                         this.comboBoxTool.ValueList.ValueListItems.Insert(index, item, null);
                     }
