@@ -261,45 +261,28 @@ namespace Zallara.Tests.Shell.Services
                 File.WriteAllText(machine, "<" + Root + "><ui><width value=\"300\"/></ui></" + Root + ">");
                 ConfigurationService settings = new ConfigurationService(null, machine, user) { IsAdministrator = true };
                 container.Add(new PublicSetting());
+                container.Add(new NoteSetting());
                 container.Add(settings);
-                Label width = new Label { Text = "Width" };
+                Label width = new Label { Text = "Width" }, note = new Label { Text = "Note" };
                 options.Controls.Add(width);
+                options.Controls.Add(note);
                 extender.ConfigurationService = settings;
                 extender.SetConfiguredPropertyName(width, "Ui.Width");
+                extender.SetConfiguredPropertyName(note, "Ui.Note");
                 options.Show();
 
                 OpenScopeMenu(width)[0].PerformClick();
                 width.ContextMenuStrip.Close();
+                // A setting with no value yet only moves its scope.
+                OpenScopeMenu(note)[1].PerformClick();
+                note.ContextMenuStrip.Close();
                 extender.Apply();
                 Assert.Equal(PropertyScope.Private, settings.GetScope("Ui.Width"));
+                Assert.Equal(PropertyScope.Public, settings.GetScope("Ui.Note"));
                 Assert.Equal(300, settings.GetValue("Ui.Width", 0));
                 Assert.True(settings.Save());
                 Assert.Contains("value=\"300\"", File.ReadAllText(user));
                 Assert.DoesNotContain("300", File.ReadAllText(machine));
-            }
-        }
-
-        [Fact]
-        public void ApplyMovesTheScopeOfASettingWithNoValueYet()
-        {
-            using (TempFolder folder = new TempFolder())
-            using (Form options = new Form())
-            using (ConfigurationServiceExtender extender = new ConfigurationServiceExtender())
-            using (Container container = new Container())
-            {
-                ConfigurationService settings = new ConfigurationService(null, folder.Combine("machine.config"), folder.Combine("user.config")) { IsAdministrator = true };
-                container.Add(new NoteSetting());
-                container.Add(settings);
-                Label note = new Label { Text = "Note" };
-                options.Controls.Add(note);
-                extender.ConfigurationService = settings;
-                extender.SetConfiguredPropertyName(note, "Ui.Note");
-                options.Show();
-
-                OpenScopeMenu(note)[1].PerformClick();
-                note.ContextMenuStrip.Close();
-                extender.Apply();
-                Assert.Equal(PropertyScope.Public, settings.GetScope("Ui.Note"));
             }
         }
 
