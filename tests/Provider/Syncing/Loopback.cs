@@ -217,6 +217,9 @@ namespace Zallara.Tests.Provider.Syncing
 
         public int Unavailable { get; set; }
 
+        /// <summary>False: no Last-Modified header is sent.</summary>
+        public bool SendsModificationTimes { get; set; } = true;
+
         /// <summary>Path, If-Modified-Since header, X-Host header and status of each request.</summary>
         public List<string[]> Requests { get; } = new List<string[]>();
 
@@ -241,7 +244,8 @@ namespace Zallara.Tests.Provider.Syncing
                 {
                     DateTime modified = File.GetLastWriteTimeUtc(path);
                     modified = modified.AddTicks(-(modified.Ticks % TimeSpan.TicksPerSecond));
-                    response.Headers["Last-Modified"] = modified.ToString("r");
+                    if (SendsModificationTimes)
+                        response.Headers["Last-Modified"] = modified.ToString("r");
                     DateTime sinceTime;
                     if (since != null && DateTime.TryParse(since, null, System.Globalization.DateTimeStyles.AdjustToUniversal, out sinceTime) && modified <= sinceTime)
                         response.StatusCode = 304;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Xml;
 using Microsoft.CSharp;
@@ -376,28 +375,14 @@ namespace Zallara.Tests.Provider.Syncing
         public void Sync_FromAServerThatSendsNoModificationTimes_WritesTheFilesWithTheirOwnTimes()
         {
             using (TempFolder root = new TempFolder())
-            using (HttpListener listener = new HttpListener())
             {
                 string source = root.Combine("source"), local = root.Combine("local");
                 Loopback.Source(source);
-                string url = "http://127.0.0.1:" + Loopback.FreePort() + "/";
-                listener.Prefixes.Add(url);
-                listener.Start();
-                new Thread(() =>
+                using (ListenerServer server = new ListenerServer(source) { SendsModificationTimes = false })
                 {
-                    for (HttpListenerContext context; (context = Next(listener)) != null; context.Response.Close())
-                    {
-                        string path = Path.Combine(source, context.Request.Url.AbsolutePath.TrimStart('/'));
-                        byte[] data = File.Exists(path) ? File.ReadAllBytes(path) : null;
-                        if (data == null)
-                            context.Response.StatusCode = 404;
-                        else
-                            context.Response.OutputStream.Write(data, 0, data.Length);
-                    }
-                }) { IsBackground = true }.Start();
-                Loopback.Local(local, url);
-
-                Loopback.Sync(local);
+                    Loopback.Local(local, server.Url);
+                    Loopback.Sync(local);
+                }
 
                 Assert.Equal("extra", File.ReadAllText(Path.Combine(local, "acme", "readme.txt")));
                 Assert.True(File.GetLastWriteTimeUtc(Path.Combine(local, "acme", "readme.txt")) > DateTime.UtcNow.AddDays(-1));
@@ -419,12 +404,6 @@ namespace Zallara.Tests.Provider.Syncing
                     Assert.False(manager.Libraries.First().Publishers["acme"].Sync());
                 }
             }
-        }
-
-        private static HttpListenerContext Next(HttpListener listener)
-        {
-            try { return listener.GetContext(); }
-            catch (Exception) { return null; }
         }
     }
 }
