@@ -46,13 +46,13 @@ namespace Blocks
             {
                 try
                 {
-                    Zallara.GalsaRen.Provider.Persist.Book book_object = bookReader.ContentDetail;
+                    Zallara.GalsaRen.Provider.Persist.Book book = bookReader.ContentDetail;
 
-                    using ( Stream resourceStream = book_object.OpenFile( resourceFileName ) )
+                    using ( Stream resourceStream = book.OpenFile( resourceFileName ) )
                     {
                         if ( resourceStream != null )
                         {
-                            cprBookFilepath = book_object.ReadEntryText( resourceFileName );
+                            cprBookFilepath = book.ReadEntryText( resourceFileName );
                             Initialize( new BinaryReader( resourceStream ) );
                         }
                     }
