@@ -53,10 +53,10 @@ namespace Headers {
                     this.ReadIlg(new BinaryReader(stream), bookReader != null);
                 } else {
                     resourceFileName = Path.ChangeExtension(resourceFileName, ".pcx");
-                    using (Stream stream2 = bookDetail.OpenFile(resourceFileName)) {
-                        if (stream2 != null) {
+                    using (Stream pcxStream = bookDetail.OpenFile(resourceFileName)) {
+                        if (pcxStream != null) {
                             this.resourceUrl = bookDetail.ReadEntryText(resourceFileName);
-                            this.ReadPcx(new BinaryReader(stream2), bookReader != null);
+                            this.ReadPcx(new BinaryReader(pcxStream), bookReader != null);
                         }
                     }
                 }
@@ -105,15 +105,15 @@ namespace Headers {
             switch (this.graphicHeader.GraphicType) {
                 case global::Book.ImageKind.Raster:
                     if (isDataRequested) {
-                        RasterConverter reader2 = new RasterConverter();
+                        RasterConverter rasterConverter = new RasterConverter();
                         try {
-                            reader2.ConvertToPng(reader, this.graphicHeader);
-                            this.data = reader2.Data;
-                            this.mimeType = reader2.MimeType;
-                            this.isVector = reader2.IsVector;
+                            rasterConverter.ConvertToPng(reader, this.graphicHeader);
+                            this.data = rasterConverter.Data;
+                            this.mimeType = rasterConverter.MimeType;
+                            this.isVector = rasterConverter.IsVector;
                         } finally {
-                            if (reader2 != null) {
-                                ((IDisposable)reader2).Dispose();
+                            if (rasterConverter != null) {
+                                ((IDisposable)rasterConverter).Dispose();
                             }
                         }
                     }
@@ -123,10 +123,10 @@ namespace Headers {
 
                 case global::Book.ImageKind.Vector:
                     if (isDataRequested) {
-                        EmfConverter reader3 = new EmfConverter();
-                        reader3.ReadEmf(reader, this.graphicHeader);
-                        this.data = reader3.Data;
-                        this.mimeType = reader3.MimeType;
+                        EmfConverter emfConverter = new EmfConverter();
+                        emfConverter.ReadEmf(reader, this.graphicHeader);
+                        this.data = emfConverter.Data;
+                        this.mimeType = emfConverter.MimeType;
                     }
 
                     this.isVector = true;
