@@ -213,9 +213,9 @@ namespace Headers
         // Note header record
         private void WriteHeader(Csv fileContent)
         {
-            const string Sep = "ddd MMM dd HH:mm:ss yyyy";
+            const string TimeStampFormat = "ddd MMM dd HH:mm:ss yyyy";
             fileContent.Record.Name = "*";
-            fileContent.Record.AddField(saveTime.ToString(Sep, DateTimeFormatInfo.InvariantInfo));
+            fileContent.Record.AddField(saveTime.ToString(TimeStampFormat, DateTimeFormatInfo.InvariantInfo));
             fileContent.Next();
         }
 
