@@ -171,7 +171,7 @@ namespace Headers
         /// </summary>
         private Stream OpenNoteFile()
         {
-            Stream obj = null;
+            Stream stream = null;
             try
             {
                 if (noteEntry.CanWrite)
@@ -184,7 +184,7 @@ namespace Headers
 
                     // FileShare.Read lets others read the file while it is open here, but not
                     // write to it.
-                    obj = SafeIO.Open(noteEntry.FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                    stream = SafeIO.Open(noteEntry.FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
                 }
             }
             catch (Zallara.GalsaRen.Exceptions.IOException e)
@@ -199,7 +199,7 @@ namespace Headers
                 throw;
             }
 
-            return obj;
+            return stream;
         }
 
         private void DeleteNoteFile()
