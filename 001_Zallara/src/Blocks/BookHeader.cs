@@ -64,7 +64,7 @@ namespace Blocks
         /// The fixed prefix is 22 bytes: 10 file type, 4 format, 6 version and 2 padding. A
         /// timestamp follows only from version 3 on.
         /// </summary>
-        public void ReadHeader(BinaryReader binaryReader, string content)
+        public void ReadHeader(BinaryReader binaryReader, string contentPath)
         {
             // Fields are padded with spaces or NULs, which are trimmed here.
             _filetype = new string(Encoding.ASCII.GetChars(binaryReader.ReadBytes(10))).TrimEnd(' ', '\0');
@@ -108,10 +108,10 @@ namespace Blocks
                 _fileFormatVersion = -1;
             }
 
-            ReadTimestamp(binaryReader, content);
+            ReadTimestamp(binaryReader, contentPath);
         }
 
-        private void ReadTimestamp(BinaryReader binaryReader, string ContentPath)
+        private void ReadTimestamp(BinaryReader binaryReader, string contentPath)
         {
             // Versions below 3, including -1, carry no timestamp, so no bytes are consumed. The
             // file's last write time is used instead, and an IO failure falls back to a default
@@ -120,7 +120,7 @@ namespace Blocks
             {
                 try
                 {
-                    _timestamp = new DateHeader(SafeIO.GetLastWriteTime(ContentPath));
+                    _timestamp = new DateHeader(SafeIO.GetLastWriteTime(contentPath));
                 }
                 catch (Zallara.GalsaRen.Exceptions.IOException ex)
                 {
