@@ -28,9 +28,9 @@ namespace Annotations
         
         public void ResolveAll(CatalogIndex strings)
         {
-            foreach (PageRecord2 options in this)
+            foreach (PageRecord2 page in this)
             {
-                options.Resolve(strings);
+                page.Resolve(strings);
             }
         }
 
