@@ -23,11 +23,11 @@ namespace Annotations
             descriptionOffset = (int)content.ReadUInt32();
         }
 
-        public void Resolve(CatalogIndex h)
+        public void Resolve(CatalogIndex heap)
         {
             // Both are looked up in the same shared string table.
-            description = h.GetString(descriptionOffset);
-            name = h.GetString(nameOffset);
+            description = heap.GetString(descriptionOffset);
+            name = heap.GetString(nameOffset);
         }
     }
 }
