@@ -30,7 +30,7 @@ namespace Blocks
 			foreach( EmbeddedObjectRecord entry in this )
 			{
 				entry.ReadFromTable( stringTable );
-				embeddedStrings[entry.Name.Replace( "\\", "/" ) ] = entry;
+				embeddedObjects[entry.Name.Replace( "\\", "/" ) ] = entry;
 			}
 		}
 
@@ -41,12 +41,12 @@ namespace Blocks
 		public string GetCName( string filename )
 		{
 			IEmbeddedObjectReader reader;
-			if( !this.embeddedStrings.TryGetValue( filename, out reader ) )
+			if( !this.embeddedObjects.TryGetValue( filename, out reader ) )
 				return string.Empty;
 
 			return reader.CName;
 		}
 
-		private Dictionary<string, IEmbeddedObjectReader> embeddedStrings = new Dictionary<string, IEmbeddedObjectReader>( StringComparer.OrdinalIgnoreCase );
+		private Dictionary<string, IEmbeddedObjectReader> embeddedObjects = new Dictionary<string, IEmbeddedObjectReader>( StringComparer.OrdinalIgnoreCase );
 	}
 }
