@@ -34,7 +34,7 @@ namespace Headers
             {
                 // Each access builds a new Filter; call Resolve first, otherwise Name and Value
                 // are still null.
-                return new Filter((IOptionValueReader)this);
+                return new Filter(this);
             }
         }
 

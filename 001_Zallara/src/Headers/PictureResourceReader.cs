@@ -113,7 +113,7 @@ namespace Headers {
                             this.isVector = rasterConverter.IsVector;
                         } finally {
                             if (rasterConverter != null) {
-                                ((IDisposable)rasterConverter).Dispose();
+                                rasterConverter.Dispose();
                             }
                         }
                     }
