@@ -110,7 +110,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
             }
         }
 
-        internal bool VerifyAll() {
+        internal bool PrepareAllBooks() {
             bool isValid = true;
 
             // process books
@@ -126,13 +126,13 @@ namespace Zallara.GalsaRen.Provider.Persist {
             foreach (Category category in this.categories.Values) {
                 if (publisher.Provider.Cancelled || publisher.Provider.WorkOffline)
                     break;
-                isValid &= category.VerifyAll();
+                isValid &= category.PrepareAllBooks();
             }
 
             return isValid && !publisher.Provider.Cancelled && !publisher.Provider.WorkOffline;
         }
 
-        internal bool ValidateAll() {
+        internal bool SyncAllBooks() {
             bool isValid = true;
 
             // process books
@@ -146,7 +146,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
             foreach (Category category in this.categories.Values) {
                 if (publisher.Provider.Cancelled || publisher.Provider.WorkOffline)
                     break;
-                isValid &= category.ValidateAll();
+                isValid &= category.SyncAllBooks();
             }
 
             return isValid && !publisher.Provider.Cancelled && !publisher.Provider.WorkOffline;
@@ -164,7 +164,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
         /// Books are queued before categories. The result is false if any queue failed or the
         /// provider was cancelled or went offline.
         /// </summary>
-        internal bool ExportAll(FileProvider fileProvider, ReportingLevel reportingLevel) {
+        internal bool ExpandAllBooks(FileProvider fileProvider, ReportingLevel reportingLevel) {
             bool isValid = true;
 
             // expand books
@@ -178,7 +178,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
             foreach (Category category in this.categories.Values) {
                 if (publisher.Provider.Cancelled || this.publisher.Provider.WorkOffline)
                     break;
-                isValid &= category.ExportAll(fileProvider, reportingLevel);
+                isValid &= category.ExpandAllBooks(fileProvider, reportingLevel);
             }
 
             return isValid && !fileProvider.Cancelled && !fileProvider.WorkOffline;
@@ -193,7 +193,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
         }
 
         /// <summary>
-        /// Same order and stop rules as ExportAll.
+        /// Same order and stop rules as ExpandAllBooks.
         /// </summary>
         internal bool CompressAllBooks(FileProvider fileProvider, ReportingLevel reportingLevel)
         {
@@ -231,7 +231,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
         #endregion
 
         private bool PrepareStep() {
-            return this.VerifyAll();
+            return this.PrepareAllBooks();
         }
 
         private bool SyncStep() {
@@ -239,7 +239,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
             // and the sync marked complete only when every step passed.
             bool isValid = publisher.SyncContent(true);
             if (isValid)
-                isValid = this.ValidateAll();
+                isValid = this.SyncAllBooks();
             if (isValid) {
                 publisher.SaveBookList();
                 publisher.Library.WritePublisherListing();
@@ -248,7 +248,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
         }
 
         private bool ExpandStep() {
-            return this.ExportAll(publisher.Provider, publisher.Library.Manager.ReportingLevel);
+            return this.ExpandAllBooks(publisher.Provider, publisher.Library.Manager.ReportingLevel);
         }
 
         private bool CompressStep() {
