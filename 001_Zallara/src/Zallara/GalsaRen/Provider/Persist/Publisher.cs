@@ -58,7 +58,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		private List<CategoryAnnotation> contactServicesRecords = new List<CategoryAnnotation>();
 		private BookCollection books;
 		private Catalog pubCatalog;
-		private bool freshCheckNeeded;
+		private bool freshChecked;
 		private FileCache cachePlan;
 		private DateTime cacheExpiry;
 		private DateTime lastVerified = DateTime.MinValue;
@@ -942,7 +942,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 							//only surface this if we actually did synchronize and not working offline
 							if (!this.Provider.WorkOffline)
 							{
-								this.freshCheckNeeded = true;
+								this.freshChecked = true;
 								this.LastSyncedTime = DateTime.UtcNow;
 
 								if (!configServerDisabled)
@@ -1321,7 +1321,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		/// </summary>
 		private void FreshCheck()
 		{
-			if (!freshCheckNeeded)
+			if (!freshChecked)
 			{
 				if (library.ResolvedLibraryType != LibraryType.Browse && library.ResolvedLibraryType != LibraryType.Deployed)
 				{
@@ -1364,7 +1364,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 								cacheExpiry = LastVerifiedTime.AddMinutes(library.UpdateIntervalMinutes);
 							}
 
-							freshCheckNeeded = true;
+							freshChecked = true;
 						}
 					}
 				}
