@@ -59,7 +59,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		private BookCollection books;
 		private Catalog pubCatalog;
 		private bool freshChecked;
-		private FileCache cachePlan;
+		private FileCache fileCache;
 		private DateTime cacheExpiry;
 		private DateTime lastVerified = DateTime.MinValue;
 		private bool bookListFetched;
@@ -118,7 +118,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		{
 			get
 			{
-				return (cacheExpiry > System.DateTime.UtcNow && cachePlan.ValidateDirectory(string.Empty));
+				return (cacheExpiry > System.DateTime.UtcNow && fileCache.ValidateDirectory(string.Empty));
 			}
 		}
 
@@ -132,7 +132,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 		private void TestCache()
 		{
-			cachePlan = new FileCache(null, new string[] { SafeIO.Combine(location, DefinitionFileName) });
+			fileCache = new FileCache(null, new string[] { SafeIO.Combine(location, DefinitionFileName) });
 			cacheExpiry = System.DateTime.MaxValue;
 
 			if (library.ResolvedLibraryType != LibraryType.Browse && library.ResolvedLibraryType != LibraryType.Deployed)
