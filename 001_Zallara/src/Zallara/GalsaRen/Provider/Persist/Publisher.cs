@@ -102,7 +102,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				publisherDescriptionTranslations = new TranslationCollection(this.publisherCode);
 				FetchPublisherFile(DefinitionFileName);
 				lastVerified = DateTime.Now;
-				CreateManDef();
+				ReadManDef();
 			}
 
 			TestCache();
@@ -338,7 +338,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 					{
 						string manFilePath = SafeIO.Combine(location, DefinitionFileName);
 
-						// Decoded in the code page its CODEPAGE record names, as CreateManDef does.
+						// Decoded in the code page its CODEPAGE record names, as ReadManDef does.
 						byte[] manFileContent = SafeIO.ReadAllBytes(manFilePath);
 						this.DetermineCodePage(manFileContent);
 						Csv file = new Csv((this.codePage ?? this.Provider.Encoding).GetString(manFileContent), true);
@@ -493,7 +493,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			if (result)
 			{
 				Csv manDefFile = this.GenerateManDef();
-				// Written in the code page its CODEPAGE record names, which is how CreateManDef reads it back.
+				// Written in the code page its CODEPAGE record names, which is how ReadManDef reads it back.
 				result = this.GeneratePublisherFile(manDefFile.Content, DefinitionFileName, "definition", this.codePage ?? this.Provider.Encoding);
 
 				if (result)
@@ -514,7 +514,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		/// <returns>Csv file content which represents a man.def file</returns>
 		private Csv GenerateManDef()
 		{
-			CreateManDef(); //need to refresh
+			ReadManDef(); //need to refresh
 
 			Csv file = new Csv();
 			CsvRecord record = new CsvRecord();
@@ -870,7 +870,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 									case FileDownloader.DownloadResult.Success:
 									case FileDownloader.DownloadResult.NotModified:
 										AddDeleteBooksIfPartOfUpdates();
-										CreateManDef();
+										ReadManDef();
 
 										if (library.SyncType == SyncType.Manifest)
 										{
@@ -1342,12 +1342,12 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 								if (status == FileDownloader.DownloadResult.Success || status == FileDownloader.DownloadResult.NotModified)
 								{
-									CreateManDef();
+									ReadManDef();
 								}
 							}
 							else if (lastVerified.AddMinutes(library.UpdateIntervalMinutes) <= DateTime.Now)
 							{
-								CreateManDef();
+								ReadManDef();
 							}
 
 							if (!library.IsBrowseOnly)
@@ -1587,7 +1587,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		/// <summary>
 		/// Reads the man.def file into memory.
 		/// </summary>
-		private void CreateManDef()
+		private void ReadManDef()
 		{
 			additionalFiles.Clear();
 			contactServicesRecords.Clear();
