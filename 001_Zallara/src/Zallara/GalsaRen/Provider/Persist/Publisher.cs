@@ -55,7 +55,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		private TranslationCollection defaultPublisherDescriptionTranslations;
 		private Dictionary<string, TranslationCollection> bookCategoryTranslations;
 		private Dictionary<string, Object> additionalFiles = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
-		private List<CategoryAnnotation> contactServicesRecords = new List<CategoryAnnotation>();
+		private List<CategoryAnnotation> categoryAnnotations = new List<CategoryAnnotation>();
 		private BookCollection books;
 		private Catalog pubCatalog;
 		private bool freshChecked;
@@ -612,9 +612,9 @@ namespace Zallara.GalsaRen.Provider.Persist
 				file.Add(record);
 			}
 
-			foreach (CategoryAnnotation service in contactServicesRecords)
+			foreach (CategoryAnnotation annotation in categoryAnnotations)
 			{
-				file.Add(service.ToRecord());
+				file.Add(annotation.ToRecord());
 			}
 
 			return file;
@@ -1590,7 +1590,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		private void ReadManDef()
 		{
 			additionalFiles.Clear();
-			contactServicesRecords.Clear();
+			categoryAnnotations.Clear();
 			publisherDescriptionTranslations.Clear();
 			bookCategoryTranslations = new Dictionary<string, TranslationCollection>(StringComparer.OrdinalIgnoreCase);
 			
@@ -1655,11 +1655,11 @@ namespace Zallara.GalsaRen.Provider.Persist
 							default:
 								if (CategoryAnnotation.IsAnnotationRecord(file))
 								{
-									CategoryAnnotation csp = new CategoryAnnotation();
+									CategoryAnnotation annotation = new CategoryAnnotation();
 
-									csp.ReadRecord(file);
+									annotation.ReadRecord(file);
 
-									AddContactServicesRecord(csp);
+									AddCategoryAnnotation(annotation);
 								}
 
 								break;
@@ -1749,9 +1749,9 @@ namespace Zallara.GalsaRen.Provider.Persist
 			}
 		}
 
-		private void AddContactServicesRecord(CategoryAnnotation contactServicesRecord)
+		private void AddCategoryAnnotation(CategoryAnnotation annotation)
 		{
-			contactServicesRecords.Add(contactServicesRecord);
+			categoryAnnotations.Add(annotation);
 		}
 
 		#region Private - Book List Helpers
