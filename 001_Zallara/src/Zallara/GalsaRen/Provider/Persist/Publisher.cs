@@ -864,7 +864,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 								switch (downloadResult)
 								{
 									case FileDownloader.DownloadResult.FileNotFound:
-										AdddDirsForMarkedForDeletion();
+										PurgeIfRemoved();
 										break;
 
 									case FileDownloader.DownloadResult.Success:
@@ -1081,7 +1081,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		/// <summary>
 		/// Purges removed books and, when the publisher no longer exists remotely and may be purged, deletes the publisher folder.
 		/// </summary>
-		private bool AdddDirsForMarkedForDeletion()
+		private bool PurgeIfRemoved()
 		{
 			bool result = true;
 
