@@ -869,7 +869,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 									case FileDownloader.DownloadResult.Success:
 									case FileDownloader.DownloadResult.NotModified:
-										AddDeleteBooksIfPartOfUpdates();
+										PurgeUnlistedBooks();
 										ReadManDef();
 
 										if (library.SyncType == SyncType.Manifest)
@@ -1133,7 +1133,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 		/// <summary>
 		/// Removes local book folders which are no longer part of the publisher once the purge interval has passed.
 		/// </summary>
-		private void AddDeleteBooksIfPartOfUpdates()
+		private void PurgeUnlistedBooks()
 		{
 			if (library.SyncType == SyncType.Full && SafeIO.DirectoryExists(location) && this.IsValidSyncLocation)
 			{
