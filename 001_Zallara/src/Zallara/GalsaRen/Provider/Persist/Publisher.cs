@@ -754,7 +754,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			bool result;
 			string path = SafeIO.Combine(this.location, fileName);
 
-			Manager.RetryableStep actionTag = new Manager.RetryableStep(() =>
+			Manager.RetryableStep writeStep = new Manager.RetryableStep(() =>
 			{
 				FileProvider fileProvider = this.Provider;
 
@@ -770,7 +770,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				return true;
 			});
 			
-			Manager.ErrorHandler exceptionTag = new Manager.ErrorHandler((exception) =>
+			Manager.ErrorHandler errorHandler = new Manager.ErrorHandler((exception) =>
 			{
 				if (this.Library.Manager.ReportingLevel >= ReportingLevel.Error)
 				{
@@ -780,7 +780,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				return this.Provider.OnPrepareProgress(new LibraryProgressEventArgs(exception));
 			});
 
-			result = this.Library.Manager.RunWithRetry(actionTag, exceptionTag);
+			result = this.Library.Manager.RunWithRetry(writeStep, errorHandler);
 
 			return result && !this.Provider.WorkOffline;
 		}
@@ -1552,11 +1552,11 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 									SafeIO.WriteAllBytes(booksFilePath, bookList);
 
-									DateTime a = this.Provider.FileDownload.LastModified;
+									DateTime lastModified = this.Provider.FileDownload.LastModified;
 
-									if (a != DateTime.MinValue)
+									if (lastModified != DateTime.MinValue)
 									{
-										SafeIO.SetLastWriteTime(booksFilePath, a);
+										SafeIO.SetLastWriteTime(booksFilePath, lastModified);
 									}
 								}
 								else if (status == FileDownloader.DownloadResult.FileNotFound)
