@@ -114,7 +114,7 @@ namespace Zallara.GalsaRen.Provider.Persist
         }
 
 		/// <summary>
-		/// Records with an empty LibraryName count as publisher changes and all others as book
+		/// Records with an empty BookCode count as publisher changes and all others as book
 		/// changes. The split rests on the bookCode passed to AddChange.
 		/// </summary>
 		internal void WriteSyncSummary()
@@ -128,7 +128,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				foreach (ChangeRecord syncAction in this.syncBookActions)
 				{
 					if (syncAction.Kind == ChangeKind.Added &&
-						string.IsNullOrEmpty(syncAction.LibraryName))
+						string.IsNullOrEmpty(syncAction.BookCode))
 					{
 						Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", DateTime.Now, "Publisher Added : " + syncAction.Message));
 						publisherAddedCount++;
@@ -138,7 +138,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				foreach (ChangeRecord syncAction in this.syncBookActions)
 				{
 					if (syncAction.Kind == ChangeKind.Purged &&
-						string.IsNullOrEmpty(syncAction.LibraryName))
+						string.IsNullOrEmpty(syncAction.BookCode))
 					{
 						Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", DateTime.Now, "Publisher Purged : " + syncAction.Message));
 						publisherPurgedCount++;
@@ -148,7 +148,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				foreach (ChangeRecord syncAction in this.syncBookActions)
 				{
 					if (syncAction.Kind == ChangeKind.Updated &&
-						string.IsNullOrEmpty(syncAction.LibraryName))
+						string.IsNullOrEmpty(syncAction.BookCode))
 					{
 						Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", DateTime.Now, "Publisher Updated : " + syncAction.Message));
 						publisherUpdatedCount++;
@@ -159,7 +159,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				foreach (ChangeRecord syncAction in this.syncBookActions)
 				{
 					if (syncAction.Kind == ChangeKind.Added &&
-						!string.IsNullOrEmpty(syncAction.LibraryName))
+						!string.IsNullOrEmpty(syncAction.BookCode))
 					{
 						Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", DateTime.Now, "Book Added : " + syncAction.Message));
 						booksAddedCount++;
@@ -169,7 +169,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				foreach (ChangeRecord syncAction in this.syncBookActions)
 				{
 					if (syncAction.Kind == ChangeKind.Purged &&
-						!string.IsNullOrEmpty(syncAction.LibraryName))
+						!string.IsNullOrEmpty(syncAction.BookCode))
 					{
 						Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", DateTime.Now, "Book Purged : " + syncAction.Message));
 						booksPurgedCount++;
@@ -179,7 +179,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				foreach (ChangeRecord syncAction in this.syncBookActions)
 				{
 					if (syncAction.Kind == ChangeKind.Updated &&
-						!string.IsNullOrEmpty(syncAction.LibraryName))
+						!string.IsNullOrEmpty(syncAction.BookCode))
 					{
 						Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture, "{0} : {1}", DateTime.Now, "Book Updated : " + syncAction.Message));
 						booksUpdatedCount++;
@@ -212,9 +212,9 @@ namespace Zallara.GalsaRen.Provider.Persist
 				// added T".
 				message = string.Format(CultureInfo.InvariantCulture, "({0}\\{1}) {2} {3}", messageHeader, bookCode, messageBody, bookTitle);
 			}
-			// LibraryName receives bookCode and Version receives bookTitle. The summary depends on
+			// BookCode receives bookCode and BookTitle receives bookTitle. The summary depends on
 			// this mapping.
-			this.syncBookActions.Add(new ChangeRecord { PublisherName = messageHeader, Title = messageBody, LibraryName = bookCode, Version = bookTitle, Kind = action, Message = message });
+			this.syncBookActions.Add(new ChangeRecord { PublisherName = messageHeader, Title = messageBody, BookCode = bookCode, BookTitle = bookTitle, Kind = action, Message = message });
 		}
 
 		private bool PrepareCore(bool includeBookContent)
@@ -527,9 +527,9 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 			public string Title;
 
-			public string LibraryName;
+			public string BookCode;
 
-			public string Version;
+			public string BookTitle;
 
 			public ChangeKind Kind;
 
