@@ -103,7 +103,7 @@ namespace Zallara.GalsaRen.Provider.Persist
             List<IPersistCategory> l = new List<IPersistCategory>();
             foreach (Category c in m_categories.Values)
             {
-                l.Add((IPersistCategory)c);
+                l.Add(c);
             }
             // Items are copied in key order; List.CopyTo throws if the array is too small from
             // arrayIndex.
