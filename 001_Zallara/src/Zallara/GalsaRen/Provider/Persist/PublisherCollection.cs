@@ -84,7 +84,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 					{
 						shortName = Path.GetFileName(longName);
 						// directories holding a manifest are taken as publishers
-						if (SafeIO.FileExists(Path.Combine(longName, "man.def")))
+						if (SafeIO.FileExists(Path.Combine(longName, Publisher.DefinitionFileName)))
 							this.publishers[shortName] = null;
 					}
 
