@@ -162,15 +162,15 @@ namespace Zallara.GalsaRen.Provider.Persist
                 // case.
                 if (Contains(location))
                 {
-                    int lc = orderedLocations.FindIndex(delegate(string loc) { return String.Equals(loc, location, StringComparison.OrdinalIgnoreCase); });
+                    int index = orderedLocations.FindIndex(delegate(string loc) { return String.Equals(loc, location, StringComparison.OrdinalIgnoreCase); });
                     // The first entry stays where it is.
-                    if (lc > 0)
+                    if (index > 0)
                     {
-                        string other = orderedLocations[lc - 1];
+                        string other = orderedLocations[index - 1];
                         // The caller's spelling is stored, so the list can change case after a
                         // move.
-                        orderedLocations[lc - 1] = location;
-                        orderedLocations[lc] = other;
+                        orderedLocations[index - 1] = location;
+                        orderedLocations[index] = other;
                     }
                 }
             }
@@ -182,13 +182,13 @@ namespace Zallara.GalsaRen.Provider.Persist
             {
                 if (Contains(location))
                 {
-                    int lc = orderedLocations.FindIndex(delegate(string loc) { return String.Equals(loc, location, StringComparison.OrdinalIgnoreCase); });
+                    int index = orderedLocations.FindIndex(delegate(string loc) { return String.Equals(loc, location, StringComparison.OrdinalIgnoreCase); });
                     // The last entry stays where it is.
-                    if (lc < orderedLocations.Count - 1)
+                    if (index < orderedLocations.Count - 1)
                     {
-                        string other = orderedLocations[lc + 1];
-                        orderedLocations[lc + 1] = location;
-                        orderedLocations[lc] = other;
+                        string other = orderedLocations[index + 1];
+                        orderedLocations[index + 1] = location;
+                        orderedLocations[index] = other;
                     }
                 }
             }
