@@ -29,7 +29,7 @@ namespace FieldListReaders
             get { return _encoding; }
         }
 
-        private const string bUILD_CODEPAGE = "BUILD_CODEPAGE";
+        private const string BuildCodePageMarker = "BUILD_CODEPAGE";
         /// <summary>
         /// Reads stringLength * stringCount bytes. This overload does not build the lookups, so
         /// SetEncoding must be called afterwards before GetString can find anything.
@@ -122,7 +122,7 @@ namespace FieldListReaders
                 }
 
                 // If the block has no NUL, value stays empty and the marker does not match.
-                if (string.Equals(bUILD_CODEPAGE, value, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(BuildCodePageMarker, value, StringComparison.OrdinalIgnoreCase))
                 {
                     for (int i = startIndex; i < _rawData.Length; i++)
                     {
