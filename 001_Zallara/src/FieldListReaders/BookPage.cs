@@ -47,7 +47,7 @@ namespace FieldListReaders
 
         #region Contained Data
         private string _locationFile;
-        private string _xmlPath;
+        private string _pageFilePath;
         private string _sPublisher;
         private string _sBookCode;
         private string _sReference;
@@ -94,9 +94,9 @@ namespace FieldListReaders
         {
             // The page file name is the book's location for this reference plus the ".bli"
             // extension.
-            _xmlPath = _reader.GetMetaContentPath(_sReference) + ".bli";
+            _pageFilePath = _reader.GetMetaContentPath(_sReference) + ".bli";
 
-            using(Stream fileStream = book.OpenFile(_xmlPath))
+            using(Stream fileStream = book.OpenFile(_pageFilePath))
             {
                 // A null stream means the page file is absent and is reported as a page-not-found
                 // error with the upper-cased reference.
@@ -112,7 +112,7 @@ namespace FieldListReaders
 
                 // This must be set before the page file is read, because the header reader takes
                 // it as an argument.
-                _locationFile = book.ReadEntryText(_xmlPath);
+                _locationFile = book.ReadEntryText(_pageFilePath);
                 ReadPageFile(new BinaryReader(fileStream), book);
             }
 
@@ -158,7 +158,7 @@ namespace FieldListReaders
                 _fileLocaleStringRows,
                 _fileLocaleZoneRows,
                 _graphicAliases,
-                Path.GetFileNameWithoutExtension(_xmlPath)
+                Path.GetFileNameWithoutExtension(_pageFilePath)
                 );
             _fileLocaleEntryRows.ResolveAll(
                 _fileLocaleListRows,
