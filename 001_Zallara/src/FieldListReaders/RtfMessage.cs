@@ -50,20 +50,20 @@ namespace FieldListReaders
         /// Writes only the ids of non-empty strings, so the output has between zero and three
         /// values.
         /// </summary>
-        public static void Write(CatalogIndex strings, BinaryWriter writer, string m_family, string m_name,
-                                 string m_style)
+        public static void Write(CatalogIndex strings, BinaryWriter writer, string family, string shortName,
+                                 string style)
         {
-            if (!string.IsNullOrEmpty(m_family))
+            if (!string.IsNullOrEmpty(family))
             {
-                writer.Write(strings.AddString(m_family));
+                writer.Write(strings.AddString(family));
             }
-            if (!string.IsNullOrEmpty(m_name))
+            if (!string.IsNullOrEmpty(shortName))
             {
-                writer.Write(strings.AddString(m_name));
+                writer.Write(strings.AddString(shortName));
             }
-            if (!string.IsNullOrEmpty(m_style))
+            if (!string.IsNullOrEmpty(style))
             {
-                writer.Write(strings.AddString(m_style));
+                writer.Write(strings.AddString(style));
             }
         }
 
