@@ -101,9 +101,9 @@ namespace FilterReaders
         /// Reads records back to back, so the stream must sit on the first record; a count of zero
         /// or less reads nothing.
         /// </summary>
-        public void Read(BinaryReader content, int length32, int version)
+        public void Read(BinaryReader content, int count, int version)
         {
-            for (int i = 0; i < length32; ++i)
+            for (int i = 0; i < count; ++i)
             {
                 Add(new NameRecord(content, version));
             }
@@ -126,10 +126,10 @@ namespace AttributeReaders
         /// <summary>
         /// Capacity is set from the count before reading, so a negative count throws here.
         /// </summary>
-        public void Read(BinaryReader content, int tableNumber)
+        public void Read(BinaryReader content, int count)
         {
-            Capacity = tableNumber;
-            for (int i = tableNumber; i > 0; i--)
+            Capacity = count;
+            for (int i = count; i > 0; i--)
             {
                 Add(new StringRef(content));
             }
