@@ -68,7 +68,7 @@ namespace FieldListReaders
         private EmbeddedObjectList _fileLocaleEmbeddedFile = new EmbeddedObjectList();
         private GtiEntryList _fileLocaleDataObject = new GtiEntryList();
         private PictureList _fileLocalePictureRows = new PictureList();
-        private EntryList2 _fileLocaleEntryRows = new EntryList2();
+        private EntryRecordList _fileLocaleEntryRows = new EntryRecordList();
         #endregion
 
         public BookPage(BookHandle bookReader, Zallara.GalsaRen.Provider.Persist.Book bookDetail, string pageReference)

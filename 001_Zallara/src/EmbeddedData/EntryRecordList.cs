@@ -10,7 +10,7 @@ namespace EmbeddedData
     /// Entries are kept in file order. Each entry's position is its entry index, which is later
     /// used to look up its options.
     /// </summary>
-    class EntryList2 : List<EntryRecord>
+    class EntryRecordList : List<EntryRecord>
     {
         #region Methods
 
