@@ -17,14 +17,14 @@ namespace EmbeddedData
         /// <summary>
         /// Reads the specified number of entries.
         /// </summary>
-        /// <param name="f"></param>
-        public void ReadEntries(BinaryReader f, int entryCount, int version)
+        /// <param name="reader"></param>
+        public void ReadEntries(BinaryReader reader, int entryCount, int version)
         {
             // A negative entryCount makes the Capacity setter throw.
             Capacity = entryCount;
             for (int i = 0; i < entryCount; i++)
             {
-                Add(new EntryRecord(f, version, i));
+                Add(new EntryRecord(reader, version, i));
             }
         }
 
