@@ -8,27 +8,27 @@ namespace EmbeddedData
     internal class EntryList : List<Padding>
     {
         /// <summary>
-        /// Reads i items in sequence. A count of zero or less reads nothing.
+        /// Reads count items in sequence. A count of zero or less reads nothing.
         /// </summary>
-        public void ReadItems(BinaryReader h, int i)
+        public void ReadItems(BinaryReader reader, int count)
         {
             // Capacity is capped at the bytes left in the stream, so a huge count cannot
             // preallocate beyond the data.
-            Capacity = InitialCapacity(h, i);
-            for (int i1 = i; i1 > 0; i1--)
+            Capacity = InitialCapacity(reader, count);
+            for (int i = count; i > 0; i--)
             {
-                Add(new Padding(h));
+                Add(new Padding(reader));
             }
         }
 
-        private static int InitialCapacity(BinaryReader h, int count)
+        private static int InitialCapacity(BinaryReader reader, int count)
         {
-            if (count <= 0 || !h.BaseStream.CanSeek)
+            if (count <= 0 || !reader.BaseStream.CanSeek)
             {
                 return 0;
             }
 
-            long available = h.BaseStream.Length - h.BaseStream.Position;
+            long available = reader.BaseStream.Length - reader.BaseStream.Position;
             return (int)Math.Min(count, Math.Max(available, 0L));
         }
     }
