@@ -8,13 +8,13 @@ namespace EmbeddedData
 {
     internal class RecordList : List<DictionaryWriter>
     {
-        public void ReadRecords(System.IO.BinaryReader bi, int count, int sixteenBlockSize)
+        public void ReadRecords(System.IO.BinaryReader bi, int count, int recordLength)
         {
             Capacity = count;
 
             for (int i = 0; i < count; i++)
             {
-                Add(new DictionaryWriter(bi, sixteenBlockSize));
+                Add(new DictionaryWriter(bi, recordLength));
             }
         }
 
