@@ -19,9 +19,9 @@ namespace EmbeddedData
         /// </summary>
         public SearchRecord(BinaryReader content, int recordLength)
         {
-            _item1Name = content.ReadInt32();
-            _item2Name = content.ReadInt32();
-            _item3Name = content.ReadInt32();
+            _nameOffset = content.ReadInt32();
+            _descriptionOffset = content.ReadInt32();
+            _searchOffset = content.ReadInt32();
             // Any length over 12 skips exactly 4 bytes, never more, so only 12- or 16-byte layouts
             // keep the stream aligned.
             if (recordLength > 12)
@@ -30,12 +30,12 @@ namespace EmbeddedData
             }
         }
 
-        private int _item1Name;
-        private int _item2Name;
-        private int _item3Name;
-        private string _item1;
-        private string _item2;
-        private string _item3;
+        private int _nameOffset;
+        private int _descriptionOffset;
+        private int _searchOffset;
+        private string _name;
+        private string _description;
+        private string _search;
 
         public Zallara.GalsaRen.Dom.Searching.SearchSet DomSearchSet
         {
@@ -43,7 +43,7 @@ namespace EmbeddedData
             {
                 // A new search set is built on every access; before ResolveStrings the three items
                 // are null.
-                return new App.Installer.SearchSetReader(_item1, _item2, _item3).SearchSet;
+                return new App.Installer.SearchSetReader(_name, _description, _search).SearchSet;
             }
         }
 
@@ -54,9 +54,9 @@ namespace EmbeddedData
         /// <param name="heap">heap reader</param>
         public void ResolveStrings(FieldListReaders.CatalogIndex heap)
         {
-            _item1 = heap.GetString(_item1Name);
-            _item2 = heap.GetString(_item2Name);
-            _item3 = heap.GetString(_item3Name);
+            _name = heap.GetString(_nameOffset);
+            _description = heap.GetString(_descriptionOffset);
+            _search = heap.GetString(_searchOffset);
         }
     }
 }
