@@ -19,15 +19,15 @@ namespace FilterReaders
         #region Fields
 
         private string nameString;
-        private int valueString;
-        private string valueStr;
+        private int valueOffset;
+        private string valueString;
 
         #endregion
 
         #region Constructors
         public FieldRecord(BinaryReader content)
         {
-            this.valueString = content.ReadInt32();
+            this.valueOffset = content.ReadInt32();
         }
 
         #endregion
@@ -53,7 +53,7 @@ namespace FilterReaders
         public void Resolve(CatalogIndex strings, string tagFieldName)
         {
             nameString = tagFieldName;
-            valueStr = strings.GetString(valueString);
+            valueString = strings.GetString(valueOffset);
         }
         
         public string Name
@@ -63,7 +63,7 @@ namespace FilterReaders
 
         public string Value
         {
-            get { return valueStr; }
+            get { return valueString; }
         }
 
         #endregion
