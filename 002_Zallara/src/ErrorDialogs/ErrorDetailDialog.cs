@@ -75,7 +75,7 @@ namespace ErrorDialogs
 			}
 		}
 
-		private void NExt( object sender, EventArgs e )
+		private void Next( object sender, EventArgs e )
 		{
 			if( HasNext )
 			{
@@ -128,7 +128,7 @@ namespace ErrorDialogs
 			resources.ApplyResources(this._next, "_next");
 			this._next.Name = "_next";
 			this._next.UseVisualStyleBackColor = true;
-			this._next.Click += new System.EventHandler(this.NExt);
+			this._next.Click += new System.EventHandler(this.Next);
 			// 
 			// _previous
 			// 
