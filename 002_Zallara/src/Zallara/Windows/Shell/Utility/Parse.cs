@@ -231,12 +231,12 @@ namespace Zallara.Windows.Shell.Utility
         /// </summary>
         public static string FromHeaderColumnInfo(System.Windows.Forms.ListView.ColumnHeaderCollection columnHeaders)
         {
-            string[] deas = new string[columnHeaders.Count];
-            for (int index = 0; index < deas.Length; index++)
+            string[] widths = new string[columnHeaders.Count];
+            for (int index = 0; index < widths.Length; index++)
             {
-                deas[index] = columnHeaders[index].Width.ToString(CultureInfo.InvariantCulture);
+                widths[index] = columnHeaders[index].Width.ToString(CultureInfo.InvariantCulture);
             }
-            return string.Join(",", deas);
+            return string.Join(",", widths);
         }
 
         /// <summary>
@@ -245,12 +245,12 @@ namespace Zallara.Windows.Shell.Utility
         /// </summary>
         public static string FromHeaderColumnInfo(DataGridViewColumnCollection columnHeaders)
         {
-            string[] deas = new string[columnHeaders.Count];
-            for (int index = 0; index < deas.Length; index++)
+            string[] widths = new string[columnHeaders.Count];
+            for (int index = 0; index < widths.Length; index++)
             {
-                deas[index] = columnHeaders[index].Width.ToString(CultureInfo.InvariantCulture);
+                widths[index] = columnHeaders[index].Width.ToString(CultureInfo.InvariantCulture);
             }
-            return string.Join(",", deas);
+            return string.Join(",", widths);
         }
     }
 }
