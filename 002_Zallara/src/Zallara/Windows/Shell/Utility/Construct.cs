@@ -145,7 +145,7 @@ namespace Zallara.Windows.Shell.Utility
 			T instance = null;
 			// For an interface, typeInfo is taken to be an assembly name, not a type name.
 			if (typeof(T).IsInterface)
-				instance = LoadReflectionOnly<T>(typeInfo, constructorParameters);
+				instance = FromAssembly<T>(typeInfo, constructorParameters);
 			else
 				instance = FromTypeInfo_<T>(typeInfo, constructorParameters);
 			return instance;
@@ -225,10 +225,10 @@ namespace Zallara.Windows.Shell.Utility
 		}
 
 		/// <summary>
-		/// Despite its name this loads the assembly normally and creates the first exported
-		/// concrete class that can be assigned to T.
+		/// Loads the assembly normally and creates the first exported concrete class that can be
+		/// assigned to T.
 		/// </summary>
-		private static T LoadReflectionOnly<T>(string typeInfo, params object[] constructorParameters) where T : class
+		private static T FromAssembly<T>(string typeInfo, params object[] constructorParameters) where T : class
 		{
 			T instance = null;
 
