@@ -888,11 +888,11 @@ namespace Zallara.Windows.Shell.Services
 							if (!defaultDescriptor.HasDefaultScope)
 							{
 								defaultDescriptor.HasDefaultScope = propertyAttribute.HasDefaultScope;
-								defaultDescriptor.DefaultScope2 = propertyAttribute.DefaultScope;
+								defaultDescriptor.DefaultScope = propertyAttribute.DefaultScope;
 							}
 							else if (TraceSwitch.TraceWarning)
 							{
-								if (propertyAttribute.HasDefaultScope && defaultDescriptor.DefaultScope2!=propertyAttribute.DefaultScope)
+								if (propertyAttribute.HasDefaultScope && defaultDescriptor.DefaultScope!=propertyAttribute.DefaultScope)
 								{
 									Tracing.TraceCall(TraceLevel.Warning, "**CONFLICTING DEFAULT PROPERTY SCOPE FOUND** property={0}", propertyPath);
 								}
@@ -1429,7 +1429,7 @@ namespace Zallara.Windows.Shell.Services
 						}
 						else
 						{
-							scope = defaultValue.HasDefaultScope ? defaultValue.DefaultScope2 : _defaultScope;
+							scope = defaultValue.HasDefaultScope ? defaultValue.DefaultScope : _defaultScope;
 						}
 					}
 				}
@@ -1721,7 +1721,7 @@ namespace Zallara.Windows.Shell.Services
 		internal class PropertyDefinition
 		{
 			public bool HasDefaultScope;
-			public PropertyScope DefaultScope2;
+			public PropertyScope DefaultScope;
 			public bool HasDefaultValue;
 			private object _defaultValue;
 			private string _defaultValueAsString;
@@ -1729,7 +1729,7 @@ namespace Zallara.Windows.Shell.Services
 
 			public PropertyDefinition(PropertyAttribute propertyAttribute, object defaultValue, bool hasDefaultValue)
 			{
-				this.DefaultScope2 = propertyAttribute.DefaultScope;
+				this.DefaultScope = propertyAttribute.DefaultScope;
 				this.HasDefaultScope = propertyAttribute.HasDefaultScope;
 				this.DefaultValue = defaultValue;
 				this.HasDefaultValue = hasDefaultValue;
