@@ -334,16 +334,16 @@ namespace Zallara.Windows.Shell.Services
 		{
 			// Pushes the current effective value into every bound component property; properties
 			// typed as XmlElement get the element form.
-			foreach (KeyValuePair<string,List<PropertyBinding>> postResult in this._propertyMap)
+			foreach (KeyValuePair<string,List<PropertyBinding>> entry in this._propertyMap)
 			{
-				object value = GetPropertyValue(postResult.Key, null);
-				XmlElement valueAsXmlElement = GetPropertyValueAsXmlElement(postResult.Key, null);
+				object value = GetPropertyValue(entry.Key, null);
+				XmlElement valueAsXmlElement = GetPropertyValueAsXmlElement(entry.Key, null);
 				
 				if (TraceSwitch.TraceVerbose)
 				{
-					Tracing.TraceCall(TraceLevel.Verbose, "property={0} value={1}",postResult.Key, valueAsXmlElement == null ? value == null ? string.Empty : value.ToString() : valueAsXmlElement.OuterXml);
+					Tracing.TraceCall(TraceLevel.Verbose, "property={0} value={1}",entry.Key, valueAsXmlElement == null ? value == null ? string.Empty : value.ToString() : valueAsXmlElement.OuterXml);
 				}
-				foreach (PropertyBinding item in postResult.Value)
+				foreach (PropertyBinding item in entry.Value)
 				{
 					try
 					{
@@ -1255,13 +1255,13 @@ namespace Zallara.Windows.Shell.Services
 						{
 							Tracing.TraceCall(TraceLevel.Verbose, "node={0} scoped={1} from={2} to={3}", xpath, scope.ToString(), propertiesNode.GetAttribute("value"), text);
 						}
-						PropertyDefinition defaultValue;
+						PropertyDefinition definition;
 						// A value that equals the declared default, or the default last passed to
 						// a getter, ignoring case, is removed rather than stored so the file keeps
 						// only overrides and later default changes still apply.
-						if (this._defaultMap.TryGetValue(xpath, out defaultValue) &&
-							((defaultValue.HasDefaultValue && string.Equals(defaultValue.DefaultValueAsString, text, StringComparison.OrdinalIgnoreCase)) ||
-							(defaultValue.TemporaryDefaultValueAsString!=null && string.Equals(defaultValue.TemporaryDefaultValueAsString, text, StringComparison.OrdinalIgnoreCase))))
+						if (this._defaultMap.TryGetValue(xpath, out definition) &&
+							((definition.HasDefaultValue && string.Equals(definition.DefaultValueAsString, text, StringComparison.OrdinalIgnoreCase)) ||
+							(definition.TemporaryDefaultValueAsString!=null && string.Equals(definition.TemporaryDefaultValueAsString, text, StringComparison.OrdinalIgnoreCase))))
 						{
 							propertiesNode.RemoveAttribute("value");
 						}
@@ -1348,7 +1348,7 @@ namespace Zallara.Windows.Shell.Services
 					{
 						updated = false;
 						string text = value == null ? "" : value.InnerXml;
-						XmlNode delete;
+						XmlNode parentNode;
 						if (propertiesNode.InnerXml != text)
 						{
 							if (TraceSwitch.TraceVerbose)
@@ -1360,19 +1360,19 @@ namespace Zallara.Windows.Shell.Services
 						}
 						if (value != null)
 						{
-							foreach (XmlAttribute alternate in value.Attributes)
+							foreach (XmlAttribute attribute in value.Attributes)
 							{
-								if (alternate.Value.Length == 0)
+								if (attribute.Value.Length == 0)
 								{
-									if (propertiesNode.HasAttribute(alternate.Name))
+									if (propertiesNode.HasAttribute(attribute.Name))
 									{
-										propertiesNode.RemoveAttribute(alternate.Name);
+										propertiesNode.RemoveAttribute(attribute.Name);
 										updated = true;
 									}
 								}
-								else if (propertiesNode.GetAttribute(alternate.Name) != alternate.Value)
+								else if (propertiesNode.GetAttribute(attribute.Name) != attribute.Value)
 								{
-									propertiesNode.SetAttribute(alternate.Name, alternate.Value);
+									propertiesNode.SetAttribute(attribute.Name, attribute.Value);
 									updated = true;
 								}
 							}
@@ -1381,9 +1381,9 @@ namespace Zallara.Windows.Shell.Services
 						// document root, so clearing a value does not leave empty elements behind.
 						while (propertiesNode.Attributes.Count == 0 && propertiesNode.HasChildNodes == false && propertiesNode != document.OwnerDocument.DocumentElement)
 						{
-							delete = propertiesNode.ParentNode;
-							delete.RemoveChild(propertiesNode);
-							propertiesNode = delete as XmlElement;
+							parentNode = propertiesNode.ParentNode;
+							parentNode.RemoveChild(propertiesNode);
+							propertiesNode = parentNode as XmlElement;
 							updated = true;
 						}
 						if (updated)
@@ -1422,14 +1422,14 @@ namespace Zallara.Windows.Shell.Services
 				{
 					if (!BubbleScopeSearch(this.PublicXml.DocumentElement, nodes, out scope))
 					{
-						PropertyDefinition defaultValue;
-						if (!this._defaultMap.TryGetValue(xpath, out defaultValue))
+						PropertyDefinition definition;
+						if (!this._defaultMap.TryGetValue(xpath, out definition))
 						{
 							scope = _defaultScope;
 						}
 						else
 						{
-							scope = defaultValue.HasDefaultScope ? defaultValue.DefaultScope : _defaultScope;
+							scope = definition.HasDefaultScope ? definition.DefaultScope : _defaultScope;
 						}
 					}
 				}
