@@ -45,51 +45,51 @@ namespace ErrorDialogs
             XmlDocument doc = new XmlDocument();
             doc.AppendChild(doc.CreateElement("exception"));
 
-            XmlElement process = doc.CreateElement("process");
-            process.InnerText = Application.ExecutablePath;
-            doc.DocumentElement.AppendChild(process);
+            XmlElement element = doc.CreateElement("process");
+            element.InnerText = Application.ExecutablePath;
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("productname");
-            process.InnerText = Application.ProductName;
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("productname");
+            element.InnerText = Application.ProductName;
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("productversion");
-            process.InnerText = Application.ProductVersion;
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("productversion");
+            element.InnerText = Application.ProductVersion;
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("shellversion");
-            process.InnerText = GetType().Assembly.GetName().Version.ToString(4);
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("shellversion");
+            element.InnerText = GetType().Assembly.GetName().Version.ToString(4);
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("osversion");
-            process.InnerText = Environment.OSVersion.Version.ToString(4);
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("osversion");
+            element.InnerText = Environment.OSVersion.Version.ToString(4);
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("culture");
-            process.InnerText = Application.CurrentCulture.IetfLanguageTag;
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("culture");
+            element.InnerText = Application.CurrentCulture.IetfLanguageTag;
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("utctime");
+            element = doc.CreateElement("utctime");
             // Invariant culture with seven fractional digits gives the same text on every machine,
             // e.g. "2024-01-31 13:05:09.1234567".
-            process.InnerText = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
-            doc.DocumentElement.AppendChild(process);
+            element.InnerText = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("type");
-            process.InnerText = _exception.GetType().FullName;
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("type");
+            element.InnerText = _exception.GetType().FullName;
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("message");
-            process.InnerText = _exception.Message;
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("message");
+            element.InnerText = _exception.Message;
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("source");
-            process.InnerText = _exception.Source;
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("source");
+            element.InnerText = _exception.Source;
+            doc.DocumentElement.AppendChild(element);
 
-            process = doc.CreateElement("stack");
-            process.InnerText = _exception.StackTrace;
-            doc.DocumentElement.AppendChild(process);
+            element = doc.CreateElement("stack");
+            element.InnerText = _exception.StackTrace;
+            doc.DocumentElement.AppendChild(element);
 
             Exception inner = exception.InnerException;
             XmlElement parent = doc.DocumentElement;
@@ -100,21 +100,21 @@ namespace ErrorDialogs
                 XmlElement item = doc.CreateElement("innerexception");
                 parent.AppendChild(item);
 
-                process = doc.CreateElement("type");
-                process.InnerText = inner.GetType().FullName;
-                item.AppendChild(process);
+                element = doc.CreateElement("type");
+                element.InnerText = inner.GetType().FullName;
+                item.AppendChild(element);
 
-                process = doc.CreateElement("message");
-                process.InnerText = inner.Message;
-                item.AppendChild(process);
+                element = doc.CreateElement("message");
+                element.InnerText = inner.Message;
+                item.AppendChild(element);
 
-                process = doc.CreateElement("source");
-                process.InnerText = inner.Source;
-                item.AppendChild(process);
+                element = doc.CreateElement("source");
+                element.InnerText = inner.Source;
+                item.AppendChild(element);
 
-                process = doc.CreateElement("stack");
-                process.InnerText = inner.StackTrace;
-                item.AppendChild(process);
+                element = doc.CreateElement("stack");
+                element.InnerText = inner.StackTrace;
+                item.AppendChild(element);
                 inner = inner.InnerException;
                 parent = item;
             }
