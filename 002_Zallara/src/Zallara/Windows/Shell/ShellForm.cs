@@ -108,7 +108,7 @@ namespace Zallara.Windows.Shell
         private VisualStyle m_visualStyle = DefaultVisualStyle;
         private PanelSpeed m_panelSpeed = DefaultPanelSpeed;
         private List<string> m_errors = new List<string>();
-        private int m_progress = 100;
+        private int m_progress = DefaultProgressPercent;
         private List<ShellScope> m_statuses = new List<ShellScope>();
         private List<RedrawLock> m_redrawLocks = new List<RedrawLock>();
         private IContainer components = new Container();
@@ -436,7 +436,7 @@ namespace Zallara.Windows.Shell
         /// <summary>
         /// Gets the form's latest progress.
         /// </summary>
-        [DefaultValue(100)]
+        [DefaultValue(DefaultProgressPercent)]
         [Category("Zallara")]
         [Description("The progress percent.")]
         public int Progress
@@ -1582,7 +1582,7 @@ namespace Zallara.Windows.Shell
                 m_toolbarManager.ShowToolTips = Parse.ToBoolean(value.GetAttribute("showtooltips"), true);
                 m_toolbarManager.UseLargeImagesOnMenu = Parse.ToBoolean(value.GetAttribute("uselargeimagesonmenu"), false);
                 m_toolbarManager.UseLargeImagesOnToolbar = Parse.ToBoolean(value.GetAttribute("uselargeimagesontoolbar"), false);
-                m_toolbarManager.FloatingToolbarFadeDelay = Parse.ToInt(value.GetAttribute("floatingtoolbarfadedelay"), 0);
+                m_toolbarManager.FloatingToolbarFadeDelay = Parse.ToInt(value.GetAttribute("floatingtoolbarfadedelay"), DefaultFloatingToolbarFadeDelay);
                 // Goes through the property so locking is applied and LayoutChanged raised when
                 // the value changes.
                 this.LayoutLocked = Parse.ToBoolean(value.GetAttribute("locked"), false);
@@ -1620,7 +1620,7 @@ namespace Zallara.Windows.Shell
             xmlElement.SetAttribute("showtooltips", this.ToolbarManager.ShowToolTips ? string.Empty : this.ToolbarManager.ShowToolTips.ToString(CultureInfo.InvariantCulture));
             xmlElement.SetAttribute("uselargeimagesonmenu", !this.ToolbarManager.UseLargeImagesOnMenu ? string.Empty : this.ToolbarManager.UseLargeImagesOnMenu.ToString(CultureInfo.InvariantCulture));
             xmlElement.SetAttribute("uselargeimagesontoolbar", !this.ToolbarManager.UseLargeImagesOnToolbar ? string.Empty : this.ToolbarManager.UseLargeImagesOnToolbar.ToString(CultureInfo.InvariantCulture));
-            xmlElement.SetAttribute("floatingtoolbarfadedelay", this.ToolbarManager.FloatingToolbarFadeDelay == 0 ? string.Empty : this.ToolbarManager.FloatingToolbarFadeDelay.ToString(CultureInfo.InvariantCulture));
+            xmlElement.SetAttribute("floatingtoolbarfadedelay", this.ToolbarManager.FloatingToolbarFadeDelay == DefaultFloatingToolbarFadeDelay ? string.Empty : this.ToolbarManager.FloatingToolbarFadeDelay.ToString(CultureInfo.InvariantCulture));
             // The locked state comes from the field, so it is saved even before initialization
             // applied it.
             xmlElement.SetAttribute("locked", !m_lockLayout ? string.Empty : m_lockLayout.ToString(CultureInfo.InvariantCulture));
