@@ -260,7 +260,7 @@ namespace Zallara.Windows.Shell
         /// <summary>
         /// Gets or sets whether large menu tool images are used.
         /// </summary>
-        [DefaultValue(false)]
+        [DefaultValue(DefaultUseLargeMenubarImages)]
         [Category("Zallara")]
         [Description("Use large images on menubar tools.")]
         public bool UseLargeMenubarToolImages
@@ -286,7 +286,7 @@ namespace Zallara.Windows.Shell
         /// <summary>
         /// Gets or sets whether large toolbar tool images are used.
         /// </summary>
-        [DefaultValue(false)]
+        [DefaultValue(DefaultUseLargeToolbarImages)]
         [Category("Zallara")]
         [Description("Use large images on toolbar tools.")]
         public bool UseLargeToolbarToolImages
@@ -390,7 +390,7 @@ namespace Zallara.Windows.Shell
         /// <summary>
         /// Gets or sets whether the statusbar is visible.
         /// </summary>
-        [DefaultValue(true)]
+        [DefaultValue(DefaultStatusbarVisible)]
         [Category("Zallara")]
         [Description("The status bar visibility.")]
         public bool StatusbarVisible
@@ -1236,10 +1236,10 @@ namespace Zallara.Windows.Shell
             // The toolbar manager docks inside this form, and the four dock areas below host its
             // toolbars.
             m_toolbarManager.DockWithinContainer = this;
-            m_toolbarManager.ShowShortcutsInToolTips = true;
-            m_toolbarManager.ShowToolTips = true;
-            m_toolbarManager.UseLargeImagesOnMenu = false;
-            m_toolbarManager.UseLargeImagesOnToolbar = false;
+            m_toolbarManager.ShowShortcutsInToolTips = DefaultShowShortcutsInToolTips;
+            m_toolbarManager.ShowToolTips = DefaultShowToolTips;
+            m_toolbarManager.UseLargeImagesOnMenu = DefaultUseLargeMenubarImages;
+            m_toolbarManager.UseLargeImagesOnToolbar = DefaultUseLargeToolbarImages;
             // Docking: top
             m_toolbarDockTop = new UltraToolbarsDockArea(DockedPosition.Top);
             m_toolbarDockTop.ToolbarsManager = m_toolbarManager;
@@ -1577,19 +1577,19 @@ namespace Zallara.Windows.Shell
             {
                 // Missing attributes fall back to the same defaults the getter omits, so a layout
                 // written by Xml() round-trips.
-                m_toolbarManager.MenuAnimationStyle = (MenuAnimationStyle)Parse.ToEnum(value.GetAttribute("menuanimationstyle"), MenuAnimationStyle.None);
-                m_toolbarManager.ShowShortcutsInToolTips = Parse.ToBoolean(value.GetAttribute("showshortcutsintooltips"), true);
-                m_toolbarManager.ShowToolTips = Parse.ToBoolean(value.GetAttribute("showtooltips"), true);
-                m_toolbarManager.UseLargeImagesOnMenu = Parse.ToBoolean(value.GetAttribute("uselargeimagesonmenu"), false);
-                m_toolbarManager.UseLargeImagesOnToolbar = Parse.ToBoolean(value.GetAttribute("uselargeimagesontoolbar"), false);
+                m_toolbarManager.MenuAnimationStyle = (MenuAnimationStyle)Parse.ToEnum(value.GetAttribute("menuanimationstyle"), DefaultMenuAnimationStyle);
+                m_toolbarManager.ShowShortcutsInToolTips = Parse.ToBoolean(value.GetAttribute("showshortcutsintooltips"), DefaultShowShortcutsInToolTips);
+                m_toolbarManager.ShowToolTips = Parse.ToBoolean(value.GetAttribute("showtooltips"), DefaultShowToolTips);
+                m_toolbarManager.UseLargeImagesOnMenu = Parse.ToBoolean(value.GetAttribute("uselargeimagesonmenu"), DefaultUseLargeMenubarImages);
+                m_toolbarManager.UseLargeImagesOnToolbar = Parse.ToBoolean(value.GetAttribute("uselargeimagesontoolbar"), DefaultUseLargeToolbarImages);
                 m_toolbarManager.FloatingToolbarFadeDelay = Parse.ToInt(value.GetAttribute("floatingtoolbarfadedelay"), DefaultFloatingToolbarFadeDelay);
                 // Goes through the property so locking is applied and LayoutChanged raised when
                 // the value changes.
-                this.LayoutLocked = Parse.ToBoolean(value.GetAttribute("locked"), false);
+                this.LayoutLocked = Parse.ToBoolean(value.GetAttribute("locked"), DefaultLayoutLocked);
                 // The fields are written directly and applied explicitly, which avoids the
                 // property setters raising extra LayoutChanged events.
-                m_visualStyle = (VisualStyle)Parse.ToEnum(value.GetAttribute("visualstyle"), VisualStyle.Default);
-                m_panelSpeed = (PanelSpeed)Parse.ToEnum(value.GetAttribute("panelspeed"), PanelSpeed.Normal);
+                m_visualStyle = (VisualStyle)Parse.ToEnum(value.GetAttribute("visualstyle"), DefaultVisualStyle);
+                m_panelSpeed = (PanelSpeed)Parse.ToEnum(value.GetAttribute("panelspeed"), DefaultPanelSpeed);
                 ApplyVisualStyle(m_visualStyle);
                 ApplyPanelSpeed(m_panelSpeed);
                 ((ShellToolCollection)Tools).Xml = value.SelectSingleNode("tools") as XmlElement;
@@ -1611,9 +1611,9 @@ namespace Zallara.Windows.Shell
             xmlDocument.AppendChild(xmlElement);
             // Default values are written as empty attributes; the reader treats empty as the same
             // default.
-            xmlElement.SetAttribute("visualstyle", this.VisualStyle == VisualStyle.Default ? string.Empty : this.VisualStyle.ToString());
-            xmlElement.SetAttribute("panelspeed", this.PanelSpeed == PanelSpeed.Normal ? string.Empty : this.PanelSpeed.ToString());
-            xmlElement.SetAttribute("menuanimationstyle", this.ToolbarManager.MenuAnimationStyle == MenuAnimationStyle.None ? string.Empty : this.ToolbarManager.MenuAnimationStyle.ToString());
+            xmlElement.SetAttribute("visualstyle", this.VisualStyle == DefaultVisualStyle ? string.Empty : this.VisualStyle.ToString());
+            xmlElement.SetAttribute("panelspeed", this.PanelSpeed == DefaultPanelSpeed ? string.Empty : this.PanelSpeed.ToString());
+            xmlElement.SetAttribute("menuanimationstyle", this.ToolbarManager.MenuAnimationStyle == DefaultMenuAnimationStyle ? string.Empty : this.ToolbarManager.MenuAnimationStyle.ToString());
             // Booleans are written with the invariant culture so the layout reads the same on
             // every system locale.
             xmlElement.SetAttribute("showshortcutsintooltips", this.ToolbarManager.ShowShortcutsInToolTips ? string.Empty : this.ToolbarManager.ShowShortcutsInToolTips.ToString(CultureInfo.InvariantCulture));
