@@ -16,7 +16,7 @@ namespace FileAccessChecks
 	{
 		#region Private fields
 
-		private FileCache _cacheDependency;
+		private FileCache _fileCache;
 		private string _cacheKey = null;
 		private DateTime _expiryTime;
 
@@ -37,7 +37,7 @@ namespace FileAccessChecks
 			this._cacheKey = cacheKey;
 			this._expiryTime = expiryTime;
 
-			this._cacheDependency = new FileCache(null, dependencyFiles);
+			this._fileCache = new FileCache(null, dependencyFiles);
 
 			// Must come last in the constructor, after all fields are set.
 			base.FinishInit();
@@ -50,9 +50,9 @@ namespace FileAccessChecks
 		{
 			get
 			{
-				if (this._cacheDependency != null)
+				if (this._fileCache != null)
 				{
-					return this._cacheDependency.Files;
+					return this._fileCache.Files;
 				}
 				else
 				{
@@ -68,9 +68,9 @@ namespace FileAccessChecks
 		{
 			get
 			{
-				if (this._cacheDependency != null)
+				if (this._fileCache != null)
 				{
-					return this._cacheDependency.Directories;
+					return this._fileCache.Directories;
 				}
 				else
 				{
@@ -85,7 +85,7 @@ namespace FileAccessChecks
 
 		public void CollectKeys(Dictionary<string, IDictionary<string, object>> cache, ICollection<string> versionKeys)
 		{
-			this._cacheDependency.AddDirectories(cache, versionKeys);
+			this._fileCache.AddDirectories(cache, versionKeys);
 		}
 
 		/// <summary>
@@ -103,8 +103,8 @@ namespace FileAccessChecks
 			}
 
 			// check the file dependencies
-			bool haveBeenChecked = this._cacheDependency.IsValidated;
-			if (!this._cacheDependency.ValidateDirectory(cacheKey))
+			bool haveBeenChecked = this._fileCache.IsValidated;
+			if (!this._fileCache.ValidateDirectory(cacheKey))
 			{
 				// notify cache manager that the cache is outdated and invalidate the cache
 				base.NotifyDependencyChanged(this, EventArgs.Empty);
