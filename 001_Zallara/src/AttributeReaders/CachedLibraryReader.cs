@@ -105,7 +105,7 @@ namespace AttributeReaders
 						}
 						// This adds the directories and files of every library to the dependency
 						// set, covering all publishers.
-						_cacheDependency.CollectKeys(directoryInfo, dependencyFiles);
+						_cacheDependency.AddDirectories(directoryInfo, dependencyFiles);
 						_publishersLoaded=true;
 					}
 				}
@@ -169,7 +169,7 @@ namespace AttributeReaders
 							_publisherReaders[publisherCode]=publisherReader;
 							// Each newly found publisher adds its directories and files to the
 							// dependencies.
-							_cacheDependency.CollectKeys(directoryInfo, dependencyFiles);
+							_cacheDependency.AddDirectories(directoryInfo, dependencyFiles);
 						}
 					}
 				}

@@ -83,9 +83,9 @@ namespace FileAccessChecks
 
 		public DateTime ExpiryTime { get { return this._expiryTime; } set { this._expiryTime = value; } }
 
-		public void CollectKeys(Dictionary<string, IDictionary<string, object>> cache, ICollection<string> versionKeys)
+		public void AddDirectories(Dictionary<string, IDictionary<string, object>> directories, ICollection<string> files)
 		{
-			this._fileCache.AddDirectories(cache, versionKeys);
+			this._fileCache.AddDirectories(directories, files);
 		}
 
 		/// <summary>

@@ -177,7 +177,7 @@ namespace Catalogue.Publishing
               }
             }
 
-            _cacheDependency.CollectKeys(directoryDependenciesToAdd, null);
+            _cacheDependency.AddDirectories(directoryDependenciesToAdd, null);
             // The flag is set only after the search paths are registered, so another thread never
             // sees the books as loaded while the dependencies are incomplete.
             _booksLoaded = true;
@@ -253,7 +253,7 @@ namespace Catalogue.Publishing
               loader = new BookEntry(discoveredBook);
               // The dependency paths are recorded only when a book was found.
               _bookCache[bookCode] = loader;
-              _cacheDependency.CollectKeys(directoryDependenciesToAdd, null);
+              _cacheDependency.AddDirectories(directoryDependenciesToAdd, null);
             }
           }
         }
