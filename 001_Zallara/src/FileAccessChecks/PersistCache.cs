@@ -177,19 +177,19 @@ namespace FileAccessChecks
 
 				// Stays empty for publisher access, whose categories come from the publisher
 				// loaded above.
-				string mcp = string.Empty;
+				string notesDirectory = string.Empty;
 				switch (identity.NoteAccess)
 				{
 					case Access.Private:
-						mcp = provider.PrivateNotesDirectory;
+						notesDirectory = provider.PrivateNotesDirectory;
 						break;
 					case Access.Public:
-						mcp = provider.PublicNotesDirectory;
+						notesDirectory = provider.PublicNotesDirectory;
 						break;
 				}
 
 				// Return the categories
-				return new CategoryCache(identity, publisher, mcp, provider.Encoding);
+				return new CategoryCache(identity, publisher, notesDirectory, provider.Encoding);
 			});
 		}
 
@@ -300,7 +300,7 @@ namespace FileAccessChecks
 				// Get scope parent where needed
 				BookHandle book = null;
 				PublisherReader publisher = null;
-				string mcp = string.Empty;
+				string metaContentPath = string.Empty;
 
 				switch (scope)
 				{
@@ -310,13 +310,13 @@ namespace FileAccessChecks
 						if (!string.IsNullOrEmpty(identity.MasterBookCode))
 						{
 							PersistIdentity masterBookIdentity = PersistIdentity.Book(identity.PublisherCode, identity.MasterBookCode);
-							mcp = LoadBook(provider, masterBookIdentity).GetMetaContentPath(identity.PageReference);
+							metaContentPath = LoadBook(provider, masterBookIdentity).GetMetaContentPath(identity.PageReference);
 						}
 						else
 						{
 							PersistIdentity bookIdentity = PersistIdentity.Book(identity.PublisherCode, identity.BookCode);
 							book = LoadBook(provider, bookIdentity);
-							mcp = book.GetMetaContentPath(identity.PageReference);
+							metaContentPath = book.GetMetaContentPath(identity.PageReference);
 						}
 						break;
 				}
@@ -340,21 +340,21 @@ namespace FileAccessChecks
 					}
 
 				// Get source meta content path
-				string mcs = string.Empty;
+				string notesDirectory = string.Empty;
 				// Stays empty for publisher access, which reads from the book or publisher loaded
 				// above.
 				switch (identity.NoteAccess)
 				{
 					case Access.Private:
-						mcs = provider.PrivateNotesDirectory;
+						notesDirectory = provider.PrivateNotesDirectory;
 						break;
 					case Access.Public:
-						mcs = provider.PublicNotesDirectory;
+						notesDirectory = provider.PublicNotesDirectory;
 						break;
 				}
 
 				// Return the notes
-				return new NoteEntry(identity, book, publisher, mcp, mcs, provider.Encoding, scope);
+				return new NoteEntry(identity, book, publisher, metaContentPath, notesDirectory, provider.Encoding, scope);
 			});
 		}
 
