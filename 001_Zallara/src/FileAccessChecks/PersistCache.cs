@@ -395,15 +395,15 @@ namespace FileAccessChecks
 			//	2nd problem is: when creating new notes guid is not assigned, so need to get this from the saved note
 
 			// Divide the collection up into the set of notes per file (ie: per masterbook or per publisher)
-			Dictionary<string, NoteFileWriter> nps = new Dictionary<string, NoteFileWriter>(StringComparer.OrdinalIgnoreCase);
+			Dictionary<string, NoteFileWriter> writers = new Dictionary<string, NoteFileWriter>(StringComparer.OrdinalIgnoreCase);
 			// Notes in any other status are passed through unchanged and merged back after the
 			// stores are saved.
-			List<Note> ans = new List<Note>();
+			List<Note> otherNotes = new List<Note>();
 			foreach (Note note in notes)
 				switch (note.Status)
 				{
 					case Status.Original:
-						AddNoteToWriter(provider, nps, notes.MasterBookCode, note);
+						AddNoteToWriter(provider, writers, notes.MasterBookCode, note);
 						break;
 
 					case Status.Edited:
@@ -420,14 +420,14 @@ namespace FileAccessChecks
 								// its own store, keyed by its own location. The edited note is
 								// reset to Original so it is written as a new note at its new
 								// location.
-								AddNoteToWriter(provider, nps, notes.MasterBookCode, note.OriginalNote);
+								AddNoteToWriter(provider, writers, notes.MasterBookCode, note.OriginalNote);
 
 								// Make a copy at the destination
 								note.Status = Status.Original;
 							}
 
 						// Add note to save
-						AddNoteToWriter(provider, nps, notes.MasterBookCode, note);
+						AddNoteToWriter(provider, writers, notes.MasterBookCode, note);
 						break;
 					}
 
@@ -435,11 +435,11 @@ namespace FileAccessChecks
 					{
 						// Mark the note for deletion
 						note.OriginalNote.Status = Status.Deleted;
-						AddNoteToWriter(provider, nps, notes.MasterBookCode, note.OriginalNote);
+						AddNoteToWriter(provider, writers, notes.MasterBookCode, note.OriginalNote);
 						break;
 					}
 					default:
-						ans.Add(note);
+						otherNotes.Add(note);
 						break;
 				}
 
@@ -449,7 +449,7 @@ namespace FileAccessChecks
 			// saved before its notes are merged back, so new notes come back with their assigned
 			// guid. Its cache entry is removed only after the save, so the next load reads the
 			// written file.
-			foreach (KeyValuePair<string, NoteFileWriter> kv in nps)
+			foreach (KeyValuePair<string, NoteFileWriter> kv in writers)
 			{
 				//	Delegate to the specific note store
 				kv.Value.Save();
@@ -462,7 +462,7 @@ namespace FileAccessChecks
 			}
 
 			// Add back any notes that were not managed
-			notes.Merge(ans);
+			notes.Merge(otherNotes);
 
 			// Return the modified collection
 			return notes;
@@ -475,20 +475,20 @@ namespace FileAccessChecks
 				masterBookCode = string.Empty;
 
 			// Get persistence storage object
-			string cpt = NoteEntry.BuildCacheKey(note.PublisherCode, note.BookCode, masterBookCode, note.PageReference, note.Access, note.Scope);
-			NoteFileWriter ns;
-			if (!writers.TryGetValue(cpt, out ns))
+			string cacheKey = NoteEntry.BuildCacheKey(note.PublisherCode, note.BookCode, masterBookCode, note.PageReference, note.Access, note.Scope);
+			NoteFileWriter writer;
+			if (!writers.TryGetValue(cacheKey, out writer))
 			{
 				// Create it
 				PersistIdentity notesIdentity = PersistIdentity.Notes(note.PublisherCode, note.BookCode, masterBookCode, note.PageReference, string.Empty, 0, note.Access);
 				// The writer starts from the store's cached content, so notes not in this
 				// collection are kept.
-				ns = new NoteFileWriter(LoadScopeNotes(provider, notesIdentity, note.Scope));
-				writers.Add(cpt, ns);
+				writer = new NoteFileWriter(LoadScopeNotes(provider, notesIdentity, note.Scope));
+				writers.Add(cacheKey, writer);
 			}
 
 			// Cache the note for this storage object
-			ns.AddNote(note);
+			writer.AddNote(note);
 		}
 
 		private static IPersist SaveCategories(FileProvider provider, CategoryCollection categories)
@@ -508,16 +508,16 @@ namespace FileAccessChecks
 			RemoveFromCache(CategoryCache.ComputeCacheKey(string.Empty, Access.Public));
 
 			// Save to publisher directory(ies)
-			Dictionary<string, object> px = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-			// Each publisher's store is exported once; px serves only as a set of publisher codes
+			Dictionary<string, object> exportedPublishers = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+			// Each publisher's store is exported once; exportedPublishers serves only as a set of publisher codes
 			// already written. A category that used to belong to a publisher also causes that
 			// publisher's store to be rewritten.
 			foreach (Category category in categories)
 				if (category.Access == Access.Publisher)
 				{
-					if (!px.ContainsKey(category.PublisherCode))
+					if (!exportedPublishers.ContainsKey(category.PublisherCode))
 					{
-						px.Add(category.PublisherCode, null);
+						exportedPublishers.Add(category.PublisherCode, null);
 
 						// Get current settings
 						PublisherReader publisher = LoadPublisher(provider, PersistIdentity.Publisher(category.PublisherCode));
@@ -531,9 +531,9 @@ namespace FileAccessChecks
 					}
 				}
 				else if (category.OriginalCategory != null && category.OriginalCategory.Access == Access.Publisher)
-					if (!px.ContainsKey(category.OriginalCategory.PublisherCode))
+					if (!exportedPublishers.ContainsKey(category.OriginalCategory.PublisherCode))
 					{
-						px.Add(category.OriginalCategory.PublisherCode, null);
+						exportedPublishers.Add(category.OriginalCategory.PublisherCode, null);
 
 						// Get current settings
 						PublisherReader publisher = LoadPublisher(provider, PersistIdentity.Publisher(category.OriginalCategory.PublisherCode));
