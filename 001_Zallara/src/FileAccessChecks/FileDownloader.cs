@@ -286,16 +286,16 @@ namespace FileAccessChecks
 
                     if (wex.Response != null && wex.Response is HttpWebResponse)
 					{
-                        var response = (wex.Response as HttpWebResponse).StatusCode;
+                        var statusCode = (wex.Response as HttpWebResponse).StatusCode;
 
 						// Only authentication, proxy and gateway failures produce a progress event
 						// carrying the exception. The handler can then set Retry; every other HTTP
 						// status ends the loop.
-						if (   response == HttpStatusCode.ProxyAuthenticationRequired
-						    || response == HttpStatusCode.Unauthorized
-						    || response == HttpStatusCode.BadGateway
-						    || response == HttpStatusCode.ServiceUnavailable
-						    || response == HttpStatusCode.GatewayTimeout)
+						if (   statusCode == HttpStatusCode.ProxyAuthenticationRequired
+						    || statusCode == HttpStatusCode.Unauthorized
+						    || statusCode == HttpStatusCode.BadGateway
+						    || statusCode == HttpStatusCode.ServiceUnavailable
+						    || statusCode == HttpStatusCode.GatewayTimeout)
 						{
 							progress = new LibraryProgressEventArgs(wex, address.ToString());
 						}
