@@ -23,10 +23,10 @@ namespace Archive
             secondOffset = content.ReadInt32();
         }
 
-        public void Resolve(CatalogIndex h)
+        public void Resolve(CatalogIndex strings)
         {
-            key = h.GetString(keyOffset);
-            Second = h.GetString(secondOffset);
+            key = strings.GetString(keyOffset);
+            Second = strings.GetString(secondOffset);
         }
     }
 }
