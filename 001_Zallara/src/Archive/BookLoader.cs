@@ -17,7 +17,7 @@ namespace Archive
         /// <summary>
         /// Name of the dynamic provider type.
         /// </summary>
-        private const String kDynamicDerivedBookProviderNamespaceName = "Zallara.GalsaRen.DynamicDerivedBookProvider";
+        private const String kDynamicDerivedBookProviderTypeName = "Zallara.GalsaRen.DynamicDerivedBookProvider";
 
         /// <summary>
         /// Instance of the created type
@@ -41,7 +41,7 @@ namespace Archive
                 Assembly assembly = Assembly.LoadFrom(assemblyFilename);
                 // CreateInstance returns null when the assembly has no type of this name. The
                 // GetType call then throws, and the result is LoadFailed.
-                _ProviderInstance = assembly.CreateInstance(kDynamicDerivedBookProviderNamespaceName);
+                _ProviderInstance = assembly.CreateInstance(kDynamicDerivedBookProviderTypeName);
 
                 // Only an overload taking exactly eight String parameters matches. If the
                 // signature differs, the method is null and LoadFailed is returned.
