@@ -898,7 +898,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 		public bool Expand()
 		{
-			return this.manager.RunLogged("Expanding", VExpand);
+			return this.manager.RunLogged("Expanding", ExpandStep);
 		}
 
 		internal bool ExpandPublishers(FileProvider provider, ReportingLevel reportingLevel)
@@ -932,7 +932,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 		public bool Compress()
 		{
-			return manager.RunLogged("Compressing", VCompress);
+			return manager.RunLogged("Compressing", CompressStep);
 		}
 
 		internal bool CompressPublishers(FileProvider provider, ReportingLevel reportingLevel)
@@ -1269,7 +1269,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 		public bool Sync()
 		{
-			bool result = this.manager.RunLogged("Synchronizing", VSync);
+			bool result = this.manager.RunLogged("Synchronizing", SyncStep);
 			this.manager.WriteSyncSummary();
 			return result;
 		}
@@ -1362,17 +1362,17 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 		#endregion
 
-		private bool VExpand()
+		private bool ExpandStep()
 		{
 			return this.ExpandPublishers(this.Provider, this.manager.ReportingLevel);
 		}
 
-		private bool VCompress()
+		private bool CompressStep()
 		{
 			return this.CompressPublishers(this.Provider, this.manager.ReportingLevel);
 		}
 
-		private bool VSync()
+		private bool SyncStep()
 		{
 			return this.SynchronizeLibrary();
 		}
