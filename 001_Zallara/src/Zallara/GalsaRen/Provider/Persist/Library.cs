@@ -1006,23 +1006,23 @@ namespace Zallara.GalsaRen.Provider.Persist
 					if (publisherListFileSource != null)
 					{
 						string publisherListFileDestination = SafeIO.Combine(this.resolvedLocation, this.ResolvedPublisherListFileName);
-						bool sidecarSyncing = (this.Manager != null && this.Manager.Syncing);
+						bool syncing = (this.Manager != null && this.Manager.Syncing);
 
 						// A fetch happens in three cases: a full sync while the manager is
 						// syncing; a Remote library with no local listing yet; or a library that
 						// is neither Local nor Browse, online, whose update interval has run out.
 						// For example, last verified at 09:00 UTC with a 120-minute interval
 						// fetches at or after 11:00.
-						if ((sidecarSyncing && this.SyncType == SyncType.Full) ||
-							(!sidecarSyncing && this.ResolvedLibraryType == LibraryType.Remote && !SafeIO.FileExists(publisherListFileDestination)) ||
-							(!sidecarSyncing && this.ResolvedLibraryType != LibraryType.Local && this.ResolvedLibraryType != LibraryType.Browse && !this.Provider.IsOffline && this.LastVerifiedTime.AddMinutes(this.updateIntervalMinutes) <= DateTime.UtcNow))
+						if ((syncing && this.SyncType == SyncType.Full) ||
+							(!syncing && this.ResolvedLibraryType == LibraryType.Remote && !SafeIO.FileExists(publisherListFileDestination)) ||
+							(!syncing && this.ResolvedLibraryType != LibraryType.Local && this.ResolvedLibraryType != LibraryType.Browse && !this.Provider.IsOffline && this.LastVerifiedTime.AddMinutes(this.updateIntervalMinutes) <= DateTime.UtcNow))
 						{
 							DateTime lastModified = DateTime.MinValue;
 							// While the manager is syncing, lastModified stays MinValue, so the
 							// download is unconditional and nothing is written to disk. Outside a
 							// sync, the local file's write time serves as the modified-since date,
 							// and an unreadable file falls back to MinValue.
-							if (!sidecarSyncing)
+							if (!syncing)
 							{
 								try
 								{
@@ -1039,7 +1039,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 								publisherList = this.Provider.FileDownload.Data;
 							}
 
-							if (!sidecarSyncing)
+							if (!syncing)
 							{
 								if (result == FileDownloader.DownloadResult.Success)
 								{
