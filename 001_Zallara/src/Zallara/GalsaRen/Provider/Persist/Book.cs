@@ -192,7 +192,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			set 
 			{
 				if (Library != null)
-					Library.MarkBookVerified(this, value);
+					Library.SetBookSynced(this, value);
 			}
 		}
 

@@ -353,22 +353,22 @@ namespace Zallara.GalsaRen.Provider.Persist
 		}
 
 		/// <summary>
-		/// The Mark variants record through SetLastSynced, while the Set variants record through
+		/// The Synced variants record through SetLastSynced, while the Verified variants record through
 		/// SetLastVerified.
 		/// </summary>
-		internal void MarkPublisherVerified(Publisher publisher, DateTime lastVerifiedTime)
+		internal void SetPublisherSynced(Publisher publisher, DateTime lastSyncedTime)
 		{
 			if (publisher != null)
 			{
-				this.SetPublisherCodeVerified(publisher.PublisherCode, lastVerifiedTime);
+				this.SetPublisherCodeSynced(publisher.PublisherCode, lastSyncedTime);
 			}
 		}
 
-		internal void SetPublisherCodeVerified(string publisher, DateTime lastVerifiedTime)
+		internal void SetPublisherCodeSynced(string publisher, DateTime lastSyncedTime)
 		{
 			if (!string.IsNullOrEmpty(publisher))
 			{
-				this.libraryCache.SetLastSynced(publisher, string.Empty, lastVerifiedTime);
+				this.libraryCache.SetLastSynced(publisher, string.Empty, lastSyncedTime);
 			}
 		}
 
@@ -380,19 +380,19 @@ namespace Zallara.GalsaRen.Provider.Persist
 			}
 		}
 
-		internal void MarkBookVerified(Book book, DateTime lastVerifiedTime)
+		internal void SetBookSynced(Book book, DateTime lastSyncedTime)
 		{
 			if (book != null)
 			{
-				this.SetBookVerifiedByCode(book.PublisherCode, book.BookCode, lastVerifiedTime);
+				this.SetBookSyncedByCode(book.PublisherCode, book.BookCode, lastSyncedTime);
 			}
 		}
 
-		internal void SetBookVerifiedByCode(string publisher, string book, DateTime lastVerifiedTime)
+		internal void SetBookSyncedByCode(string publisher, string book, DateTime lastSyncedTime)
 		{
 			if (!string.IsNullOrEmpty(publisher) && !string.IsNullOrEmpty(book))
 			{
-				this.libraryCache.SetLastSynced(publisher, book, lastVerifiedTime);
+				this.libraryCache.SetLastSynced(publisher, book, lastSyncedTime);
 			}
 		}
 
@@ -468,7 +468,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			}
 		}
 
-		/// <summary>The book's time in the synced list, which SetBookVerifiedByCode stamps.</summary>
+		/// <summary>The book's time in the synced list, which SetBookSyncedByCode stamps.</summary>
 		internal DateTime GetBookCodeTime(string publisher, string book)
 		{
 			return this.libraryCache.GetLastModifiedTimeUtc(publisher, book, DateTime.MinValue);
@@ -854,7 +854,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 					if (lastVerified == DateTime.MinValue)
 					{
 						lastVerified = DateTime.UtcNow;
-						SetPublisherCodeVerified(publisherCode, lastVerified);
+						SetPublisherCodeSynced(publisherCode, lastVerified);
 					}
 
 					// A negative purge interval disables removal, and zero removes on the first

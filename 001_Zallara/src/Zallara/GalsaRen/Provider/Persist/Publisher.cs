@@ -289,7 +289,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			}
 			set
 			{
-				library.MarkPublisherVerified(this, value);
+				library.SetPublisherSynced(this, value);
 			}
 		}
 		#endregion
@@ -1155,7 +1155,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 					if (lastChanged == DateTime.MinValue)
 					{
 						lastChanged = DateTime.UtcNow;
-						library.SetBookVerifiedByCode(publisherCode, localBookName, lastChanged);
+						library.SetBookSyncedByCode(publisherCode, localBookName, lastChanged);
 					}
 
 					if (library.PurgeIntervalMinutes >= 0 && lastChanged.AddMinutes(library.PurgeIntervalMinutes) <= System.DateTime.UtcNow)
