@@ -109,7 +109,7 @@ namespace Blocks
                 // A book without a catalogue keeps empty lists: it has no pages to look up.
                 if (stream != null)
                 {
-                    indexPath = bookDetail.ReadEntryText(IndexFileName);
+                    indexPath = bookDetail.GetPhysicalPath(IndexFileName);
                     ReadCatalog(new BinaryReader(stream), indexPath);
                 }
             }

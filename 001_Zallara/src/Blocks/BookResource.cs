@@ -52,7 +52,7 @@ namespace Blocks
                     {
                         if ( resourceStream != null )
                         {
-                            cprBookFilepath = book.ReadEntryText( resourceFileName );
+                            cprBookFilepath = book.GetPhysicalPath( resourceFileName );
                             Initialize( new BinaryReader( resourceStream ) );
                         }
                     }

@@ -112,7 +112,7 @@ namespace FieldListReaders
 
                 // This must be set before the page file is read, because the header reader takes
                 // it as an argument.
-                _locationFile = book.ReadEntryText(_pageFilePath);
+                _locationFile = book.GetPhysicalPath(_pageFilePath);
                 ReadPageFile(new BinaryReader(fileStream), book);
             }
 

@@ -268,7 +268,7 @@ namespace Headers
 						// If the book yields no stream, the fallback below opens fileName as a
 						// plain file.
 						stream = book.OpenFile(fileName);
-						fileName = (book.IsSingleFileBook) ? String.Empty : book.ReadEntryText(fileName);
+						fileName = (book.IsSingleFileBook) ? String.Empty : book.GetPhysicalPath(fileName);
 					}
 					else
 					{
@@ -283,7 +283,7 @@ namespace Headers
 					{
 						Book book = bookReader.BookDetail;
 						stream = book.OpenFile(fileName);
-						fileName = (book.IsSingleFileBook) ? String.Empty : book.ReadEntryText(fileName);
+						fileName = (book.IsSingleFileBook) ? String.Empty : book.GetPhysicalPath(fileName);
 					}
 					else
 					{

@@ -49,13 +49,13 @@ namespace Headers {
 
             using (Stream stream = bookDetail.OpenFile(resourceFileName)) {
                 if (stream != null) {
-                    this.resourceUrl = bookDetail.ReadEntryText(resourceFileName);
+                    this.resourceUrl = bookDetail.GetPhysicalPath(resourceFileName);
                     this.ReadIlg(new BinaryReader(stream), bookReader != null);
                 } else {
                     resourceFileName = Path.ChangeExtension(resourceFileName, ".pcx");
                     using (Stream pcxStream = bookDetail.OpenFile(resourceFileName)) {
                         if (pcxStream != null) {
-                            this.resourceUrl = bookDetail.ReadEntryText(resourceFileName);
+                            this.resourceUrl = bookDetail.GetPhysicalPath(resourceFileName);
                             this.ReadPcx(new BinaryReader(pcxStream), bookReader != null);
                         }
                     }

@@ -840,7 +840,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			return dict.OpenContent(resource);
 		}
 
-		internal string ReadEntryText(string resource)
+		internal string GetPhysicalPath(string resource)
 		{
 			ValidateRead();
 			FileSystemBook dict = GetBookDef();
