@@ -272,7 +272,7 @@ namespace Blocks
         public static bool IsBookDirectory(string directory)
         {
             return SafeIO.FileExists(Path.Combine(directory, IndexFileName))
-                || SafeIO.FileExists(Path.Combine(directory, PersistBook.CategoryFileName))
+                || SafeIO.FileExists(Path.Combine(directory, PersistBook.CatalogFileName))
                 || SafeIO.FileExists(Path.Combine(directory, PersistBook.SingleFileName));
         }
 

@@ -39,7 +39,7 @@ namespace Headers
             {
                 string name = Path.GetFileName(path);
                 // The manifest, the packed file and the book definition stay outside the index.
-                if (string.Equals(name, PersistBook.CategoryFileName, StringComparison.OrdinalIgnoreCase)
+                if (string.Equals(name, PersistBook.CatalogFileName, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(name, PersistBook.SingleFileName, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(name, PersistBook.DefinitionFileName, StringComparison.OrdinalIgnoreCase))
                     continue;
@@ -61,7 +61,7 @@ namespace Headers
                 files.Write(payload.Compressor);
                 payload.Compressor.Flush();
 
-                using (Stream stream = SafeIO.Open(Path.Combine(_location, PersistBook.CategoryFileName), FileMode.Create))
+                using (Stream stream = SafeIO.Open(Path.Combine(_location, PersistBook.CatalogFileName), FileMode.Create))
                 using (BinaryWriter writer = new BinaryWriter(stream))
                 {
                     new BookHeader("CAT", 3).WriteHeader(writer);

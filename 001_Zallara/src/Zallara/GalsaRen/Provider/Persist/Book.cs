@@ -46,9 +46,9 @@ namespace Zallara.GalsaRen.Provider.Persist
 		/// </summary>
 		internal const string DefinitionFileName = "book.def";
 		/// <summary>
-		/// The filename containing the categories of a book.
+		/// The filename containing the catalog of a book (the index of its files).
 		/// </summary>
-		internal const string CategoryFileName = "book.cat";
+		internal const string CatalogFileName = "book.cat";
 		/// <summary>
 		/// The filename containing the file details of all files within a book.
 		/// </summary>
@@ -411,13 +411,13 @@ namespace Zallara.GalsaRen.Provider.Persist
 				if (Library.Manager.ReportingLevel >= ReportingLevel.Summary)
 					Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture,
 						"{0} : Corrupt book file : {1}.  Unused book files not purged.", DateTime.Now,
-						SafeIO.Combine(m_location, CategoryFileName)));
+						SafeIO.Combine(m_location, CatalogFileName)));
 				fileObjects = new FileIndex();
 			}
 
 
-			DownloadResult result = DownloadBookFile(SyncUri, CategoryFileName, false,
-				new LibraryProgressEventHandler(OnCategoryProgress));
+			DownloadResult result = DownloadBookFile(SyncUri, CatalogFileName, false,
+				new LibraryProgressEventHandler(OnCatalogProgress));
 			switch (result)
 			{
 				case DownloadResult.ExceptionOccured:
@@ -898,7 +898,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			{
 				DateTime origin = LastVerifiedTime;
 				if (origin.AddMinutes(Library.UpdateIntervalMinutes) <= DateTime.UtcNow
-					|| !SafeIO.FileExists(SafeIO.Combine(m_location, CategoryFileName)))
+					|| !SafeIO.FileExists(SafeIO.Combine(m_location, CatalogFileName)))
 				{
 					ValidateBookDef_();
 					if (m_LastComputed.AddMinutes(Library.UpdateIntervalMinutes) <= DateTime.Now)
@@ -924,7 +924,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				{
 					bool fileExists = SafeIO.FileExists(fileName);
 					FileIndex.FileObject dictInfo = null;
-					if (SafeIO.FileExists(SafeIO.Combine(m_location, CategoryFileName)))
+					if (SafeIO.FileExists(SafeIO.Combine(m_location, CatalogFileName)))
 					{
 						FileSystemBook dict = GetBookDef();
 						dictInfo = dict.Files.FindFile(resource);
@@ -974,7 +974,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 								{
 									try
 									{
-										SafeIO.DeleteFile(SafeIO.Combine(m_location, CategoryFileName));
+										SafeIO.DeleteFile(SafeIO.Combine(m_location, CatalogFileName));
 										SafeIO.DeleteFile(SafeIO.Combine(Publisher.Location, Publisher.ResolvedBookListFileName));
 										SafeIO.DeleteFile(SafeIO.Combine(Library.Location, Library.ResolvedPublisherListFileName));
 										Library.Refresh();
@@ -993,11 +993,11 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 		private void ValidateBookDef_()
 		{
-			string fileName = SafeIO.Combine(m_location, CategoryFileName);
+			string fileName = SafeIO.Combine(m_location, CatalogFileName);
 			if (LibraryType != LibraryType.None && LibraryType != LibraryType.CD
 				&& WritableCheck.IsFileWritable(fileName))
 			{
-				Uri syncUri = Utility.GetValidUri(SyncUri, CategoryFileName);
+				Uri syncUri = Utility.GetValidUri(SyncUri, CatalogFileName);
 				if (syncUri != null)
 				{
 					DateTime timeStamp;
@@ -1362,7 +1362,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			Provider.OnProgress(e);
 		}
 
-		private void OnCategoryProgress(object sender, LibraryProgressEventArgs e)
+		private void OnCatalogProgress(object sender, LibraryProgressEventArgs e)
 		{
 			Provider.OnProgress(e);
 		}
@@ -1407,7 +1407,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				if (Library.Manager.ReportingLevel >= ReportingLevel.Detail)
 					Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture,
 						"{0} : Preparing book manifest : {1}",
-						DateTime.Now, SafeIO.Combine(m_location, CategoryFileName)));
+						DateTime.Now, SafeIO.Combine(m_location, CatalogFileName)));
 				using (global::Headers.ManifestWriter bookInformation = new global::Headers.ManifestWriter(m_location,
 					false, Provider.Encoding))
 				{
@@ -1598,7 +1598,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				if (reportingLevel >= ReportingLevel.Detail)
 					Trace.TraceInformation(string.Format(CultureInfo.CurrentCulture,
 						"{0} : Preparing book manifest : {1}", DateTime.Now,
-						SafeIO.Combine(book.m_location, CategoryFileName)
+						SafeIO.Combine(book.m_location, CatalogFileName)
 						));
 				using (global::Headers.ManifestWriter bookInformation = new global::Headers.ManifestWriter(book.m_location,
 					true, book.Provider.Encoding))
