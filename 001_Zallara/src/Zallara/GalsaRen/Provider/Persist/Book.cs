@@ -900,7 +900,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				if (origin.AddMinutes(Library.UpdateIntervalMinutes) <= DateTime.UtcNow
 					|| !SafeIO.FileExists(SafeIO.Combine(m_location, CatalogFileName)))
 				{
-					ValidateBookDef_();
+					ValidateCatalog();
 					if (m_LastComputed.AddMinutes(Library.UpdateIntervalMinutes) <= DateTime.Now)
 					{
 						AddDependency(DefinitionFileName);
@@ -991,7 +991,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			}
 		}
 
-		private void ValidateBookDef_()
+		private void ValidateCatalog()
 		{
 			string fileName = SafeIO.Combine(m_location, CatalogFileName);
 			if (LibraryType != LibraryType.None && LibraryType != LibraryType.CD
