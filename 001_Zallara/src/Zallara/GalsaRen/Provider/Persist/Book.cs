@@ -85,9 +85,9 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 			if (bookInfo != null)
 			{
-				m_bookDescription = bookInfo.Code;
+				m_bookDescription = bookInfo.Title;
 				m_bookDescriptionTranslations = bookInfo.translations;
-				m_bookCategory = bookInfo.Description;
+				m_bookCategory = bookInfo.Category;
 				Reset(false);
 			}
 			else

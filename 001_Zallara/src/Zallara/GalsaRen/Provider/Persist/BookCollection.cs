@@ -370,19 +370,19 @@ namespace Zallara.GalsaRen.Provider.Persist {
             #endregion
         }
         internal class BookEntry {
-            public string Code;
-            public string Description;
+            public string Title;
+            public string Category;
             public Zallara.GalsaRen.Dom.TranslationCollection translations;
 
             /// <summary>
-            /// Field 0 is the code, field 1 the description, and field 3 the translations. For
+            /// Field 0 is the title, field 1 the category, and field 3 the translations. For
             /// example, "en=Pumps, de=Pumpen" gives en→"Pumps" and de→"Pumpen". Parts without
             /// exactly one '=' are dropped, and the first entry for a language wins.
             /// </summary>
             public BookEntry(CsvRecord bookRecord) {
-                this.Code = bookRecord.Field(0);
-                this.Description = bookRecord.Field(1);
-                this.translations = new TranslationCollection(this.Code);
+                this.Title = bookRecord.Field(0);
+                this.Category = bookRecord.Field(1);
+                this.translations = new TranslationCollection(this.Title);
                 string[] fieldParts = bookRecord.Field(3).Split(',');
                 foreach (string f in fieldParts)
                 {

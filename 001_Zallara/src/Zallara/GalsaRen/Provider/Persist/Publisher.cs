@@ -675,7 +675,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 					record.Name = book.BookCode;
 
 					string bookTitle = book.BookDescription;
-					bool bookIsSecure = bookListingEntry != null && Book.IsSpecialCode(bookListingEntry.Code);
+					bool bookIsSecure = bookListingEntry != null && Book.IsSpecialCode(bookListingEntry.Title);
 
 					if (bookIsSecure)
 					{
