@@ -389,9 +389,9 @@ namespace Zallara.GalsaRen.Provider.Persist {
                     string[] translation = f.Split('=');
                     if (translation.Length == 2)
                     {
-                        string b1 = translation[0].Trim();
-                        if (!this.translations.Contains(b1))
-                            this.translations[b1] = translation[1].Trim();
+                        string languageCode = translation[0].Trim();
+                        if (!this.translations.Contains(languageCode))
+                            this.translations[languageCode] = translation[1].Trim();
                     }
                 }
             }
