@@ -59,11 +59,11 @@ namespace Zallara.GalsaRen.Provider.Persist {
                     // Entries are full paths. The list-file check below looks them up with
                     // Path.Combine(publisher.Location, name), so both sides must be built the same
                     // way.
-                    string[] xmlFoundFiles = SafeIO.GetDirectories(publisher.Location);
+                    string[] bookDirectories = SafeIO.GetDirectories(publisher.Location);
 
-                    CollectionsHelper.ForEach(xmlFoundFiles, delegate(string file) {
-                        directories[file] = null;
-                        this.dependencyDirectories[file] = null;
+                    CollectionsHelper.ForEach(bookDirectories, delegate(string directory) {
+                        directories[directory] = null;
+                        this.dependencyDirectories[directory] = null;
                 });
                 }
 
