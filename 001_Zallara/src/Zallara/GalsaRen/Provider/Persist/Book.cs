@@ -881,9 +881,8 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 		private FileSystemBook GetBookDef()
 		{
-			FileSystemBook dict = PersistCache.GetCached<FileSystemBook>(FileSystemBook.BuildCacheKey(
+			return PersistCache.GetCached<FileSystemBook>(FileSystemBook.BuildCacheKey(
 				m_location, Provider.Encoding), string.Empty, new CacheEntryFactory(CreateMetadataLoader));
-			return dict;
 		}
 
 		private void ClearCatalogCache()
