@@ -627,7 +627,7 @@ namespace Zallara.Windows.Shell
 				string[] handlerTokens = this.handler.Split(new char[]{','});
 				string[] classTokens = handlerTokens[0].Trim().Split(new char[]{'.'});
 				string methodName = classTokens[classTokens.Length-1];
-				string namespaceName = string.Join(".", classTokens, 0, classTokens.Length-1);
+				string typeName = string.Join(".", classTokens, 0, classTokens.Length-1);
 				// Everything after the first comma, rejoined with commas and trimmed. With two or
 				// more commas it is compared with Assembly.FullName as one string, so spacing and
 				// every part must match exactly. With one comma only the simple name is compared.
@@ -641,7 +641,7 @@ namespace Zallara.Windows.Shell
 				{
 					// Try all loaded executing assemblies
 					foreach (Assembly executingAssembly in AppDomain.CurrentDomain.GetAssemblies())
-						if (Tool.doHandler(executingAssembly, namespaceName, methodName, owner))
+						if (Tool.doHandler(executingAssembly, typeName, methodName, owner))
 							return;
 				}
 				else
@@ -650,14 +650,14 @@ namespace Zallara.Windows.Shell
 					foreach (Assembly executingAssembly in AppDomain.CurrentDomain.GetAssemblies())
 						if ((handlerTokens.Length > 2) && executingAssembly.FullName == requiredAssembly
 							|| (handlerTokens.Length <= 2) && executingAssembly.GetName().Name == requiredAssembly)
-							if (Tool.doHandler(executingAssembly, namespaceName, methodName, owner))
+							if (Tool.doHandler(executingAssembly, typeName, methodName, owner))
 								return;
 				}
 			}
 		}
 
 		// Tries to load the given class, construct and invoke
-		private static bool doHandler(Assembly executingAssembly, string namespaceName, string methodName, object owner)
+		private static bool doHandler(Assembly executingAssembly, string typeName, string methodName, object owner)
 		{
 			// Try to invoke the handler
 			bool isHandled = false;
@@ -667,7 +667,7 @@ namespace Zallara.Windows.Shell
 			{
 				// Case-sensitive, and returns null rather than throwing when this assembly lacks
 				// the type.
-				Type handlerType = executingAssembly.GetType(namespaceName, false, false);
+				Type handlerType = executingAssembly.GetType(typeName, false, false);
 				if (handlerType != null)
 				{
 					// If we can possibly make this call, try for static, then instance
@@ -681,7 +681,7 @@ namespace Zallara.Windows.Shell
 						// A fresh instance is created on each click, so no handler state survives
 						// between clicks.
 						if (method != null)
-							instance = executingAssembly.CreateInstance(namespaceName, false);
+							instance = executingAssembly.CreateInstance(typeName, false);
 					}
 					if (method != null)
 					{
