@@ -108,9 +108,9 @@ namespace Zallara.Windows.Shell
             PropChangeInfo.PropChange propChange = e.FindPropId(PropertyIds.IsFirstInGroup);
             if (propChange != null)
             {
-                foreach (string indexOfToolName in this.ToolNames)
+                foreach (string toolName in this.ToolNames)
                 {
-                    if (this.UltraTool.ToolbarsManager.Tools.Exists(indexOfToolName))
+                    if (this.UltraTool.ToolbarsManager.Tools.Exists(toolName))
                     {
                         this.UltraTool.ParentCollection[this.UltraTool.Index + 1].InstanceProps.IsFirstInGroup = this.UltraTool.IsFirstInGroupResolved;
                         break;
@@ -144,9 +144,9 @@ namespace Zallara.Windows.Shell
             get
             {
                 int i = 0;
-                foreach (string indexOfToolName in this.toolNamesList)
+                foreach (string toolName in this.toolNamesList)
                 {
-                    if (this.UltraTool.ToolbarsManager.Tools.Exists(indexOfToolName))
+                    if (this.UltraTool.ToolbarsManager.Tools.Exists(toolName))
                     {
                         i++;
                     }
@@ -193,9 +193,9 @@ namespace Zallara.Windows.Shell
                 {
                     Init(toolBase);
                 }
-                foreach (string indexOfToolName in this.toolNamesList)
+                foreach (string toolName in this.toolNamesList)
                 {
-                    if (this.UltraTool.ToolbarsManager.Tools.Exists(indexOfToolName))
+                    if (this.UltraTool.ToolbarsManager.Tools.Exists(toolName))
                     {
                         foreach (ToolBase toolBase in this.UltraTool.SharedProps.ToolInstances)
                         {
@@ -233,11 +233,11 @@ namespace Zallara.Windows.Shell
                     return;
                 }
                 int insertIndex = d.Index + 1;
-                foreach (string indexOfToolName in this.toolNamesList)
+                foreach (string toolName in this.toolNamesList)
                 {
-                    if (d.ToolbarsManager.Tools.Exists(indexOfToolName))
+                    if (d.ToolbarsManager.Tools.Exists(toolName))
                     {
-                        this.addedTools.Add(toolsCollection.InsertTool(insertIndex++, indexOfToolName));
+                        this.addedTools.Add(toolsCollection.InsertTool(insertIndex++, toolName));
                     }
                 }
             }
