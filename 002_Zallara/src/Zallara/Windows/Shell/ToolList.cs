@@ -119,7 +119,7 @@ namespace Zallara.Windows.Shell
             }
         }
 
-        void ToolbarsManager_AfterCustomizeDialogClosed(object d, EventArgs e)
+        void ToolbarsManager_AfterCustomizeDialogClosed(object sender, EventArgs e)
         {
             this.Visible = false;
             InitializeToollist();
@@ -129,7 +129,7 @@ namespace Zallara.Windows.Shell
         /// Inserted tools are removed and the placeholder shown, so that customizing works on the
         /// placeholder and not on the generated tools.
         /// </summary>
-        void ToolbarsManager_BeforeDisplayCustomizeDialog(object d, BeforeDisplayCustomizeDialogEventArgs e)
+        void ToolbarsManager_BeforeDisplayCustomizeDialog(object sender, BeforeDisplayCustomizeDialogEventArgs e)
         {
             RemoveItems();
             this.Visible = true;
@@ -213,29 +213,29 @@ namespace Zallara.Windows.Shell
         /// Inserts the existing named tools in order just after the given instance, for example an
         /// instance at index 2 with tools A and B gives A at 3 and B at 4.
         /// </summary>
-        private void Init(ToolBase d)
+        private void Init(ToolBase instance)
         {
             if (this.toolNamesList.Count > 0)
             {
                 ToolsCollection toolsCollection;
                 // Only instances in a root menu or on a toolbar are expanded; any other owner is
                 // left alone.
-                if (d.OwnerIsMenu && d.OwningMenu.IsRootTool)
+                if (instance.OwnerIsMenu && instance.OwningMenu.IsRootTool)
                 {
-                    toolsCollection = d.OwningMenu.Tools;
+                    toolsCollection = instance.OwningMenu.Tools;
                 }
-                else if (d.OwnerIsToolbar)
+                else if (instance.OwnerIsToolbar)
                 {
-                    toolsCollection = d.OwningToolbar.Tools;
+                    toolsCollection = instance.OwningToolbar.Tools;
                 }
                 else
                 {
                     return;
                 }
-                int insertIndex = d.Index + 1;
+                int insertIndex = instance.Index + 1;
                 foreach (string toolName in this.toolNamesList)
                 {
-                    if (d.ToolbarsManager.Tools.Exists(toolName))
+                    if (instance.ToolbarsManager.Tools.Exists(toolName))
                     {
                         this.addedTools.Add(toolsCollection.InsertTool(insertIndex++, toolName));
                     }

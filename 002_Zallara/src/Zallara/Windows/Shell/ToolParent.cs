@@ -55,7 +55,7 @@ namespace Zallara.Windows.Shell
 
         #region Methods
 
-        private void OnCaptionChanged(object d, EventArgs e)
+        private void OnCaptionChanged(object sender, EventArgs e)
         {
             this.UltraTool.SharedProps.Caption = this.ToolStripItem.Text;
         }

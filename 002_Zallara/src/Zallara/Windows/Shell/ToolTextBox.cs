@@ -92,7 +92,7 @@ namespace Zallara.Windows.Shell
             }
         }
 
-        void OnTemStripTextChanged(object d, EventArgs e)
+        void OnTemStripTextChanged(object sender, EventArgs e)
         {
             this.toolTextBox.Text = this.ToolStripItem.Text;
         }
