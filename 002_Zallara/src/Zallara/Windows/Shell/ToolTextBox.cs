@@ -35,7 +35,7 @@ namespace Zallara.Windows.Shell
             if (toolStripItem != null)
             {
                 this.toolTextBox.Text = toolStripItem.Text;
-                toolStripItem.TextChanged += new EventHandler(this.OnTemStripTextChanged);
+                toolStripItem.TextChanged += new EventHandler(this.OnToolStripTextChanged);
             }
             // Subscribed even without a strip item, so that TextChanged is still raised.
             toolTextBox.SubObjectPropChanged += new SubObjectPropChangeEventHandler(OnTextToolSubObjectPropChanged);
@@ -77,7 +77,7 @@ namespace Zallara.Windows.Shell
         #region Methods
 
         /// <summary>
-        /// Copying to the strip item fires OnTemStripTextChanged, which sets the same text again;
+        /// Copying to the strip item fires OnToolStripTextChanged, which sets the same text again;
         /// the round trip ends because the text is unchanged.
         /// </summary>
         void OnTextToolSubObjectPropChanged(PropChangeInfo e)
@@ -92,7 +92,7 @@ namespace Zallara.Windows.Shell
             }
         }
 
-        void OnTemStripTextChanged(object sender, EventArgs e)
+        void OnToolStripTextChanged(object sender, EventArgs e)
         {
             this.toolTextBox.Text = this.ToolStripItem.Text;
         }
