@@ -181,7 +181,7 @@ namespace Zallara.Windows.Shell
         /// <summary>
         /// Appends a new wrapper for a toolbar tool that sits past the end of shellTools.
         /// </summary>
-        void syncedTools_SubObjectPropChanged(ToolBase subObject)
+        void AddShellTool(ToolBase subObject)
         {
             Tool tool = Tool.CreateInstance(subObject);
             tool.Owner = this;
@@ -224,7 +224,7 @@ namespace Zallara.Windows.Shell
                 {
                     ToolBase subObject = syncedTools[i];
                     if (i >= shellTools.Count)
-                        syncedTools_SubObjectPropChanged(subObject);
+                        AddShellTool(subObject);
                     else if (shellTools[i].UltraTool != subObject)
                     {
                         bool found = false;
