@@ -462,13 +462,13 @@ namespace Zallara.Windows.Shell
                     }
                     else
                     {
-                        ToolList theTools1 = this.toolCollection[theTool.Key] as ToolList;
-                        if (theTools1 != null)
+                        ToolList theToolList = this.toolCollection[theTool.Key] as ToolList;
+                        if (theToolList != null)
                         {
                             // A ToolList occupies its own slot plus ToolCount generated slots, so
                             // the index skips past them. For example, with ToolCount 3 at index 2,
                             // the next saved tool is placed at index 6.
-                            index = index + theTools1.ToolCount;
+                            index = index + theToolList.ToolCount;
                         }
                     }
                     //
