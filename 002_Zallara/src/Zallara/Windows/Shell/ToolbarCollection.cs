@@ -362,9 +362,9 @@ namespace Zallara.Windows.Shell
             XmlNodeList theTools = toolbarDefinition.SelectNodes("tools/tool");
             Int32 index = 0;
             //
-            foreach (XmlElement toolDesciption in theTools)
+            foreach (XmlElement toolDescription in theTools)
             {
-                String theName = toolDesciption.GetAttribute("name");
+                String theName = toolDescription.GetAttribute("name");
                 //
                 if (this.toolbarManager.Tools.Exists(theName))
                 {
@@ -387,30 +387,30 @@ namespace Zallara.Windows.Shell
                     }
                     //
                     theTool.InstanceProps.Visible = DefaultableBoolean.True;
-                    theTool.InstanceProps.IsFirstInGroup = Zallara.Windows.Shell.Utility.Parse.ToBoolean(toolDesciption.GetAttribute("break"), false);
+                    theTool.InstanceProps.IsFirstInGroup = Zallara.Windows.Shell.Utility.Parse.ToBoolean(toolDescription.GetAttribute("break"), false);
                     //
-                    if (toolDesciption.HasAttribute("customizedtitle"))
+                    if (toolDescription.HasAttribute("customizedtitle"))
                     {
-                        theTool.CustomizedCaption = toolDesciption.GetAttribute("customizedtitle");
+                        theTool.CustomizedCaption = toolDescription.GetAttribute("customizedtitle");
                     }
-                    if (toolDesciption.HasAttribute("customizedshortcut"))
+                    if (toolDescription.HasAttribute("customizedshortcut"))
                     {
-                        theTool.SharedProps.CustomizedShortcut = (Shortcut)Zallara.Windows.Shell.Utility.Parse.ToEnum(toolDesciption.GetAttribute("customizedshortcut"), Shortcut.None);
+                        theTool.SharedProps.CustomizedShortcut = (Shortcut)Zallara.Windows.Shell.Utility.Parse.ToEnum(toolDescription.GetAttribute("customizedshortcut"), Shortcut.None);
                     }
                     // Only an explicit false is applied; a missing or true value leaves the
                     // customized visibility unchanged.
-                    if (!Zallara.Windows.Shell.Utility.Parse.ToBoolean(toolDesciption.GetAttribute("customizedvisible"), true))
+                    if (!Zallara.Windows.Shell.Utility.Parse.ToBoolean(toolDescription.GetAttribute("customizedvisible"), true))
                     {
                         theTool.CustomizedVisible = DefaultableBoolean.False;
                     }
-                    if (toolDesciption.HasAttribute("customizedimage"))
+                    if (toolDescription.HasAttribute("customizedimage"))
                     {
                         try
                         {
                             // Bad base64 raises FormatException and bytes that are not an image
                             // raise ArgumentException; both are traced and the image is left
                             // unset.
-                            theTool.CustomizedImage = System.Drawing.Image.FromStream(new System.IO.MemoryStream(Convert.FromBase64String(toolDesciption.GetAttribute("customizedimage")), false));
+                            theTool.CustomizedImage = System.Drawing.Image.FromStream(new System.IO.MemoryStream(Convert.FromBase64String(toolDescription.GetAttribute("customizedimage")), false));
                         }
                         catch (FormatException theException)
                         {
@@ -431,12 +431,12 @@ namespace Zallara.Windows.Shell
                             // If it is bad encoding made by accallent, just do nothing.
                         }
                     }
-                    if (toolDesciption.HasAttribute("customizedstyle"))
+                    if (toolDescription.HasAttribute("customizedstyle"))
                     {
                         // Saved style names map back to display styles: Default becomes
                         // ImageAndText, ImageOnly becomes TextOnlyInMenus, and anything else,
                         // including unparsable text, becomes TextOnlyAlways.
-                        switch ((ToolStyle)Zallara.Windows.Shell.Utility.Parse.ToEnum(toolDesciption.GetAttribute("customizedstyle"), ToolStyle.TextOnly))
+                        switch ((ToolStyle)Zallara.Windows.Shell.Utility.Parse.ToEnum(toolDescription.GetAttribute("customizedstyle"), ToolStyle.TextOnly))
                         {
                             case ToolStyle.Default:
                                 theTool.CustomizedDisplayStyle = ToolDisplayStyle.ImageAndText;
@@ -454,10 +454,10 @@ namespace Zallara.Windows.Shell
                     //
                     if (theTool is TextBoxTool || theTool is ComboBoxTool)
                     {
-                        if (toolDesciption.HasAttribute("width"))
+                        if (toolDescription.HasAttribute("width"))
                         {
                             // A width that cannot be parsed sets -1.
-                            theTool.InstanceProps.Width = Zallara.Windows.Shell.Utility.Parse.ToInt(toolDesciption.GetAttribute("width"), -1);
+                            theTool.InstanceProps.Width = Zallara.Windows.Shell.Utility.Parse.ToInt(toolDescription.GetAttribute("width"), -1);
                         }
                     }
                     else
@@ -479,7 +479,7 @@ namespace Zallara.Windows.Shell
                     {
                         // Nested tool elements of a popup are merged into the popup's own tools
                         // through the same positional rules.
-                        this.SetXml(thePopupTool.Tools, toolDesciption);
+                        this.SetXml(thePopupTool.Tools, toolDescription);
                     }
                 }
             }
