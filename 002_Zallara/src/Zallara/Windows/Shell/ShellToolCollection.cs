@@ -46,19 +46,19 @@ namespace Zallara.Windows.Shell
         /// <param name="tools">Tools Collection</param>
         public void AddTools(ICollection tools)
         {
-            ToolsCollectionBase tools1 = tools as ToolsCollectionBase;
-            if (tools1 != null)
+            ToolsCollectionBase sourceUltraTools = tools as ToolsCollectionBase;
+            if (sourceUltraTools != null)
             {
                 // Infragistics tools are moved from their own manager into this one, nested popup
                 // contents included.
-                AddUltraTools(tools1, tools1.ToolbarsManager.Tools);
+                AddUltraTools(sourceUltraTools, sourceUltraTools.ToolbarsManager.Tools);
                 return;
             }
 
-            ToolStripItemCollection tools2 = tools as ToolStripItemCollection;
-            if (tools2 != null)
+            ToolStripItemCollection toolStripItems = tools as ToolStripItemCollection;
+            if (toolStripItems != null)
             {
-                this.AddToolStripItems(tools2);
+                this.AddToolStripItems(toolStripItems);
                 return;
             }
         }
