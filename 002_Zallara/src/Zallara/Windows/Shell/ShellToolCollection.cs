@@ -466,7 +466,7 @@ namespace Zallara.Windows.Shell
         #endregion
 
         #region private void AddUltraTools(...)
-        private void AddUltraTools(ToolsCollectionBase tools, RootToolsCollection newtoolcollection)
+        private void AddUltraTools(ToolsCollectionBase tools, RootToolsCollection sourceRootTools)
         {
             // Keys are copied first because moving tools out of the source collection would change
             // it during enumeration.
@@ -481,10 +481,10 @@ namespace Zallara.Windows.Shell
                 {
                     PopupMenuTool popup = tools[name] as PopupMenuTool;
                     if (popup != null && popup.Tools.Count > 0)
-                        AddUltraTools(popup.Tools, newtoolcollection);
+                        AddUltraTools(popup.Tools, sourceRootTools);
                     if (!ultraTools.ToolbarsManager.Tools.Exists(name))
                     {
-                        ToolBase tool = newtoolcollection[name];
+                        ToolBase tool = sourceRootTools[name];
                         StateButtonTool bt = tool as StateButtonTool;
                         string optionset = string.Empty;
                         if (bt != null)
@@ -499,7 +499,7 @@ namespace Zallara.Windows.Shell
                         }
                         // The tool has to leave its original manager before it can be added here;
                         // removal clears the option-set key, so it is saved and restored.
-                        newtoolcollection.Remove(tool);
+                        sourceRootTools.Remove(tool);
                         if (bt != null)
                             bt.OptionSetKey = optionset;
                         ultraTools.ToolbarsManager.Tools.Add(tool);
