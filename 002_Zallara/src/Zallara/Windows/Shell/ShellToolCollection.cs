@@ -222,13 +222,13 @@ namespace Zallara.Windows.Shell
                 // Add children to parent
                 if (childTools != null)
                 {
-                    foreach (string name2 in childTools)
+                    foreach (string childName in childTools)
                     {
                         // Child names not already registered on the manager are skipped silently,
                         // so children must be added before their parent.
-                        if (ultraTools.ToolbarsManager.Tools.Exists(name2))
+                        if (ultraTools.ToolbarsManager.Tools.Exists(childName))
                         {
-                            tool.Tools.AddTool(name2);
+                            tool.Tools.AddTool(childName);
                         }
                     }
                 }
