@@ -876,13 +876,13 @@ namespace Zallara.Windows.Shell
                     }
                 }
 
-                MdiTabGroup current2 = tabGroups[verticalElements.Length - 1];
+                MdiTabGroup lastMatchedGroup = tabGroups[verticalElements.Length - 1];
 
                 // All listed siblings matched, so the search goes down into the last matched group
                 // using the next path element.
-                if (current2.HasTabGroups && current + 1 < elements.Length)
+                if (lastMatchedGroup.HasTabGroups && current + 1 < elements.Length)
                 {
-                    MdiTabGroup found = this.GetTabGroup(current2.TabGroups, elements, current + 1, out relativePosition);
+                    MdiTabGroup found = this.GetTabGroup(lastMatchedGroup.TabGroups, elements, current + 1, out relativePosition);
 
                     if (found != null)
                     {
@@ -891,7 +891,7 @@ namespace Zallara.Windows.Shell
                 }
 
                 relativePosition = RelativePosition.After;
-                return current2;
+                return lastMatchedGroup;
             }
 
             // The path lists more siblings than exist, so the new group is placed after the last
