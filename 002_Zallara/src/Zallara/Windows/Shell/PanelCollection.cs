@@ -981,7 +981,7 @@ namespace Zallara.Windows.Shell
             // Dock areas are written first and the mdi area last, as one dockstyle=Fill panel, so
             // restoring recreates the docked panes before the tabs.
             this.ParseXmlDockAreas(output);
-            this.ParseXmlMids(output);
+            this.ParseXmlMdiTabs(output);
 
             return output;
         }
@@ -1009,7 +1009,7 @@ namespace Zallara.Windows.Shell
             DockableControlPane controlPane = pane as DockableControlPane;
             DockableGroupPane groupPane = pane as DockableGroupPane;
 
-            // Mdi children are saved by ParseXmlMids. Skipping them here, and skipping groups that
+            // Mdi children are saved by ParseXmlMdiTabs. Skipping them here, and skipping groups that
             // only wrap one, keeps them from being saved twice.
             if (controlPane != null && controlPane.IsMdiChild)
             {
@@ -1154,17 +1154,17 @@ namespace Zallara.Windows.Shell
         /// are already created and serializes them to XML.
         /// </summary>
         /// <param name="xml">Xml element that is populated with the parsing results.</param>
-        private void ParseXmlMids(XmlElement xml)
+        private void ParseXmlMdiTabs(XmlElement xml)
         {
             // Mdi tabs are written only when at least one tab group exists, under a panel element
             // marked dockstyle=Fill, which is the marker ParseXml uses to route panels back to the
             // mdi manager.
             if (_mdiManager != null && _mdiManager.TabGroups.Count > 0)
             {
-                XmlElement mid = xml.OwnerDocument.CreateElement("panel");
-                xml.AppendChild(mid);
-                mid.SetAttribute("dockstyle", DockStyle.Fill.ToString());
-                this.ParseXml(mid, _mdiManager.TabGroups, _mdiManager.Orientation);
+                XmlElement mdiPanel = xml.OwnerDocument.CreateElement("panel");
+                xml.AppendChild(mdiPanel);
+                mdiPanel.SetAttribute("dockstyle", DockStyle.Fill.ToString());
+                this.ParseXml(mdiPanel, _mdiManager.TabGroups, _mdiManager.Orientation);
             }
         }
 
