@@ -44,7 +44,7 @@ namespace Zallara.Windows.Shell
         /// <summary>
         /// A flag that is cleared when the tab ids have changed and the tabs need to be refreshed.
         /// </summary>
-        private bool _tabRefreshRequired;
+        private bool _tabIdsCurrent;
 
         internal PanelCollection(UltraDockManager dockManager,
             UltraTabbedMdiManager mdiManager, PluginCollection plugins)
@@ -305,9 +305,8 @@ namespace Zallara.Windows.Shell
         /// <remarks>The ids are only updated if something has changed.</remarks>
         internal void SyncTabGroups()
         {
-            // The flag is named the opposite way round: false means a refresh is needed, and true
-            // means the ids are current.
-            if (!_tabRefreshRequired)
+            // False means a refresh is needed, and true means the ids are current.
+            if (!_tabIdsCurrent)
             {
                 if (_mdiManager != null)
                 {
@@ -321,7 +320,7 @@ namespace Zallara.Windows.Shell
 
                     // The flag is only set when an mdi manager exists. Without one, every call
                     // rechecks, but there is nothing to update.
-                    _tabRefreshRequired = true;
+                    _tabIdsCurrent = true;
                 }
             }
         }
@@ -1693,7 +1692,7 @@ namespace Zallara.Windows.Shell
             // stored on every tab. Clearing the flag makes the next SyncTabGroups rebuild the tab
             // ids.
             e.TabGroup.Tag = Guid.NewGuid().ToString();
-            _tabRefreshRequired = false;
+            _tabIdsCurrent = false;
         }
 
         /// <summary>
@@ -1720,7 +1719,7 @@ namespace Zallara.Windows.Shell
                         Refresh();
                         // A change of split style, child panes or location can move tabs between
                         // groups, so the tab ids are marked stale as well.
-                        _tabRefreshRequired = false;
+                        _tabIdsCurrent = false;
                         break;
                     }
                 default:
