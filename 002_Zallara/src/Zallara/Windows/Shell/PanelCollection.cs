@@ -1326,7 +1326,7 @@ namespace Zallara.Windows.Shell
                 // path with none, excludes every match on the first part.
                 if (control == null)
                 {
-                    bool found = true;
+                    bool notExcluded = true;
                     foreach (string tryValue in _plugins.ExcludedPlugins)
                     {
                         string[] tryValues = tryValue.Split(',');
@@ -1335,12 +1335,12 @@ namespace Zallara.Windows.Shell
                             if (tryValues.Length == 1 || values.Length == 1 ||
                                 String.Equals(tryValues[1], values[1], StringComparison.OrdinalIgnoreCase))
                             {
-                                found = false;
+                                notExcluded = false;
                                 break;
                             }
                         }
                     }
-                    if (found)
+                    if (notExcluded)
                     {
                         // Any other type is constructed from its type info. A null result or a
                         // non-Control result ends as a MissingControlPanel below.
