@@ -437,7 +437,7 @@ namespace Zallara.Windows.Shell
 
             // A control that is also a registered plugin component is swapped for a placeholder.
             // The Dispose below then only disposes the placeholder, not the plugin.
-            foreach (IComponent component in ((IContainer)form.Plugins).Components)
+            foreach (IComponent component in form.Plugins.Components)
             {
                 if (component == this.controlPane.Control)
                 {

@@ -1370,7 +1370,7 @@ namespace Zallara.Windows.Shell
                     foreach (XmlElement node in xml.SelectNodes("property"))
                     {
                         string name = node.GetAttribute("name");
-                        object value = (object)node.GetAttribute("value");
+                        object value = node.GetAttribute("value");
 
                         // Set the control's properties
                         PropertyInfo info = control.GetType().GetProperty(name);

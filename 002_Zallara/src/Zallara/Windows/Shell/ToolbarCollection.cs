@@ -603,7 +603,7 @@ namespace Zallara.Windows.Shell
                 //
                 if (toolEntry.ShortcutResolved != toolEntry.SharedProps.Shortcut)
                 {
-                    theToolEntry.SetAttribute("customizedshortcut", ((Shortcut)toolEntry.SharedProps.CustomizedShortcut).ToString());
+                    theToolEntry.SetAttribute("customizedshortcut", toolEntry.SharedProps.CustomizedShortcut.ToString());
                 }
                 //
                 if (toolEntry.CustomizedVisible != DefaultableBoolean.Default &&
