@@ -31,19 +31,19 @@ namespace Zallara.Windows.Shell
         private ToolTextBox(TextBoxTool tool, ToolStripTextBox toolStripItem)
             : base(tool, toolStripItem)
         {
-            this.toolTextBox = tool;
+            this.textBoxTool = tool;
             if (toolStripItem != null)
             {
-                this.toolTextBox.Text = toolStripItem.Text;
+                this.textBoxTool.Text = toolStripItem.Text;
                 toolStripItem.TextChanged += new EventHandler(this.OnToolStripTextChanged);
             }
             // Subscribed even without a strip item, so that TextChanged is still raised.
-            toolTextBox.SubObjectPropChanged += new SubObjectPropChangeEventHandler(OnTextToolSubObjectPropChanged);
+            textBoxTool.SubObjectPropChanged += new SubObjectPropChangeEventHandler(OnTextToolSubObjectPropChanged);
         }
 
         #endregion
 
-        TextBoxTool toolTextBox;
+        TextBoxTool textBoxTool;
 
         #region Properties
 
@@ -86,7 +86,7 @@ namespace Zallara.Windows.Shell
             {
                 if (ToolStripItem != null)
                 {
-                    ToolStripItem.Text = toolTextBox.Text;
+                    ToolStripItem.Text = textBoxTool.Text;
                 }
                 OnTextChanged(EventArgs.Empty);
             }
@@ -94,7 +94,7 @@ namespace Zallara.Windows.Shell
 
         void OnToolStripTextChanged(object sender, EventArgs e)
         {
-            this.toolTextBox.Text = this.ToolStripItem.Text;
+            this.textBoxTool.Text = this.ToolStripItem.Text;
         }
 
         void OnTextChanged(EventArgs e)
