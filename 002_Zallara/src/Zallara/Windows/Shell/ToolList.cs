@@ -79,9 +79,9 @@ namespace Zallara.Windows.Shell
                     }
                     // Each root list subscribes to the manager's dialog events once, however many
                     // times ToolNames is set.
-                    if (!toolManagerEventsInitalized)
+                    if (!toolManagerEventsInitialized)
                     {
-                        toolManagerEventsInitalized = true;
+                        toolManagerEventsInitialized = true;
                         // Hook up to the ToolbarsManager customize dialog events once
                         this.UltraTool.ToolbarsManager.BeforeDisplayCustomizeDialog +=
                             new BeforeDisplayCustomizeDialogEventHandler(ToolbarsManager_BeforeDisplayCustomizeDialog);
@@ -96,7 +96,7 @@ namespace Zallara.Windows.Shell
                 }
             }
         }
-        bool toolManagerEventsInitalized = false;
+        bool toolManagerEventsInitialized = false;
 
         /// <summary>
         /// When the placeholder's IsFirstInGroup changes, that setting is copied to the tool
