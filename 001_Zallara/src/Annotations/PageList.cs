@@ -8,7 +8,7 @@ namespace Annotations
     /// <summary>
     /// Page records in file order. The summary properties report only the first record.
     /// </summary>
-    class PageList : List<PageRecord2>
+    class PageList : List<PageInfoRecord>
     {
         #region Methods
 
@@ -22,13 +22,13 @@ namespace Annotations
             // Counts down only to repeat entryCount times; records are still added in file order.
             for (int i = entryCount; i > 0; --i)
             {
-                Add(new PageRecord2(content, version));
+                Add(new PageInfoRecord(content, version));
             }
         }
         
         public void ResolveAll(CatalogIndex strings)
         {
-            foreach (PageRecord2 page in this)
+            foreach (PageInfoRecord page in this)
             {
                 page.Resolve(strings);
             }

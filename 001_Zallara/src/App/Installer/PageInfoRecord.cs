@@ -7,7 +7,7 @@ namespace App.Installer
     /// <summary>
     /// Page title, page number and extra-field count. The layout depends on the file version.
     /// </summary>
-    class PageRecord2
+    class PageInfoRecord
     {
         int titleIndex;
         int pageNumberIndex;
@@ -16,7 +16,7 @@ namespace App.Installer
         public string pageNumber;
         public int extraFieldCount;
         
-        public PageRecord2(BinaryReader content, int version)
+        public PageInfoRecord(BinaryReader content, int version)
         {
             int i = version;
             switch (i)
