@@ -62,8 +62,7 @@ namespace App.Installer
         public EntryRecord(BinaryReader content, int version, int entryIndex)
         {
             this.entryIndex = entryIndex;
-            int i = version;
-            switch (i)
+            switch (version)
             {
                 // Version 1 uses 26 bytes with 16-bit indices. It has no link item id, format or
                 // extra fields, so those indices are set to -1.

@@ -18,8 +18,7 @@ namespace App.Installer
         
         public PageInfoRecord(BinaryReader content, int version)
         {
-            int i = version;
-            switch (i)
+            switch (version)
             {
                 case 1:
                     {
