@@ -77,7 +77,7 @@ namespace BookFiles
     protected abstract void SyncBook(Book source, Book target);
 
     /// <summary>Records the publisher (empty book code) or book now being installed and reports it.</summary>
-    protected void LibraryInitBySearch(string publisherCode, string publisherDescription, string bookCode, string bookDescription,
+    protected void BeginUnit(string publisherCode, string publisherDescription, string bookCode, string bookDescription,
       string source, string destination, bool isUpdate)
     {
       _unit = string.IsNullOrEmpty(bookCode)
@@ -110,13 +110,13 @@ namespace BookFiles
     }
 
     /// <summary>Reports an error; returns whether a handler asked to retry.</summary>
-    protected bool shouldDevolve(Exception exception)
+    protected bool ShouldRetry(Exception exception)
     {
       return Report(new LibraryProgressEventArgs(exception, _destination));
     }
 
     /// <summary>Reports the progress of a download; returns the handler's answer.</summary>
-    protected bool shouldDevolve(int percent)
+    protected bool ShouldRetry(int percent)
     {
       return Report(new LibraryProgressEventArgs(percent, _unit));
     }

@@ -56,11 +56,11 @@ namespace FieldListReaders
         {
             // AbsoluteUri throws for a relative Uri, so the publisher's SyncUri must be absolute.
             Uri uri = pub.SyncUri;
-            this.LibraryInitBySearch(pub.PublisherCode, pub.PublisherDescription, string.Empty, string.Empty, 
+            this.BeginUnit(pub.PublisherCode, pub.PublisherDescription, string.Empty, string.Empty, 
                 uri.AbsoluteUri, editablePub.Location, false);
 
             // Each pass reruns the whole publisher sync, man.def included; it repeats only while
-            // shouldDevolve asks for a retry after an IOException.
+            // ShouldRetry asks for a retry after an IOException.
             while (true)
             {
                 try
@@ -87,7 +87,7 @@ namespace FieldListReaders
                 }
                 catch (IOException ioex)
                 {
-                    if (this.shouldDevolve(ioex))
+                    if (this.ShouldRetry(ioex))
                     {
                         continue;
                     }
@@ -104,7 +104,7 @@ namespace FieldListReaders
         protected override void SyncBook(Book book, Book editableBook)
         {
             Uri uri = book.SyncUri;
-            this.LibraryInitBySearch(book.Publisher.PublisherCode, book.Publisher.PublisherDescription, 
+            this.BeginUnit(book.Publisher.PublisherCode, book.Publisher.PublisherDescription, 
                 book.BookCode, book.BookDescription, uri.AbsoluteUri, editableBook.Location, false);
 
             // '102' is for 101 revisions + 1 cat file. 
@@ -139,15 +139,15 @@ namespace FieldListReaders
         {
             if (eventArgs.Exception != null)
             {
-                eventArgs.Retry = this.shouldDevolve(eventArgs.Exception);
+                eventArgs.Retry = this.ShouldRetry(eventArgs.Exception);
             }
             else
             {
-                // Basically doing: eventArgs.Retry = base.shouldDevolve(eventArgs.ProgressPercentage),
+                // Basically doing: eventArgs.Retry = base.ShouldRetry(eventArgs.ProgressPercentage),
                 // except that we need to weight it correctly to the total progress we are reporting 
                 // before resending the event. The total progress is 102, for the 101 revisions and
                 // the 1 catalog.cat.
-                eventArgs.Retry = this.shouldDevolve(eventArgs.ProgressPercentage * 100 / 102);
+                eventArgs.Retry = this.ShouldRetry(eventArgs.ProgressPercentage * 100 / 102);
             }
         }
 

@@ -30,7 +30,7 @@ namespace App.Installer
     protected override void SyncPublisher(Publisher publisher, Publisher targetPublisher)
     {
       // Empty book code and description mark this as a publisher-level install.
-      LibraryInitBySearch(publisher.PublisherCode, publisher.PublisherDescription, string.Empty, string.Empty, publisher.Location, targetPublisher.Location, false);
+      BeginUnit(publisher.PublisherCode, publisher.PublisherDescription, string.Empty, string.Empty, publisher.Location, targetPublisher.Location, false);
       CopyPath(publisher.Location, targetPublisher.Location);
     }
 
@@ -39,7 +39,7 @@ namespace App.Installer
     /// </summary>
     protected override void SyncBook(Book book, Book targetBook)
     {
-      LibraryInitBySearch(book.Publisher.PublisherCode, book.Publisher.PublisherDescription, book.BookCode, book.BookDescription, book.Location, targetBook.Location, false);
+      BeginUnit(book.Publisher.PublisherCode, book.Publisher.PublisherDescription, book.BookCode, book.BookDescription, book.Location, targetBook.Location, false);
       CopyPath(book.Location, targetBook.Location);
     }
 
@@ -67,7 +67,7 @@ namespace App.Installer
         {
           // If the retry is declined, the loop breaks and the file copies below run against a
           // folder that may not exist.
-          if (shouldDevolve(ex))
+          if (ShouldRetry(ex))
           {
             continue;
           }
@@ -97,7 +97,7 @@ namespace App.Installer
           {
             // When ShouldRetry declines, the file is skipped and still counted as a completed
             // step, so progress always reaches the step count.
-            if (shouldDevolve(ex))
+            if (ShouldRetry(ex))
             {
               continue;
             }
