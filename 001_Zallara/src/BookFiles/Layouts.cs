@@ -19,9 +19,9 @@ namespace BookFiles
     internal class LayoutRecord
     {
         private readonly int _groupNamesOffset;
-        private readonly int _groupNamesLength;
-        private readonly int _pageNamesOffset;
         private readonly int _layoutInfoOffset;
+        private readonly int _pageNamesOffset;
+        private readonly int _layoutTextOffset;
         private string _layoutText;
         private string _pageNames;
         private string _groupNames;
@@ -33,13 +33,13 @@ namespace BookFiles
         /// </summary>
         public LayoutRecord(BinaryReader content, int recordLength)
         {
-            _layoutInfoOffset = content.ReadInt32();
+            _layoutTextOffset = content.ReadInt32();
             _pageNamesOffset = content.ReadInt32();
             _groupNamesOffset = content.ReadInt32();
             if (recordLength > 12)
-                _groupNamesLength = content.ReadInt32();
+                _layoutInfoOffset = content.ReadInt32();
             else
-                _groupNamesLength = -1;
+                _layoutInfoOffset = -1;
         }
 
         public Zallara.GalsaRen.Dom.Layouts.Layout DomLayout
@@ -51,8 +51,8 @@ namespace BookFiles
         {
             _pageNames = stringsMap.GetString(_pageNamesOffset);
             _groupNames = stringsMap.GetString(_groupNamesOffset);
-            _layoutText = stringsMap.GetString(_layoutInfoOffset);
-            _layoutInfo = stringsMap.GetString(_groupNamesLength);
+            _layoutText = stringsMap.GetString(_layoutTextOffset);
+            _layoutInfo = stringsMap.GetString(_layoutInfoOffset);
         }
     }
 }
