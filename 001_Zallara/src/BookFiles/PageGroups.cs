@@ -20,13 +20,13 @@ namespace BookFiles
 	{
 		private readonly int _textOffset;
 		public string referenceText;
-		public int count;
+		public int pageIndex;
 
 		public ReferenceRecord(BinaryReader content)
 		{
 			_textOffset = content.ReadInt32();
-			// Six bytes: a 32-bit text offset and an unsigned 16-bit count.
-			count = content.ReadUInt16();
+			// Six bytes: a 32-bit text offset and an unsigned 16-bit page index.
+			pageIndex = content.ReadUInt16();
 		}
 
 		public void Resolve(CatalogIndex stringsMap)

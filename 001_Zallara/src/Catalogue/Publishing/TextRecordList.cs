@@ -40,14 +40,14 @@ namespace Catalogue.Publishing
         /// <summary>
         /// Selects the texts of all records for the given page and returns them in an enumerable
         /// </summary>
-        /// <param name="chopIndex">The page to select the texts for</param>
+        /// <param name="pageIndex">The page to select the texts for</param>
         /// <returns>an enumerable of strings</returns>
-        public IEnumerable<string> GetTextsForPage(int chopIndex)
+        public IEnumerable<string> GetTextsForPage(int pageIndex)
         {
             // Every record is scanned on each call, so the cost grows with the total number of
             // records; a page with no records yields nothing.
             foreach (BookFiles.ReferenceRecord corpusRecord in this)
-                if (corpusRecord.count == chopIndex)
+                if (corpusRecord.pageIndex == pageIndex)
                     yield return corpusRecord.referenceText;
         }
     }
