@@ -118,10 +118,10 @@ namespace Book
         /// </summary>
         private void ReadSavedStrings(BinaryReader r)
         {
-            int uintChunkHeaderLength = r.ReadUInt16();
+            int rowSize = r.ReadUInt16();
             int chunkSize = r.ReadInt32();
 
-            mStringBlock.ReadBlock(r, chunkSize, uintChunkHeaderLength);
+            mStringBlock.ReadBlock(r, chunkSize, rowSize);
         }
 
 

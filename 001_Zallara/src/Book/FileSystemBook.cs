@@ -282,7 +282,7 @@ namespace Book
         {
             // Mount sections of the binary document
             short objectID = reader.ReadInt16();
-            int objectIDCount = reader.ReadUInt16();
+            int rowSize = reader.ReadUInt16();
             int bytes = reader.ReadInt32();
 
             // The first object must have ID 1 (the catalogue); anything else means the file is not
@@ -292,7 +292,7 @@ namespace Book
                 throw new BookReadException( InstallerStrings.Exception_ManifestReader_InvalidCatalog );
             }
 
-            bookReader.ReadBlock( reader, bytes, objectIDCount );
+            bookReader.ReadBlock( reader, bytes, rowSize );
         }
 
         /// <summary>

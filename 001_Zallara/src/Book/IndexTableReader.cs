@@ -122,9 +122,9 @@ namespace Book
 
         private void Header(BinaryReader content)
         {
-            int l = content.ReadUInt16();
-            int offset = content.ReadInt32();
-            common.ReadBlock(content, offset, l);
+            int rowSize = content.ReadUInt16();
+            int length = content.ReadInt32();
+            common.ReadBlock(content, length, rowSize);
         }
 
         private void Entry(BinaryReader content)

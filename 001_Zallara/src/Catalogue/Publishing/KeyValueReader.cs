@@ -47,9 +47,9 @@ namespace Catalogue.Publishing
             // two bytes.
             if (content.BaseStream.Position < content.BaseStream.Length && content.ReadInt16() == 2)
             {
-                int l = content.ReadUInt16();
-                int offset = content.ReadInt32();
-                common.ReadBlock(content, offset, l);
+                int rowSize = content.ReadUInt16();
+                int length = content.ReadInt32();
+                common.ReadBlock(content, length, rowSize);
             }
 
             if (content.BaseStream.Position < content.BaseStream.Length && content.ReadInt16() == 1)
