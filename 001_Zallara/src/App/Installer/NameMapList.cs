@@ -13,10 +13,10 @@ namespace App.Installer
     /// </summary>
     internal class NameMapList : List<Archive.IndexedRef>
     {
-        public void Read(BinaryReader content, int tableNumber)
+        public void Read(BinaryReader content, int count)
         {
-            Capacity = tableNumber;
-            for (int i = tableNumber; i > 0; i--)
+            Capacity = count;
+            for (int i = count; i > 0; i--)
             {
                 Add(new Archive.IndexedRef(content));
             }
@@ -58,10 +58,10 @@ namespace Archive
         /// <summary>
         /// The position i is passed to each entry as it is read.
         /// </summary>
-        public void Read(BinaryReader content, int tableIndex, int version)
+        public void Read(BinaryReader content, int count, int version)
         {
-            Capacity = tableIndex;
-            for (int i = 0; i < tableIndex; ++i)
+            Capacity = count;
+            for (int i = 0; i < count; ++i)
             {
                 Add(new PageLink(content, version, i));
             }

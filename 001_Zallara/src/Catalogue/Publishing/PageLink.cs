@@ -47,10 +47,10 @@ namespace Catalogue.Publishing
             get { return targetIndex >= 0; }
         }
 
-        public void Resolve(CatalogIndex h, PageReferenceIndex i)
+        public void Resolve(CatalogIndex h, PageReferenceIndex pages)
         {
-            reference = i[sourceIndex].Reference;
-            target = targetIsString ? h.GetString(targetIndex) : i[targetIndex].Reference;
+            reference = pages[sourceIndex].Reference;
+            target = targetIsString ? h.GetString(targetIndex) : pages[targetIndex].Reference;
         }
     }
 }

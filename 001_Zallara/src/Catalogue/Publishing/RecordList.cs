@@ -8,12 +8,12 @@ namespace Catalogue.Publishing
 
     internal class RecordList : List<IndexedRef>
     {
-        public void ReadItems(BinaryReader h, int i)
+        public void ReadItems(BinaryReader h, int count)
         {
             // Example: 80 bytes left with a count of 1000 gives capacity 10, because each record
             // is 8 bytes.
-            Capacity = InitialCapacity(h, i, 8);
-            for (int i1 = i; i1 > 0; i1--)
+            Capacity = InitialCapacity(h, count, 8);
+            for (int i = count; i > 0; i--)
             {
                 Add(new IndexedRef(h));
             }
