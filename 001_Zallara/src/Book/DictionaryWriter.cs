@@ -81,7 +81,7 @@ namespace Book
                 {
                     binaryWriter.Write(association.AddString(pair.Key));
                     binaryWriter.Write(association.AddString(pair.Value));
-                    binaryWriter.Write((short)1);
+                    binaryWriter.Write((short)GeneralStringClassType.General);
                 }
             }
         }

@@ -287,7 +287,7 @@ namespace Book
 
             // The first object must have ID 1 (the catalogue); anything else means the file is not
             // a usable book.cat.
-            if ( objectID != 1 )
+            if ( objectID != (short)BookHandle.BookStringNames.Catalog )
             {
                 throw new BookReadException( InstallerStrings.Exception_ManifestReader_InvalidCatalog );
             }
