@@ -31,22 +31,22 @@ namespace App.Installer
         /// page reference and append any exceptions through the given
         /// exceptions list.
         /// </summary>
-        /// <param name="pageOffsets">The heap for the page references.</param>
-        /// <param name="referenceOffsets">The heap for the reference strings.</param>
-        /// <param name="fileIndexMap">The text records of the volume.</param>
-        /// <param name="contents">The page context.</param>
+        /// <param name="strings">The heap for the page references.</param>
+        /// <param name="locationStrings">The heap for the location strings.</param>
+        /// <param name="pageLocks">The text records of the volume.</param>
+        /// <param name="optionPositions">The page context.</param>
         /// <param name="searches">The search records.</param>
         /// <param name="exceptions">The list to add exceptions to</param>
-        public void ResolveReferences(FieldListReaders.CatalogIndex pageOffsets, FieldListReaders.CatalogIndex referenceOffsets, Catalogue.Publishing.TextRecordList fileIndexMap,
-            Book.PageContext contents, EmbeddedData.SearchList searches,
+        public void ResolveReferences(FieldListReaders.CatalogIndex strings, FieldListReaders.CatalogIndex locationStrings, Catalogue.Publishing.TextRecordList pageLocks,
+            Book.PageContext optionPositions, EmbeddedData.SearchList searches,
             List<BaseException> exceptions)
         {
             // Every record is resolved, even a duplicate, but only the first one with a given
             // reference goes into the map.
             foreach (PageRecord page in this)
             {
-                page.Resolve(pageOffsets, referenceOffsets, fileIndexMap, 
-                    contents, searches);
+                page.Resolve(strings, locationStrings, pageLocks, 
+                    optionPositions, searches);
                 // Keys compare ordinal and ignore case, so "P1" and "p1" count as duplicates; a
                 // later duplicate is reported, not thrown.
                 if (!_map.ContainsKey(page.Reference))
