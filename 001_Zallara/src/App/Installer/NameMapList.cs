@@ -67,11 +67,11 @@ namespace Archive
             }
         }
 
-        public void Resolve(CatalogIndex strings, PageReferenceIndex entryDecoder)
+        public void Resolve(CatalogIndex strings, PageReferenceIndex pages)
         {
             foreach (PageLink entry in this)
             {
-                entry.Resolve(strings, entryDecoder);
+                entry.Resolve(strings, pages);
             }
         }
     }
