@@ -128,13 +128,13 @@ namespace Book
         /// <summary>
         /// Read in the structure
         /// </summary>
-        private void ReadHierarchy(BinaryReader h)
+        private void ReadHierarchy(BinaryReader reader)
         {
-            h.BaseStream.Seek(2, SeekOrigin.Current);
-            mEntries = h.ReadInt32();
+            reader.BaseStream.Seek(2, SeekOrigin.Current);
+            mEntries = reader.ReadInt32();
 
             // Each entry takes 14 bytes: two name/description offsets, the rank and the text offset.
-            long remaining = h.BaseStream.Length - h.BaseStream.Position;
+            long remaining = reader.BaseStream.Length - reader.BaseStream.Position;
             if (mEntries < 0 || mEntries > remaining / 14)
             {
                 throw new InvalidDataException("The hierarchy entry count does not match the data in the section.");
@@ -146,10 +146,10 @@ namespace Book
 
             for (int i = 0; i < mEntries; ++i)
             {
-                mHierarchyEntries[i].NameOffset = h.ReadUInt32();
-                mHierarchyEntries[i].DescriptionOffset = h.ReadUInt32();
-                mHierarchyEntries[i].Rank = h.ReadUInt16();
-                mHierarchyEntries[i].Text = mStringBlock.GetString(h.ReadInt32());
+                mHierarchyEntries[i].NameOffset = reader.ReadUInt32();
+                mHierarchyEntries[i].DescriptionOffset = reader.ReadUInt32();
+                mHierarchyEntries[i].Rank = reader.ReadUInt16();
+                mHierarchyEntries[i].Text = mStringBlock.GetString(reader.ReadInt32());
             }
         }
 

@@ -18,9 +18,9 @@ namespace Book
             textOffset = content.ReadInt32();
         }
 
-        public void Resolve(CatalogIndex h)
+        public void Resolve(CatalogIndex strings)
         {
-            text = h.GetString(textOffset);
+            text = strings.GetString(textOffset);
         }
     }
 }

@@ -47,10 +47,10 @@ namespace Catalogue.Publishing
             get { return targetIndex >= 0; }
         }
 
-        public void Resolve(CatalogIndex h, PageReferenceIndex pages)
+        public void Resolve(CatalogIndex strings, PageReferenceIndex pages)
         {
             reference = pages[sourceIndex].Reference;
-            target = targetIsString ? h.GetString(targetIndex) : pages[targetIndex].Reference;
+            target = targetIsString ? strings.GetString(targetIndex) : pages[targetIndex].Reference;
         }
     }
 }

@@ -8,35 +8,35 @@ namespace Catalogue.Publishing
 
     internal class RecordList : List<IndexedRef>
     {
-        public void ReadItems(BinaryReader h, int count)
+        public void ReadItems(BinaryReader reader, int count)
         {
             // Example: 80 bytes left with a count of 1000 gives capacity 10, because each record
             // is 8 bytes.
-            Capacity = InitialCapacity(h, count, 8);
+            Capacity = InitialCapacity(reader, count, 8);
             for (int i = count; i > 0; i--)
             {
-                Add(new IndexedRef(h));
+                Add(new IndexedRef(reader));
             }
         }
 
-        private static int InitialCapacity(BinaryReader h, int count, int itemSize)
+        private static int InitialCapacity(BinaryReader reader, int count, int itemSize)
         {
             // Without seeking the remaining length is unknown, so the list grows as items are
             // added.
-            if (count <= 0 || !h.BaseStream.CanSeek)
+            if (count <= 0 || !reader.BaseStream.CanSeek)
             {
                 return 0;
             }
 
-            long available = (h.BaseStream.Length - h.BaseStream.Position) / itemSize;
+            long available = (reader.BaseStream.Length - reader.BaseStream.Position) / itemSize;
             return (int)Math.Min(count, Math.Max(available, 0L));
         }
 
-        public void ResolveAll(CatalogIndex h)
+        public void ResolveAll(CatalogIndex strings)
         {
             foreach (IndexedRef item in this)
             {
-                item.Resolve(h);
+                item.Resolve(strings);
             }
         }
     }

@@ -18,9 +18,9 @@ namespace Catalogue.Publishing
             textOffset = (int)content.ReadUInt32();
         }
 
-        public void Resolve(CatalogIndex h)
+        public void Resolve(CatalogIndex strings)
         {
-            text = h.GetString(textOffset);
+            text = strings.GetString(textOffset);
         }
     }
 }
