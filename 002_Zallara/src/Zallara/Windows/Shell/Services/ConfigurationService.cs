@@ -1687,8 +1687,8 @@ namespace Zallara.Windows.Shell.Services
 						}
 						else
 						{
-							TypeConverter dest = TypeDescriptor.GetConverter(value.GetType());
-							result = dest.ConvertTo(null, System.Globalization.CultureInfo.InvariantCulture, value, type);
+							TypeConverter sourceConverter = TypeDescriptor.GetConverter(value.GetType());
+							result = sourceConverter.ConvertTo(null, System.Globalization.CultureInfo.InvariantCulture, value, type);
 						}
 					}
 				}
