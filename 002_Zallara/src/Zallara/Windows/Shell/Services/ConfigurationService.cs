@@ -918,14 +918,14 @@ namespace Zallara.Windows.Shell.Services
 						// never bound or written to.
 						if (property.CanWrite && !propertyAttribute.ManualUpdate)
 						{
-							List<PropertyBinding> components = null;
-							if (!_propertyMap.TryGetValue(propertyPath, out components))
+							List<PropertyBinding> bindings = null;
+							if (!_propertyMap.TryGetValue(propertyPath, out bindings))
 							{
-								components = new List<PropertyBinding>();
-								_propertyMap.Add(propertyPath, components);
+								bindings = new List<PropertyBinding>();
+								_propertyMap.Add(propertyPath, bindings);
 							}
 							PropertyBinding instance = new PropertyBinding(component, property);
-							components.Add(instance);
+							bindings.Add(instance);
 							object value;
 							// Properties that can take an element receive the element form; others
 							// receive the text value.
