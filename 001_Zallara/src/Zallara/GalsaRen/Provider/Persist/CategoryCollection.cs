@@ -161,14 +161,14 @@ namespace Zallara.GalsaRen.Provider.Persist
             int IComparer<Category>.Compare(Category x, Category y)
             {
                 string xString, yString;
-                int voteOne =
+                int descriptionComparison =
                     (string.Compare((x.CategoryDescriptionTranslations.TryGetValue(m_languageCode, out xString) ? xString : x.CategoryDescription),
                                    (y.CategoryDescriptionTranslations.TryGetValue(m_languageCode, out yString) ? yString : y.CategoryDescription),
                                    StringComparison.OrdinalIgnoreCase));
 
-                if (voteOne != 0)
+                if (descriptionComparison != 0)
                 {
-                    return voteOne;
+                    return descriptionComparison;
                 }
 
                 // The tie-break on code keeps two categories with equal descriptions from
