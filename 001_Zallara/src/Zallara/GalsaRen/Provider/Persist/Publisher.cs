@@ -105,7 +105,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 				ReadManDef();
 			}
 
-			TestCache();
+			InitialiseCache();
 		}
 
 		#endregion
@@ -130,7 +130,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 			}
 		}
 
-		private void TestCache()
+		private void InitialiseCache()
 		{
 			fileCache = new FileCache(null, new string[] { SafeIO.Combine(location, DefinitionFileName) });
 			cacheExpiry = System.DateTime.MaxValue;
