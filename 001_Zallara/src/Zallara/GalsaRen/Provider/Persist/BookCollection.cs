@@ -115,7 +115,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
                     }
                 }
 
-                // Runs even when no folders were scanned, so IsValidFor always has a cache to ask
+                // Runs even when no folders were scanned, so IsValid always has a cache to ask
                 // once construction gets this far.
                 DiscardDependencyDirectories();
             }
@@ -128,7 +128,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
             }
         }
 
-        internal bool IsValidFor {
+        internal bool IsValid {
             // False until the dependency cache exists and its root directory still validates.
             get { return dependencyResults != null && dependencyResults.ValidateDirectory(String.Empty); }
         }

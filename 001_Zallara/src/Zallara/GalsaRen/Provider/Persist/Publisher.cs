@@ -310,7 +310,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 
 				lock (this)
 				{
-					if (books == null || !books.IsValidFor)
+					if (books == null || !books.IsValid)
 					{
 						books = new BookCollection(this);
 					}
