@@ -117,7 +117,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
 
                 // Runs even when no folders were scanned, so IsValid always has a cache to ask
                 // once construction gets this far.
-                DiscardDependencyDirectories();
+                BuildDependencyCache();
             }
             catch (Zallara.GalsaRen.Exceptions.IOException e) { ex = e; }
             catch (ArgumentException e) { ex = e; }
@@ -133,7 +133,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
             get { return dependencyResults != null && dependencyResults.ValidateDirectory(String.Empty); }
         }
 
-        private void DiscardDependencyDirectories() {
+        private void BuildDependencyCache() {
             Dictionary<string, IDictionary<string, object>> folderRoot;
             if (dependencyDirectories != null) {
                 folderRoot = new Dictionary<string, IDictionary<string, object>>(StringComparer.OrdinalIgnoreCase);
