@@ -31,7 +31,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
         /// </summary>
         private Dictionary<string, BookEntry> bookRecords = new Dictionary<string, BookEntry>(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, object> dependencyDirectories;
-        private FileCache dependencyResults;
+        private FileCache dependencyCache;
 
         internal BookCollection(Publisher publisher) : this(publisher, false) {}
 
@@ -130,7 +130,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
 
         internal bool IsValid {
             // False until the dependency cache exists and its root directory still validates.
-            get { return dependencyResults != null && dependencyResults.ValidateDirectory(String.Empty); }
+            get { return dependencyCache != null && dependencyCache.ValidateDirectory(String.Empty); }
         }
 
         private void BuildDependencyCache() {
@@ -143,7 +143,7 @@ namespace Zallara.GalsaRen.Provider.Persist {
                 // Not a local library, so there is no folder set to watch.
                 folderRoot = null;
             }
-            this.dependencyResults = new FileCache(folderRoot, null);
+            this.dependencyCache = new FileCache(folderRoot, null);
         }
 
         internal IDictionary<string,object> DependencyDirectories {
