@@ -848,19 +848,19 @@ namespace Zallara.GalsaRen.Provider.Persist
 				foreach (string publisherDir in publishersToDelete)
 				{
 					string publisherCode = Path.GetFileName(publisherDir);
-					DateTime lastVerified = GetPublisherCodeTime(publisherCode);
+					DateTime lastSynced = GetPublisherCodeTime(publisherCode);
 					// The first time a publisher is found missing, the current time is stamped,
 					// which starts the purge countdown.
-					if (lastVerified == DateTime.MinValue)
+					if (lastSynced == DateTime.MinValue)
 					{
-						lastVerified = DateTime.UtcNow;
-						SetPublisherCodeSynced(publisherCode, lastVerified);
+						lastSynced = DateTime.UtcNow;
+						SetPublisherCodeSynced(publisherCode, lastSynced);
 					}
 
 					// A negative purge interval disables removal, and zero removes on the first
 					// check. With 1440, a publisher first seen missing on day 0 goes at the first
 					// sync a day or more later.
-					if (this.purgeAfterMinutes >= 0 && lastVerified.AddMinutes(this.purgeAfterMinutes) <= DateTime.UtcNow)
+					if (this.purgeAfterMinutes >= 0 && lastSynced.AddMinutes(this.purgeAfterMinutes) <= DateTime.UtcNow)
 					{
 						#region Trace
 
