@@ -342,8 +342,8 @@ namespace Zallara.GalsaRen.Provider.Persist
 						new LibraryProgressEventHandler(OnCheckProgress)
 						);
 
-					ProgressRelay checkLocalFile = new ProgressRelay();
-					checkLocalFile.book = this;
+					ProgressRelay progressRelay = new ProgressRelay();
+					progressRelay.book = this;
 
 					switch (result)
 					{
@@ -354,13 +354,13 @@ namespace Zallara.GalsaRen.Provider.Persist
 						case DownloadResult.NotModified:
 							success &= ProcessUnknownFiles();
 
-							checkLocalFile.changed = false;
+							progressRelay.changed = false;
 							if (SyncBookFiles(syncUri
 								, SyncType == SyncType.VersionCheckAll || SyncType == SyncType.CheckAll
 								, Zallara.GalsaRen.Common.Translator.TranslateProperty("Description_Provider_Synchronising",
 									InstallerStrings.Description_Provider_Synchronising)
 								, new LibraryProgressEventHandler(
-									checkLocalFile.ForwardProgress)
+									progressRelay.ForwardProgress)
 								))
 							{
 								LastSyncedTime = DateTime.UtcNow;
@@ -376,7 +376,7 @@ namespace Zallara.GalsaRen.Provider.Persist
 									m_publisher.PublisherCode, m_publisher.PublisherDescription,
 									m_bookCode, m_bookDescription);
 							}
-							else if (checkLocalFile.changed)
+							else if (progressRelay.changed)
 							{
 								m_publisher.Library.Manager.AddChange(Manager.ChangeKind.Updated,
 									m_publisher.PublisherCode, m_publisher.PublisherDescription,
