@@ -570,8 +570,8 @@ namespace Zallara.GalsaRen.Provider.Persist
 						progressInfo(this, new LibraryProgressEventArgs(
 							Convert.ToInt32((((double)cnt) / fileUpdates.Count) * 100.0)
 							, message, SafeIO.Combine(m_location, fileUpdate)));
-						DownloadResult readInfo = DownloadBookFile(syncUri, fileUpdate, true, progressInfo);
-						switch (readInfo)
+						DownloadResult downloadResult = DownloadBookFile(syncUri, fileUpdate, true, progressInfo);
+						switch (downloadResult)
 						{
 							case DownloadResult.ExceptionOccured:
 							case DownloadResult.FileNotFound:
