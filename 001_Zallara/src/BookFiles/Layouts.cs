@@ -61,18 +61,18 @@ namespace Archive
 {
     internal class Chapter
     {
-        private readonly int _utf16StringListOffset;
+        private readonly int _textOffset;
         public string Text;
 
         public Chapter(BinaryReader content)
         {
             // An offset above int.MaxValue becomes negative on this cast.
-            _utf16StringListOffset = (int) content.ReadUInt32();
+            _textOffset = (int) content.ReadUInt32();
         }
 
         public void Resolve(CatalogIndex stringsMap)
         {
-            Text = stringsMap.GetString(_utf16StringListOffset);
+            Text = stringsMap.GetString(_textOffset);
         }
     }
 }
