@@ -339,7 +339,7 @@ namespace FileAccessChecks
 							break;
 					}
 
-				// Get source meta content path
+				// Get the notes directory
 				string notesDirectory = string.Empty;
 				// Stays empty for publisher access, which reads from the book or publisher loaded
 				// above.
