@@ -79,13 +79,13 @@ namespace Archive
                 {
                     case Access.GalsaRen:
                         {
-                            var location = publisherReader.PublisherDetail;
+                            var publisher = publisherReader.PublisherDetail;
 
-                            csvStream = location.OpenPublisherFile("man.def");
-                            fileName = Path.Combine(location.Location, "man.def");
-                            categoryButtonsPath = Path.Combine(location.Location, "buttons.bmp");
+                            csvStream = publisher.OpenPublisherFile("man.def");
+                            fileName = Path.Combine(publisher.Location, "man.def");
+                            categoryButtonsPath = Path.Combine(publisher.Location, "buttons.bmp");
 
-                            using (var stream = location.OpenPublisherFile("buttons.bmp"))
+                            using (var stream = publisher.OpenPublisherFile("buttons.bmp"))
                             {
                                 if (stream == null)
                                 {
