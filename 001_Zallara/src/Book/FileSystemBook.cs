@@ -307,7 +307,7 @@ namespace Book
                 short ResourceManifestObjectID = reader.ReadInt16();
                 // The two bytes after the ID are skipped rather than read as a count.
                 reader.BaseStream.Seek( 2, SeekOrigin.Current );
-                int ResourceManifestBytes = reader.ReadInt32();
+                int fileCount = reader.ReadInt32();
 
                 // book.cat file is not valid
                 if ( ResourceManifestObjectID != 2 )
@@ -317,7 +317,7 @@ namespace Book
 
                 // The file index is read after the catalogue and receives it, so this order of
                 // reads must be kept.
-                resourcesManifest.ReadFileObjects( reader, ResourceManifestBytes, bookReader );
+                resourcesManifest.ReadFileObjects( reader, fileCount, bookReader );
             }
         }
 
