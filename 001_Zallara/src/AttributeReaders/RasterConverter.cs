@@ -55,7 +55,7 @@ namespace AttributeReaders {
                 this.isVector = false;
             } finally {
                 if (memstream != null) {
-                    ((IDisposable)memstream).Dispose();
+                    memstream.Dispose();
                 }
             }
         }
