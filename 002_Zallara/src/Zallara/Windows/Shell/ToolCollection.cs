@@ -68,16 +68,16 @@ namespace Zallara.Windows.Shell
             {
                 // The argument must be a Tool; any other ITool implementation yields null here and
                 // fails on the next line.
-                Tool tool2 = tool as Tool;
-                tool2.Owner = this;
+                Tool shellTool = tool as Tool;
+                shellTool.Owner = this;
                 if (Tracing.TraceSwitch.TraceInfo)
                     Tracing.TraceCall(System.Diagnostics.TraceLevel.Info, "name={0} type={1}",
                             tool.Name, tool.GetType().Name);
                 // The wrapper is added before the Infragistics tool so that, when the resulting
                 // change event fires, counts already match and SyncWithToolbar leaves the list
                 // alone.
-                shellTools.Add(tool2);
-                syncedTools.Add(tool2.UltraTool);
+                shellTools.Add(shellTool);
+                syncedTools.Add(shellTool.UltraTool);
             }
 		}
 
@@ -90,10 +90,10 @@ namespace Zallara.Windows.Shell
             if (Tracing.TraceSwitch.TraceInfo)
                 Tracing.TraceCall(System.Diagnostics.TraceLevel.Info, "name={0} type={1}",
                             tool.Name, tool.GetType().Name);
-            Tool tool2 = tool as Tool;
+            Tool shellTool = tool as Tool;
             // Only the toolbar entry is removed here; the wrapper leaves shellTools when the
             // change event drives SyncWithToolbar and its trailing-removal loop.
-            syncedTools.Remove(tool2.UltraTool);
+            syncedTools.Remove(shellTool.UltraTool);
 		}
 
         /// <summary>
@@ -162,13 +162,13 @@ namespace Zallara.Windows.Shell
             get
             {
                 Tool tool = null;
-                foreach (Tool tool2 in shellTools)
+                foreach (Tool shellTool in shellTools)
                 {
                     // Matches on the Infragistics key and returns the first match, or null when no
                     // wrapper has that key.
-                    if (tool2.UltraTool.Key == name)
+                    if (shellTool.UltraTool.Key == name)
                     {
-                        tool = tool2;
+                        tool = shellTool;
                         break;
                     }
                 }
