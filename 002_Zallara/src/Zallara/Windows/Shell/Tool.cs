@@ -38,20 +38,20 @@ namespace Zallara.Windows.Shell
 				{
 					// If the registered wrapper and this tool's kind do not pair up, the
 					// type-based mapping below is used instead.
-					ITool parent = shell.Tools[tool.Key];
-					if (parent is ToolCheck && tool is StateButtonTool)
+					ITool registeredTool = shell.Tools[tool.Key];
+					if (registeredTool is ToolCheck && tool is StateButtonTool)
 						return new ToolCheck(tool as StateButtonTool);
-					if (parent is ToolButton && tool is ButtonTool)
+					if (registeredTool is ToolButton && tool is ButtonTool)
 						return new ToolButton(tool as ButtonTool);
-					if (parent is ToolParent && tool is PopupMenuTool)
+					if (registeredTool is ToolParent && tool is PopupMenuTool)
 						return new ToolParent(tool as PopupMenuTool);
-					if (parent is ToolList && tool is ButtonTool)
+					if (registeredTool is ToolList && tool is ButtonTool)
 						return new ToolList(tool as ButtonTool);
-					if (parent is ToolComboBox && tool is ComboBoxTool)
+					if (registeredTool is ToolComboBox && tool is ComboBoxTool)
 						return new ToolComboBox(tool as ComboBoxTool);
-					if (parent is ToolTextBox && tool is TextBoxTool)
+					if (registeredTool is ToolTextBox && tool is TextBoxTool)
 						return new ToolTextBox(tool as TextBoxTool);
-					if (parent is ToolContainer && tool is ControlContainerTool)
+					if (registeredTool is ToolContainer && tool is ControlContainerTool)
 						return new ToolContainer(tool as ControlContainerTool);
 				}
 			}
