@@ -1256,7 +1256,7 @@ namespace Zallara.Windows.Shell
                     }
 
                     // Get the control and its host pane
-                    DockableControlPane pane = (DockableControlPane)mdiChild.Pane;
+                    DockableControlPane pane = mdiChild.Pane;
 
                     xml.SetAttribute("control", FormatPath(pane.Control));
                     if (!(pane.Control is IPanelControl) &&
