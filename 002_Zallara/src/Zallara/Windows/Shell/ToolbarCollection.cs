@@ -419,7 +419,7 @@ namespace Zallara.Windows.Shell
                                 Tracing.TraceCall(TraceLevel.Error, theException.Message);
                             }
                             //
-                            // If it is bad encoding made by accallent, just do nothing.
+                            // If it is bad encoding made by accident, just do nothing.
                         }
                         catch (ArgumentException theException)
                         {
@@ -428,7 +428,7 @@ namespace Zallara.Windows.Shell
                                 Tracing.TraceCall(TraceLevel.Error, theException.Message);
                             }
                             //
-                            // If it is bad encoding made by accallent, just do nothing.
+                            // If it is bad encoding made by accident, just do nothing.
                         }
                     }
                     if (toolDescription.HasAttribute("customizedstyle"))
