@@ -52,7 +52,7 @@ namespace Headers
 		string publisherCode;
 		string bookCode;
 		string pageReference;
-		string pageFileName;
+		string pageNoteFileName;
 
 
         CacheExpiryDependency cacheDependency;
@@ -89,7 +89,7 @@ namespace Headers
 			this.bookReader = bookReader;			
 			// The notes file sits beside the page file under the same name, so "p12.dat" gives
 			// "p12.not".
-			this.pageFileName = Path.ChangeExtension(pageFileName, ".not");
+			this.pageNoteFileName = Path.ChangeExtension(pageFileName, ".not");
 			
 			// Codes finer than the scope stay null. A Book scope keeps the publisher and book
 			// codes but drops the page reference.
@@ -278,7 +278,7 @@ namespace Headers
 					}					
 					break;
 				case Scope.Page:
-					fileName = this.pageFileName;
+					fileName = this.pageNoteFileName;
 					if (access == Access.Published)
 					{
 						Book book = bookReader.BookDetail;
