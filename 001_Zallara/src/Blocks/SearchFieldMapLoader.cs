@@ -159,10 +159,10 @@ namespace Blocks
         /// Read the list, entry or parts index.
         /// </summary>
         /// <param name="indexFile"></param>
-        /// <param name="isListItemsDotPix"></param>
+        /// <param name="isFieldFile"></param>
         /// <param name="encoding">The Encoding being used.</param>
         /// <param name="pageDescriptions"></param>
-        private void LoadFile(BinaryReader indexFile, bool isListItemsDotPix, Encoding encoding, PageReferenceIndex pageDescriptions)
+        private void LoadFile(BinaryReader indexFile, bool isFieldFile, Encoding encoding, PageReferenceIndex pageDescriptions)
         {
             // The header must be read first, because its version decides both whether a table is
             // read and how the CSR section is laid out.
@@ -170,7 +170,7 @@ namespace Blocks
 
             // ReadHeader has already rejected versions below 1, so for the parts index this means
             // versions 1 and 2 only.
-            if (isListItemsDotPix || _header.VersionNumber <= 2)
+            if (isFieldFile || _header.VersionNumber <= 2)
             {
                 using (BinaryReader csrStream = CreateCsrStream(indexFile))
                 {
