@@ -1405,12 +1405,7 @@ namespace Zallara.Windows.Shell
                                     {
                                         value = parse.Invoke(null, new object[] { value });
                                     }
-                                    catch (TargetInvocationException ex) when (ex.InnerException is FormatException)
-                                    {
-                                        if (Tracing.TraceSwitch.TraceError)
-                                            Tracing.TraceCall(TraceLevel.Error, ex.InnerException.Message);
-                                    }
-                                    catch (TargetInvocationException ex) when (ex.InnerException is OverflowException)
+                                    catch (TargetInvocationException ex) when (ex.InnerException is FormatException || ex.InnerException is OverflowException)
                                     {
                                         if (Tracing.TraceSwitch.TraceError)
                                             Tracing.TraceCall(TraceLevel.Error, ex.InnerException.Message);
